@@ -1,0 +1,22 @@
+using Elysium.SolrevioLite;
+using Elysium.SolrevioLite.Model;
+
+namespace Elysium.SolrevioProc.Model
+{
+    internal class ExportDialogCommand : SolrevioProcCommand
+    {
+
+        public override void Execute(object parameter)
+        {
+            NgxConnector ngxConnector = new NgxConnector();
+
+            // The connector's return value becomes the process exit code unchanged.
+            int ret = ngxConnector.ExportDialog(Option.InputFilePath, Option.CadId,
+            Option.ComponentModule, Option.TargetPath, Option.OutputFilePath, Option.FileTypeIndex,
+            Option.InitialDirPath, null);
+
+            exitcode = ret;
+        }
+
+    }
+}

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using Elysium.SolrevioLite;
+using Elysium.SolrevioLite.Model;
+
+
+namespace Elysium.SolrevioProc.Model
+{
+    internal class LaunchCadCommand : SolrevioProcCommand
+    {
+        public override void Execute(object parameter)
+        {
+            // Starts the scheduler with its window hidden before the CAD is launched, so
+            // translations requested from the CAD have a running scheduler.
+            var jobParams = new Dictionary<string, string> { { "WindowVisible", "false" } };
+            JobScheduler jobScheduler = new JobScheduler(Preference.JobSchedulerExePath);
+
+            // Does not wait, so the CAD launch is not blocked by the scheduler.
+            jobScheduler.InvokeJobScheduler("ShowTranslationList", jobParams, false);
+
+
+            new NgxConnector().LaunchCad(Option.CadId, Option.CadVersion);
+        }
+    }
+}

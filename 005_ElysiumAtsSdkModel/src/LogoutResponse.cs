@@ -1,0 +1,9 @@
+namespace Elysium.AtsSdk.Model
+{
+    /// <summary>
+    /// Only the result code matters.
+    /// </summary>
+    internal class LogoutResponse : ResponseBase
+    {
+    }
+}
