@@ -330,11 +330,11 @@ namespace Elysium.SolrevioLite.Model
                     }
                 }
 
-                // Trailing backslashes are written once, not doubled, before the closing quote is
-                // added. Example: C:\temp\ gives "C:\temp\" on the command line.
+                // Trailing backslashes are doubled before the closing quote is added, so Windows
+                // argument parsing reads them as literal. Example: C:\temp\ gives "C:\temp\\".
                 if (backslashCounter > 0)
                 {
-                    sb.Append(new string('\\', backslashCounter));
+                    sb.Append(new string('\\', backslashCounter * 2));
                 }
 
                 sb.Append("\"");

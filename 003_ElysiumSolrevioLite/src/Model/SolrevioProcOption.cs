@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.ConstrainedExecution;
 using System.Windows;
-using CmdLineArgsV2;
 using Elysium.ApplicationBase;
 using Elysium.SolrevioLite.Properties;
 
