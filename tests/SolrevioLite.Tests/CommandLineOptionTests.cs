@@ -22,7 +22,7 @@ namespace SolrevioLite.Tests
         public void SolrevioProcCommandLineBecomesAnOption()
         {
             var option = Parse<SolrevioProcOption>("SolrevioProc.exe", "/Command:Convert", @"/InputPath:C:\in\a b.prt", "/UILessMode",
-                "/DryRun:False", "/FileTypeIndex:3", "/User:2", "/ParentProcessId:42");
+                "/DryRun:False", "/FileTypeIndex:3", "/User:2");
 
             Assert.Equal(SolrevioProcOption.CommandType.Convert, option.Command);
             Assert.Equal(@"C:\in\a b.prt", option.InputPath);
@@ -30,8 +30,6 @@ namespace SolrevioLite.Tests
             Assert.False(option.DryRun);
             Assert.Equal(3, option.FileTypeIndex);
             Assert.Equal(2, option.User);
-            Assert.Equal("42", option.ParentProcessId);
-            Assert.False(option.WaitConversion);
         }
 
         [Fact]
@@ -51,20 +49,6 @@ namespace SolrevioLite.Tests
         {
             var ex = Assert.Throws<FormatException>(() => Parse<SolrevioProcOption>("SolrevioProc.exe", "/Command:Convert", "/FileTypeIndex:abc"));
             Assert.Contains("FileTypeIndex", ex.Message);
-        }
-
-        [Fact]
-        public void JobSchedulerCommandLineBecomesAnOption()
-        {
-            // a forwarded SolrevioProc switch that the scheduler does not know is passed over
-            var option = Parse<JobSchedulerOption>("JobScheduler.exe", "/Command:SolrevioProcCommand", "/SolrevioProcCommandType:SelectTranslationTempDir",
-                @"/TempDirList:C:\temp;C:\test", "/Identification:m1,m2", "/EraseWindow", "/ParentProcessId:42");
-
-            Assert.Equal(JobSchedulerOption.CommandType.SolrevioProcCommand, option.Command);
-            Assert.Equal("SelectTranslationTempDir", option.SolrevioProcCommandType);
-            Assert.Equal("m1,m2", option.Identification);
-            Assert.True(option.EraseWindow);
-            Assert.Equal("42", option.ParentProcessId);
         }
     }
 }

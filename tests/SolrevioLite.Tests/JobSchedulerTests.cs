@@ -12,7 +12,8 @@ namespace SolrevioLite.Tests
 {
     /// <summary>
     /// JobScheduler starts a small program built here in place of JobScheduler.exe; that program writes back the
-    /// arguments it was given and the names of its environment variables.
+    /// arguments it was given and the names of its environment variables. The scheduler parses what it was given
+    /// through JobSchedulerOption.CommandEnvironment, as Parse does here.
     /// </summary>
     [Collection("CommandLine")]
     public class JobSchedulerTests
