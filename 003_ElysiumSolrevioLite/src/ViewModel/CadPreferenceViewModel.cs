@@ -1,7 +1,6 @@
 using System.Linq;
 using Solrevio.Model.AdcSetting;
 using Elysium.ApplicationBase;
-using Elysium.ApplicationBase.Common;
 using Elysium.SolrevioLite.Model;
 
 namespace Elysium.SolrevioLite.ViewModel

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Forms;
 using Elysium.ApplicationBase;
 using Elysium.ApplicationBase.Properties;
-using Elysium.ApplicationBase.Extensions;
 using Elysium.SolrevioLite.View;
 using Elysium.SolrevioLite.View.ViewProvider;
 using Elysium.SolrevioLite.ViewModel.ViewProvider;
