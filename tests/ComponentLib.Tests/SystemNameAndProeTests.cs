@@ -19,7 +19,7 @@ namespace ComponentLib.Tests
         [InlineData("Creo Parametric4", "Creo Parametric", "Creo4.0", "creo40")]
         [InlineData("Wildfire", "Wildfire", null, null)]
         [InlineData("QIF", "QIF", null, null)]
-        public void ParsesNameAndVersionAndMapsTheElVersionBack(string text, string name, string version, string elVersion)
+        public void ParsesNameAndVersionAndMapsTheElVersionBack(string text, string name, string? version, string? elVersion)
         {
             var ssn = SourceSystemName.ParseSystemNameAndVersion(text);
 
