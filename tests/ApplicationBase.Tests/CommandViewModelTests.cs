@@ -8,9 +8,6 @@ namespace ApplicationBase.Tests
 {
     public class CommandViewModelTests
     {
-        static UserInteraction Headless(bool cancel = false) =>
-            new UserInteraction { HeadlessMode = true, CancelOnHeadlessMode = cancel, ModificationTargetPath = "/new.prt" };
-
         [Fact]
         public void CommandRunsItsActionWhenThePredicateAllows()
         {
@@ -32,7 +29,7 @@ namespace ApplicationBase.Tests
         {
             string stored = "/old.prt";
             var writes = new List<string>();
-            var vm = new FileSelectionCommandViewModel("File", Headless(), () => stored, (path, index) => { stored = path; writes.Add(path + "|" + index); })
+            var vm = new FileSelectionCommandViewModel("File", UserInteractionTests.Headless(), () => stored, (path, index) => { stored = path; writes.Add(path + "|" + index); })
             { SelectedExtensionIndex = 2 };
             var changed = new List<string>();
             vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
@@ -54,7 +51,7 @@ namespace ApplicationBase.Tests
         public void FileSelectionForSaveTakesTheChosenExtensionIndexBeforeThePath()
         {
             var writes = new List<string>();
-            var vm = new FileSelectionCommandViewModel("Save", Headless(), () => "/old.prt", (path, index) => writes.Add(path + "|" + index), forSave: true)
+            var vm = new FileSelectionCommandViewModel("Save", UserInteractionTests.Headless(), () => "/old.prt", (path, index) => writes.Add(path + "|" + index), forSave: true)
             { SelectedExtensionIndex = 2 };
 
             vm.Command.Execute(null);
@@ -67,7 +64,7 @@ namespace ApplicationBase.Tests
         public void CancelledFileSelectionResetsIsOk()
         {
             var writes = new List<string>();
-            var vm = new FileSelectionCommandViewModel("File", Headless(cancel: true), () => "/old.prt", (path, index) => writes.Add(path)) { IsOk = true };
+            var vm = new FileSelectionCommandViewModel("File", UserInteractionTests.Headless(cancel: true), () => "/old.prt", (path, index) => writes.Add(path)) { IsOk = true };
 
             vm.Command.Execute(null);
 

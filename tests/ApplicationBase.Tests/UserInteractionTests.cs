@@ -8,8 +8,8 @@ namespace ApplicationBase.Tests
 {
     public class UserInteractionTests
     {
-        static UserInteraction Headless(bool cancel = false) =>
-            new UserInteraction { HeadlessMode = true, CancelOnHeadlessMode = cancel, ModificationTargetPath = "/work/target.prt" };
+        internal static UserInteraction Headless(bool cancel = false) =>
+            new UserInteraction { HeadlessMode = true, CancelOnHeadlessMode = cancel, ModificationTargetPath = "/new.prt" };
 
         [Fact]
         public void HeadlessSelectionTakesTheModificationTargetPath()
@@ -22,10 +22,10 @@ namespace ApplicationBase.Tests
             ui.SelectFileForSave("/old.prt", (path, i) => { saved = path; index = i; }, null, 3);
             Assert.True(ui.SelectDirectory("/old", path => directory = path, "title"));
 
-            Assert.Equal("/work/target.prt", file);
-            Assert.Equal("/work/target.prt", saved);
+            Assert.Equal("/new.prt", file);
+            Assert.Equal("/new.prt", saved);
             Assert.Equal(0, index);
-            Assert.Equal("/work/target.prt", directory);
+            Assert.Equal("/new.prt", directory);
         }
 
         [Fact]
@@ -38,7 +38,7 @@ namespace ApplicationBase.Tests
             ui.SelectFileForSave("/old.prt", (path, i) => calls.Add(path), null, 1);
             ui.SelectDirectory("/old", calls.Add, "title");
 
-            Assert.Equal(new[] { "/work/target.prt" }, calls);
+            Assert.Equal(new[] { "/new.prt" }, calls);
         }
 
         [Fact]
