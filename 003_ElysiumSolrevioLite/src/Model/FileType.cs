@@ -67,7 +67,7 @@ namespace Elysium.SolrevioLite.Model
         /// <returns></returns>
         public static List<FileType> CreateOutputFileTypeList(SolrevioConfiguration solrevioConfiguration)
         {
-            SolrevioConfigSetting.ServiceList serviceList = solrevioConfiguration.ConfigSetting.ServiceList;
+            Solrevio.Model.SolrevioConfigSetting.ServiceList serviceList = solrevioConfiguration.ConfigSetting.ServiceList;
 
             List<FileType> fileTypes = new List<FileType>();
             

@@ -17,7 +17,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static Solrevio.Model.SolrevioConfigSetting;
+using Solrevio.Model.SolrevioConfigSetting;
 using static Elysium.SolrevioLite.Model.SolrevioProcCommandLineParameter;
 using static Elysium.SolrevioLite.ViewModel.TranslationViewModel;
 

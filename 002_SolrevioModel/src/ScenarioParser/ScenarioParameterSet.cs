@@ -1,0 +1,12 @@
+namespace ScenarioParser
+{
+    /// <summary>
+    /// シナリオのパラメータセット
+    /// </summary>
+    public class ScenarioParameterSet
+    {
+        public string Name { get; set; }
+
+        public string Id { get; set; }
+    }
+}
