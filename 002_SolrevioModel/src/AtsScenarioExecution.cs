@@ -132,7 +132,7 @@ namespace Solrevio.Model
             log(string.Format("File set {0} in {1}", fileSet.Id, uploadDirectoryPath));
 
             var fileSets = new List<JobEntryRequest.FileSet> { new JobEntryRequest.FileSet { FileSetId = fileSet.Id, EmbeddedCode = fileSet.EmbeddedCode } };
-            Job job = client.EntryJob(jobLot.Id, this.ScenarioId, fileSets)[0];
+            Elysium.AtsSdk.Model.Job job = client.EntryJob(jobLot.Id, this.ScenarioId, fileSets)[0];
             log(string.Format("Job {0} ({1})", job.Id, job.UniqueAlias));
 
             JobStateResponse.JobStatus status = client.WaitUntilJobEnd(job.Id);
