@@ -14,8 +14,8 @@ namespace Elysium.SettingUtility
     /// </summary>
     public static class V2
     {
-        public const int Success = 0;
-        public const int NotFound = 1;
+        internal const int Success = 0;
+        internal const int NotFound = 1;
 
         public interface ISettingUtility
         {
