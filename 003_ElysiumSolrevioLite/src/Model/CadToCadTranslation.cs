@@ -177,17 +177,13 @@ namespace Elysium.SolrevioLite.Model
             }
             catch (Exception e)
             {
-                result.Succeeded = false;
                 result.ErrorReason = e.Message;
                 runner.Log("Translation failed: " + e.Message);
             }
             finally
             {
                 result.Save(WorkingDirectory);
-                if (textLogCopyDestinationPath != null && File.Exists(runner.TextLogPath))
-                {
-                    File.Copy(runner.TextLogPath, textLogCopyDestinationPath, true);
-                }
+                runner.CopyTextLog(textLogCopyDestinationPath);
             }
             return result;
         }

@@ -86,6 +86,17 @@ namespace Elysium.SolrevioLite.Model
         }
 
         /// <summary>
+        /// Copies the text log to destinationPath when it is given.
+        /// </summary>
+        public void CopyTextLog(string destinationPath)
+        {
+            if (destinationPath != null && File.Exists(TextLogPath))
+            {
+                File.Copy(TextLogPath, destinationPath, true);
+            }
+        }
+
+        /// <summary>
         /// Lists the components that will run, all at 0 %.
         /// </summary>
         public void StartProgress(IEnumerable<string> serviceIds)
