@@ -128,7 +128,7 @@ namespace Elysium.ApplicationBase
         /// "Text|*.txt;*.csv". Any exception, including one thrown by action, is shown in a message
         /// box and never rethrown.
         /// </summary>
-        public void SelectFile(string currentSelection, Action<string> action, List<KeyValuePair<string, List<string>>> displayNameToExtensionList, string initialDirectory)
+        public void SelectFile(string currentSelection, Action<string> action, List<KeyValuePair<string, List<string>>> displayNameToExtensionList = null, string initialDirectory = null)
         {
             try
             {
@@ -201,7 +201,7 @@ namespace Elysium.ApplicationBase
         /// filterIndex is 1-based as the dialog expects; action receives a 0-based index, and
         /// headless mode always passes 0.
         /// </summary>
-        public void SelectFileForSave(string currentSelection, Action<string, int> action, List<KeyValuePair<string, List<string>>> displayNameToExtensionList, int filterIndex)
+        public void SelectFileForSave(string currentSelection, Action<string, int> action, List<KeyValuePair<string, List<string>>> displayNameToExtensionList = null, int filterIndex = 1)
         {
             try
             {
