@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Solrevio.Model.AdcSetting;
 using Elysium.ApplicationBase;
@@ -16,6 +17,8 @@ namespace Elysium.SolrevioLite.ViewModel
 		{
 			_cadConfigurationList = cadConfigurationList;
 		}
+		// The window that builds each version's CadVersionPreferenceViewModel (it needs the owner window) adds them here.
+		public List<CadVersionPreferenceViewModel> CadVersionPreferenceViewModelList { get; set; } = new List<CadVersionPreferenceViewModel>();
 		public string Label
 		{
 			get
