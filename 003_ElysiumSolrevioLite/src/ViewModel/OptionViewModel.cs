@@ -32,7 +32,12 @@ namespace Elysium.SolrevioLite.ViewModel
         {
             Export,
             Import,
-            CadToCad
+            CadToCad,
+            // Names the callers use for the same modes: SaveAs' export, Open's import, and the
+            // stand-alone option dialog of a FromCadId -> ToCadId translation (both sides set).
+            Basic = Export,
+            PgxToCad = Import,
+            ExtraOption = CadToCad
         }
 
         public enum Steps
