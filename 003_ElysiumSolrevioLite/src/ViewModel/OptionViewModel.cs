@@ -19,7 +19,6 @@ using Elysium.SolrevioLite.Model.DataStore;
 using Elysium.SolrevioLite.Model.Vps;
 using Elysium.SolrevioLite.Properties;
 using Elysium.SolrevioLite.View;
-using ComponentItem = Elysium.SolrevioLite.Model.SKPUtility.ComponentItem;
 using Component = Solrevio.Model.AdcSetting.Component;
 using Parameter = Solrevio.Model.AdcSetting.Param;
 using BaseResources = Elysium.ApplicationBase.Properties.Resources;
