@@ -1,5 +1,4 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
-using NgxConnector;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,7 +19,6 @@ using Elysium.SolrevioLite.View;
 using Elysium.SolrevioLite.ViewModel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Elranor.Elysium.NgxEpcConnector;
 using Solrevio.Model;
 using Solrevio.Model.SolrevioConfigSetting;
 using Elysium.ComponentLib;

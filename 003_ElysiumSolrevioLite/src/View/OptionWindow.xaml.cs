@@ -1,5 +1,5 @@
 using Solrevio.Model.AdcSetting;
-using Elysium.SolrevioLite.Model.Preference;
+using static Elysium.SolrevioLite.Model.Preference;
 using Elysium.SolrevioLite.Properties;
 using Elysium.SolrevioLite.View.UserControl;
 using Elysium.SolrevioLite.ViewModel;

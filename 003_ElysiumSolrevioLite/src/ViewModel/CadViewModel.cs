@@ -4,7 +4,8 @@ using System;
 using System.IO;
 using System.Reflection;
 using Elysium.SolrevioLite.Properties;
-using Elysium.SolrevioLite.Model.Preference;
+using Elysium.SolrevioLite.Model;
+using static Elysium.SolrevioLite.Model.Preference;
 
 using Elysium.ApplicationBase;
 

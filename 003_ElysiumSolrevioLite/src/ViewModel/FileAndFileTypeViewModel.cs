@@ -1,7 +1,7 @@
 using Elysium.ApplicationBase;
 using Elysium.ApplicationBase.ViewModel;
 using Elysium.SolrevioLite.Model;
-using Elysium.SolrevioLite.Model.Preference;
+using static Elysium.SolrevioLite.Model.Preference;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -4,8 +4,6 @@ using System.Windows.Forms;
 using Elysium.ApplicationBase;
 using Elysium.ApplicationBase.Properties;
 using Elysium.SolrevioLite.View;
-using Elysium.SolrevioLite.View.ViewProvider;
-using Elysium.SolrevioLite.ViewModel.ViewProvider;
 
 namespace Elysium.SolrevioLite.ViewModel
 {

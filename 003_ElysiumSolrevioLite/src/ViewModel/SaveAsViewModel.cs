@@ -14,7 +14,6 @@ using Solrevio.Model.SolrevioConfigSetting;
 using Solrevio.Model.AdcSetting;
 using Elysium.SolrevioLite.Model.DataStore;
 using System.Windows.Controls;
-using Elysium.SolrevioLite.Extension;
 using Elysium.SolrevioLite.View;
 
 namespace Elysium.SolrevioLite.ViewModel

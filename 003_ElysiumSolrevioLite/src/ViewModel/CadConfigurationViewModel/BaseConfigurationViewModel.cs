@@ -1,7 +1,7 @@
 using Solrevio.Model.SolrevioConfigSetting;
 using Elysium.ApplicationBase;
 using Elysium.ApplicationBase.ViewModel;
-using Elysium.SolrevioLite.Model.Preference;
+using static Elysium.SolrevioLite.Model.Preference;
 using InstallerHelper;
 using System.Collections.Generic;
 

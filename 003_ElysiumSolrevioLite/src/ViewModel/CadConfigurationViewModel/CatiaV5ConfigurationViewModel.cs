@@ -1,6 +1,6 @@
 using Elysium.ApplicationBase;
 using Elysium.ApplicationBase.ViewModel;
-using Elysium.SolrevioLite.Model.Preference;
+using static Elysium.SolrevioLite.Model.Preference;
 using System;
 
 namespace Elysium.SolrevioLite.ViewModel.CadConfigurationViewModel

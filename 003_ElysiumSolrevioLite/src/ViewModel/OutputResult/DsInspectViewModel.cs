@@ -1,10 +1,8 @@
 using Solrevio.Model;
 using Elysium.ApplicationBase;
-using Elysium.SolrevioLite.Component;
 using Elysium.SolrevioLite.Model;
 using Elysium.SolrevioLite.Model.Dfms;
 using Elysium.SolrevioLite.Properties;
-using Elysium.SolrevioLite.Util;
 using log4net;
 using Newtonsoft.Json;
 using System;

@@ -1,4 +1,3 @@
-using Elysium.SolrevioLite.Component;
 using Elysium.SolrevioLite.Model;
 using log4net;
 using System.Collections.Generic;
