@@ -89,6 +89,18 @@ namespace Elysium.SolrevioLite.Properties {
             }
         }
         
+        public static string CatiaV5EnvFilePath {
+            get {
+                return ResourceManager.GetString("CatiaV5EnvFilePath", resourceCulture);
+            }
+        }
+        
+        public static string CatiaV6EnvFilePath {
+            get {
+                return ResourceManager.GetString("CatiaV6EnvFilePath", resourceCulture);
+            }
+        }
+        
         public static string Component {
             get {
                 return ResourceManager.GetString("Component", resourceCulture);
