@@ -19,7 +19,6 @@ using Elysium.SolrevioLite.Model.DataStore;
 using Elysium.SolrevioLite.Model.Vps;
 using Elysium.SolrevioLite.Properties;
 using Elysium.SolrevioLite.View;
-using ComponentItem = Elysium.SolrevioLite.Model.SKPUtility.ComponentItem;
 using Component = Solrevio.Model.AdcSetting.Component;
 using Parameter = Solrevio.Model.AdcSetting.Param;
 using BaseResources = Elysium.ApplicationBase.Properties.Resources;
@@ -32,7 +31,12 @@ namespace Elysium.SolrevioLite.ViewModel
         {
             Export,
             Import,
-            CadToCad
+            CadToCad,
+            // Names the callers use for the same modes: SaveAs' export, Open's import, and the
+            // stand-alone option dialog of a FromCadId -> ToCadId translation (both sides set).
+            Basic = Export,
+            PgxToCad = Import,
+            ExtraOption = CadToCad
         }
 
         public enum Steps
