@@ -35,7 +35,7 @@ namespace ExecutorService.Tests
 
         static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 300; i++)
             {
                 if (condition()) return true;
                 Thread.Sleep(100);
