@@ -34,7 +34,7 @@ namespace Elysium.SolrevioLite
     /// <summary>
     /// CAD Plug-in Core 処理クラス
     /// </summary>
-    public class NgxConnector : INgxConnector
+    public partial class NgxConnector : INgxConnector
     {
         #region フィールド
         private readonly UserInteraction _userInteraction;
@@ -47,35 +47,8 @@ namespace Elysium.SolrevioLite
         private static Preference _preference;
         private static string _appName;
         private static string _appVersion;
-        private static Solrevio.Model.SolrevioConfigSetting.ConfigSetting _configSetting;
-        private static Solrevio.Model.SolrevioConfiguration _solrevioConfiguration;
         #endregion
         private Preference _preferenceForTest = null;
-        public static ConfigSetting ConfigSetting
-        {
-            get
-            {
-                // The configuration is read lazily, once per process, from
-                // Preference.DefinitionDirectory. SolrevioConfiguration is built from this same
-                // cached object.
-                if (_configSetting == null)
-                {
-                    _configSetting = Solrevio.Model.SolrevioConfigSetting.ConfigSetting.Deserialize(Preference.DefinitionDirectory);
-                }
-                return _configSetting;
-            }
-        }
-
-        public static Solrevio.Model.SolrevioConfiguration SolrevioConfiguration
-        {
-            get
-            {
-                if (_solrevioConfiguration == null)
-                    _solrevioConfiguration = new Solrevio.Model.SolrevioConfiguration(ConfigSetting);
-                return _solrevioConfiguration;
-            }
-        }
-
         private static List<System.Windows.Input.ICommand> CancelCommandList = new List<System.Windows.Input.ICommand>();
         public class CancelCommandManager : IDisposable
         {

@@ -8,6 +8,7 @@ namespace Elysium.SettingUtility
     /// <summary>
     /// 設定ストアの V2 API。各メソッドは 0 で成功、NotFound で値がないことを返します。
     /// user は 0: 全ユーザー、1: AppData、2: LocalAppData です。
+    /// -1 (指定なし) は読み込みだけで、全ユーザー、AppData、LocalAppData の順に重ねた値 (後のものが優先) です。
     /// 名前の書き方: CAD の設定は "Cad/{CadId}/{ElVersion}/{Key}"、CAD ごとの変換設定は
     /// "Translation/{CadId}/{Key}"、シナリオフォルダーは "ScenarioDirectory/{Label}" (値がパス)、
     /// アプリケーションのインストール先は全ユーザーの "InstallDirectory"、それ以外はそのままの名前です。
@@ -66,6 +67,18 @@ namespace Elysium.SettingUtility
 
             public int ReadAllSettings(out SortedDictionary<string, string> settings, int user, string appName, string appVersion)
             {
+                if (user < 0)
+                {
+                    settings = new SortedDictionary<string, string>(StringComparer.Ordinal);
+                    foreach (var scope in new[] { 0, 1, 2 })
+                    {
+                        foreach (var setting in Manager.ReadSettings(Manager.GetSettingsDirectory(productInfo, scope, appName, appVersion)))
+                        {
+                            settings[setting.Key] = setting.Value;
+                        }
+                    }
+                    return Success;
+                }
                 settings = Manager.ReadSettings(Manager.GetSettingsDirectory(productInfo, user, appName, appVersion));
                 return Success;
             }

@@ -908,6 +908,28 @@ namespace Elysium.SolrevioLite.Model
         }
 
         /// <summary>
+        /// The reader settings of a CAD are offered when the product configuration lists no reader
+        /// CAD or lists this one.
+        /// </summary>
+        public bool IsReaderConfigurationEnabled(string cadId)
+        {
+            return !ApplicationConfiguration.ReaderEnabledCadIdList.Any() || ApplicationConfiguration.ReaderEnabledCadIdList.Contains(cadId);
+        }
+
+        /// <summary>
+        /// The CAD start shortcut of the version on the desktop, as SettingUtil.exe's Shortcut command makes it.
+        /// </summary>
+        public void PrepareCadShortcutInDesktop(ConfigurationCad configurationCad)
+        {
+            Elysium.SettingUtility.CadShortcut.Create(Elysium.SettingUtility.CadShortcut.DesktopDirectory, SolrevioProcExePath, configurationCad.CadId, configurationCad.CadVersion);
+        }
+
+        public void PrepareCadShortcutInProgramMenu(string programMenuDirectoryName, ConfigurationCad configurationCad)
+        {
+            Elysium.SettingUtility.CadShortcut.Create(Elysium.SettingUtility.CadShortcut.GetProgramMenuDirectory(programMenuDirectoryName), SolrevioProcExePath, configurationCad.CadId, configurationCad.CadVersion);
+        }
+
+        /// <summary>
         /// 指定サービスから、SolrevioComponentを生成する
         /// </summary>
         /// <param name="serviceId">サービスID</param>
@@ -1780,6 +1802,14 @@ namespace Elysium.SolrevioLite.Model
         public bool IsScenarioEditorExectable()
         {
             return File.Exists(ScenarioEditorPath);
+        }
+
+        /// <summary>
+        /// The tabs of the preference window in their order: License, Advanced Feature, then the CAD tab.
+        /// </summary>
+        public enum TabIndex
+        {
+            Cad = 2
         }
 
         public bool ShowDialog(string selectedCadId, int user = (int)PreferenceSUDataManager.UserType.LocalAppData)
