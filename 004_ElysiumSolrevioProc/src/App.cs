@@ -61,6 +61,9 @@ namespace Elysium.SolrevioProc
                         case "LaunchCad":
                             exitcode = Execute(new LaunchCadCommand(), option);
                             break;
+                        case "LaunchApplication":
+                            exitcode = Execute(new LaunchApplciationCommand(), option);
+                            break;
                         case "BatchConvert":
                             exitcode = Execute(new BatchConvertCommand(), option);
                             break;

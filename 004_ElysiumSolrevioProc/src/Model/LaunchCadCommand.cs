@@ -9,9 +9,9 @@ namespace Elysium.SolrevioProc.Model
     {
         public override void Execute(object parameter)
         {
-            // Starts the scheduler with its window hidden before the CAD is launched, so
-            // translations requested from the CAD have a running scheduler.
-            var jobParams = new Dictionary<string, string> { { "WindowVisible", "false" } };
+            // Starts the scheduler with its window hidden (EraseWindow) before the CAD is launched,
+            // so translations requested from the CAD have a running scheduler.
+            var jobParams = new Dictionary<string, string> { { "EraseWindow", "True" } };
             JobScheduler jobScheduler = new JobScheduler(Preference.JobSchedulerExePath);
 
             // Does not wait, so the CAD launch is not blocked by the scheduler.
