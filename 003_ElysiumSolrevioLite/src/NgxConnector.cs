@@ -800,7 +800,7 @@ namespace Elysium.SolrevioLite
                 topFilePath = mcxDocument.TopComponent.ComponentName;
             }
 
-            return ExportImpl(option.CadId, topFilePath, option.ConfigurationCad, mcxDocument.TopComponent.Type == Component.ComponentType.a_part, preference, openInEditor, out solrevioParameterFilePath, out sessionUuid, out isOnMemoryMode, out serviceId, out onMemoryWorkingDirectory, out onMemoryXmlLogPath, out onMemoryTextLogPath, out outputCadId);
+            return ExportImpl(option.CadId, topFilePath, option.ConfigurationCad, mcxDocument.TopComponent.Type == Component.ComponentType.ElPart, preference, openInEditor, out solrevioParameterFilePath, out sessionUuid, out isOnMemoryMode, out serviceId, out onMemoryWorkingDirectory, out onMemoryXmlLogPath, out onMemoryTextLogPath, out outputCadId);
         }
 
         public bool ConfirmCadConfiguration(string cadId, Preference preference)

@@ -139,11 +139,11 @@ namespace Elysium
     /// </summary>
     public enum NgxConnectorMessage
     {
-        ErrorOccurred = 0,
-        NeedOpenCadModel = 1,
-        NeedSaveCadFile = 2,
-        FailedToTakeLicense = 3,
-        ConfirmTranslatePastModel = 4,
-        FailedToFindEditor = 5,
+        MessageErrorOccurred = 0,
+        MessageNeedOpenCadModel = 1,
+        MessageNeedSaveCadModel = 2,
+        MessageFailedToAquireLicense = 3,
+        MessageConfirmTranslatePastModel = 4,
+        MessageFailedToFindEditor = 5,
     }
 }

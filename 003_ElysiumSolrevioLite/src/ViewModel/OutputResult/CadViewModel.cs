@@ -1,6 +1,7 @@
 using log4net;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Elysium.SolrevioLite.Properties;
@@ -9,26 +10,23 @@ using static Elysium.SolrevioLite.Model.Preference;
 
 using Elysium.ApplicationBase;
 
-namespace Elysium.SolrevioLite.ViewModel
+namespace Elysium.SolrevioLite.ViewModel.OutputResult
 {
     /// <summary>
     /// Opens files either in the design program tied to one configuration or, for .xcr files, in a
     /// viewer. The connector DLL is loaded at run time from a folder that matches the process
     /// bitness.
     /// </summary>
-    public class CadViewModel : ViewModelBase
+    public class CadViewModel : OutputResultBaseViewModel
     {
         readonly CadConfigurationList _cadConfigurationList;
         readonly ConfigurationCad _configurationCad;
-        readonly Preference _preference;
-        readonly ILog _logger;
 
-        public CadViewModel(CadConfigurationList list, ConfigurationCad configurationCad, Preference preference, ILog logger)
+        public CadViewModel(CadConfigurationList list, ConfigurationCad configurationCad, Preference preference, ILog logger, string outputFilePath = null)
+            : base(preference, logger, outputFilePath)
         {
             _cadConfigurationList = list;
             _configurationCad = configurationCad;
-            _preference = preference;
-            _logger = logger;
         }
 
         public override string DisplayName
@@ -48,7 +46,20 @@ namespace Elysium.SolrevioLite.ViewModel
         /// Returns true only when the file was opened. Every failure path returns false, and
         /// failures other than the .xcr paths are also shown to the user in a message box.
         /// </summary>
-        public bool Start(string filePath, bool runReaderOnMemory = false, string importedCadFilePathWithoutExtension = "" , string solrevioParameterFilePath = "", string sessionUuid = "", string serviceId = "", string onMemoryWorkingDirectory = "")
+        /// <summary>
+        /// Opens a translation result in this CAD; a dry run only records what would be opened.
+        /// </summary>
+        public override bool Start(string filePath, string workingDirectory, Dictionary<string, string> additionalJsonData, bool dryRunForDebug = false)
+        {
+            if (dryRunForDebug)
+            {
+                _openResultcommandForDebug = $"{DisplayName}: {filePath}";
+                return true;
+            }
+            return StartImpl(filePath);
+        }
+
+        public bool StartImpl(string filePath, bool runReaderOnMemory = false, string importedCadFilePathWithoutExtension = "" , string solrevioParameterFilePath = "", string sessionUuid = "", string serviceId = "", string onMemoryWorkingDirectory = "")
         {
             var pathToDll = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (null == pathToDll) return false;
