@@ -166,7 +166,7 @@ namespace SolrevioProc.Tests
         }
 
         [Fact]
-        public void DelegatedDialogWaitsUntilTheSchedulerReleasesItsIdentification()
+        public async Task DelegatedDialogWaitsUntilTheSchedulerReleasesItsIdentification()
         {
             var option = Parse("SolrevioProc.exe", "/Command:ImportDialog", "/ParentProcessId:42", "/CadId:114");
             Task<int> delegated = null;
@@ -179,10 +179,11 @@ namespace SolrevioProc.Tests
             // the scheduler holds the mutex while the dialog runs (named mutexes are process-local under Mono, so
             // this test plays the scheduler's part)
             var mutex = new Mutex(true, scheduler.Identification);
-            Assert.False(delegated.Wait(1000));
+            Thread.Sleep(1000);
+            Assert.False(delegated.IsCompleted);
+            // released by the thread that owns it
             mutex.ReleaseMutex();
-            Assert.True(delegated.Wait(10000));
-            Assert.Equal(0, delegated.Result);
+            Assert.Equal(0, await delegated);
             mutex.Dispose();
         }
 
@@ -199,7 +200,7 @@ namespace SolrevioProc.Tests
             Assert.Null(scheduler.AppVersion);
             Assert.True(scheduler.EraseWindow);
             Assert.False(scheduler.EraseNotifyIcon);
-            Assert.Equal(4, args.Length);
+            Assert.Equal(5, args.Length);
         }
 
         [Fact]
