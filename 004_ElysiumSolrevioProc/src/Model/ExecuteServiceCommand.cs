@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Elysium.SolrevioLite.Model;
 
 namespace Elysium.SolrevioProc.Model
@@ -13,19 +14,12 @@ namespace Elysium.SolrevioProc.Model
         {
             // Only switches that were given are forwarded; the scheduler takes the product's name
             // and version from AppName and AppVersion when it starts.
-            var jobParams = new Dictionary<string, string>();
-            if (!string.IsNullOrEmpty(Option.ParentProcessId))
+            var jobParams = new Dictionary<string, string>
             {
-                jobParams.Add("ParentProcessId", Option.ParentProcessId);
-            }
-            if (!string.IsNullOrEmpty(Option.AppName))
-            {
-                jobParams.Add("AppName", Option.AppName);
-            }
-            if (!string.IsNullOrEmpty(Option.AppVersion))
-            {
-                jobParams.Add("AppVersion", Option.AppVersion);
-            }
+                { "ParentProcessId", Option.ParentProcessId },
+                { "AppName", Option.AppName },
+                { "AppVersion", Option.AppVersion },
+            }.Where(item => !string.IsNullOrEmpty(item.Value)).ToDictionary(item => item.Key, item => item.Value);
 
             JobScheduler jobScheduler = new JobScheduler(Preference.JobSchedulerExePath);
 
