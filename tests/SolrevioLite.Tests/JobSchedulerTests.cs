@@ -41,7 +41,7 @@ namespace SolrevioLite.Tests
         /// <summary>
         /// Runs start with ARGS_ECHO_OUTPUT set and waits for what the started program wrote: its arguments and its environment names.
         /// </summary>
-        private static (string[] args, string[] environment) Echo(Action<JobScheduler> start)
+        internal static (string[] args, string[] environment) Echo(Action<JobScheduler> start)
         {
             var output = Path.Combine(NewDirectory(), "echo.txt");
             Environment.SetEnvironmentVariable("ARGS_ECHO_OUTPUT", output);

@@ -16,7 +16,7 @@ namespace SolrevioLite.Tests
     /// queued as JSON, read back and executed. The components are the elybatch.exe stand-in (stubs/Elybatch) laid
     /// out in a module folder as the shipped definition pack names it.
     /// </summary>
-    public class TranslationJobTests : IDisposable
+    public partial class TranslationJobTests : IDisposable
     {
         private static readonly ConfigSetting ConfigSetting = ConfigSetting.Deserialize(
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "definition"));

@@ -51,7 +51,8 @@ namespace Elysium.SolrevioLite.ViewModel
         {
             DisplayName = displayName;
             WorkingDirectory = workingDirectory;
-            StartedAtFileTime = startedAt.ToFileTimeUtc();
+            // A job file without its start time sorts last.
+            StartedAtFileTime = startedAt.Year < 1601 ? 0 : startedAt.ToFileTimeUtc();
             _preference = preference;
             _userInteraction = userInteraction;
             _factory = factory;
