@@ -22,10 +22,18 @@ namespace SettingUtility.Tests
             {
                 return;
             }
-            var display = ":" + (100 + Process.GetCurrentProcess().Id % 800);
-            xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 800x600x24 -nolisten tcp") { UseShellExecute = false });
-            Environment.SetEnvironmentVariable("DISPLAY", display);
-            Thread.Sleep(1000);
+            var number = 100 + Process.GetCurrentProcess().Id % 800;
+            while (File.Exists("/tmp/.X" + number + "-lock"))
+            {
+                number++;
+            }
+            xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -screen 0 800x600x24 -nolisten tcp") { UseShellExecute = false });
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
+            // the server is ready once its socket exists
+            for (var i = 0; i < 300 && !File.Exists("/tmp/.X11-unix/X" + number); i++)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         public void Dispose()
