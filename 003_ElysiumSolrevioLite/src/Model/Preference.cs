@@ -1748,7 +1748,8 @@ namespace Elysium.SolrevioLite.Model
         {
             get
             {
-                return "http://ats-server.example:3000";
+                // ELY_E3DS_ATS_URL points runs at another server, e.g. one on this machine.
+                return Environment.GetEnvironmentVariable("ELY_E3DS_ATS_URL") ?? "http://ats-server.example:3000";
             }
         }
 

@@ -117,7 +117,16 @@ namespace Elysium.SolrevioLite.Model
             var path = _progressInfoList.Save(_workingDirectory);
             if (!string.IsNullOrEmpty(_jobSchedulerExePath))
             {
-                new JobScheduler(_jobSchedulerExePath).InvokeJobScheduler(JobSchedulerOption.CommandType.UpdateProgress, new Dictionary<string, string> { { "InputFilePath", path } });
+                var option = new Dictionary<string, string> { { "InputFilePath", path } };
+                // The job runs inside the scheduler: the update goes to the copy of the same
+                // ParentProcessId, which is one of this process's own start arguments.
+                const string parentSwitch = "/ParentProcessId:";
+                var parent = Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith(parentSwitch, StringComparison.OrdinalIgnoreCase));
+                if (parent != null)
+                {
+                    option["ParentProcessId"] = parent.Substring(parentSwitch.Length);
+                }
+                new JobScheduler(_jobSchedulerExePath).InvokeJobScheduler(JobSchedulerOption.CommandType.UpdateProgress, option);
             }
         }
 
