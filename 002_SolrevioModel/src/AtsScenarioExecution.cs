@@ -83,7 +83,7 @@ namespace Solrevio.Model
         {
             var textLogPath = Path.Combine(this.WorkingDirectory, TextLogFileName);
             Action<string> log = (message) => File.AppendAllText(textLogPath, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}{2}", DateTime.Now, message, Environment.NewLine));
-            var result = new AtsScenarioExecutionResult { CadId = this.CadId, ElVersion = this.ElVersion };
+            var result = new AtsScenarioExecutionResult();
             try
             {
                 log(string.Format("Scenario {0} ({1}) at {2}, input {3}", this.ScenarioId, this.ScenarioDisplayName, this.AtsUrl, this.InputFilePath));
@@ -153,6 +153,9 @@ namespace Solrevio.Model
                 result.ResultFilePath = result.ResultFilePath ?? path;
                 log("Downloaded " + path);
             }
+            // Set only here: FinalizeJob opens the result in the CAD whenever CadId is set.
+            result.CadId = this.CadId;
+            result.ElVersion = this.ElVersion;
             result.Succeeded = true;
         }
     }

@@ -100,6 +100,7 @@ namespace AtsScenario.Tests
             var result = AtsScenarioExecutionResult.LoadResultFromWorkingDirectory(execution.WorkingDirectory);
             Assert.False(result.Succeeded);
             Assert.Null(result.ResultFilePath);
+            Assert.Null(result.CadId);
             Assert.Empty(Directory.GetFiles(execution.OutputDirectoryPath));
         }
 
