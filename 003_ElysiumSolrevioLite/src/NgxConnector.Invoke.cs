@@ -14,7 +14,8 @@ namespace Elysium.SolrevioLite
     {
         /// <summary>
         /// Runs the public instance method methodName whose parameters the input names (a missing
-        /// one takes its default). outputJson holds "ReturnValue" and each out parameter by name;
+        /// one takes its default), by the names INgxConnector gives them, which the add-in knows,
+        /// else by the connector's own. outputJson holds "ReturnValue" and each out parameter by name;
         /// on failure (no such method, an argument that does not convert, an error in the method)
         /// it holds "Error" and the result is false.
         /// </summary>
@@ -23,7 +24,7 @@ namespace Elysium.SolrevioLite
             try
             {
                 var input = string.IsNullOrEmpty(inputJson) ? new JObject() : JObject.Parse(inputJson);
-                var method = GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                var method = typeof(INgxConnector).GetMethods().Concat(GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance))
                     .Where(m => m.Name == methodName && m.Name != nameof(Invoke))
                     .OrderByDescending(m => m.GetParameters().Count(p => input[p.Name] != null))
                     .FirstOrDefault(m => m.GetParameters().All(p => p.IsOut || p.IsOptional || input[p.Name] != null));
