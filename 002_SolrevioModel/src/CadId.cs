@@ -34,11 +34,11 @@ namespace Solrevio.Model
         }
 
         /// <summary>
-        /// システム名のCAD ID、無ければnull
+        /// システム名のCAD ID (大文字小文字は区別しない: ImportDialog は "Enf" を渡す)、無ければnull
         /// </summary>
         public static string SystemNameToCadId(SourceSystemName systemName)
         {
-            return CadIdToSystemNameMap.FirstOrDefault(pair => pair.Value == systemName?.Name).Key;
+            return CadIdToSystemNameMap.FirstOrDefault(pair => string.Equals(pair.Value, systemName?.Name, System.StringComparison.OrdinalIgnoreCase)).Key;
         }
 
         /// <summary>
