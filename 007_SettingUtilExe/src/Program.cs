@@ -22,55 +22,56 @@ namespace SettingUtilExe
         [STAThread]
         private static int Main(string[] args)
         {
-            var option = new Option(args);
-            switch (option["Command"])
+            CmdLine.CommandLine.CommandEnvironment = new SettingUtilOption.CommandEnvironment(args);
+            var option = CmdLine.CommandLine.Parse<SettingUtilOption>();
+            switch (option.Command)
             {
                 case "ShowDialog":
                     return ShowDialog(option);
                 case "Shortcut":
                     return Shortcut(option);
                 default:
-                    MessageBox.Show("Unknown command: " + option["Command"], "Setting Utility");
+                    MessageBox.Show("Unknown command: " + option.Command, "Setting Utility");
                     return ExitUnknownCommand;
             }
         }
 
-        private static V2.ISettingUtility Load(Option option)
+        private static V2.ISettingUtility Load(SettingUtilOption option)
         {
-            return V2.Load(AppDomain.CurrentDomain.BaseDirectory, new V2.ProductInfo { Company = option["Company"], Series = option["Series"] });
+            return V2.Load(AppDomain.CurrentDomain.BaseDirectory, new V2.ProductInfo { Company = option.Company, Series = option.Series });
         }
 
-        private static int ShowDialog(Option option)
+        private static int ShowDialog(SettingUtilOption option)
         {
-            var forAllUser = option.Has("AllUser");
+            var forAllUser = option.AllUser;
             // 同じ製品と範囲を編集する SettingUtil は一つだけです
-            using (var organizer = new MultiProcessOrganizer(forAllUser, option["Company"], option["Series"], option["AppName"]))
+            using (var organizer = new MultiProcessOrganizer(forAllUser, option.Company, option.Series, option.AppName))
             {
                 if (organizer.IsSameRoleAccessing)
                 {
                     MessageBox.Show("Another Setting Utility is editing these settings.", "Setting Utility");
                     return ExitRefused;
                 }
-                var product = string.Join(" ", new[] { option["Company"], option["Series"], option["AppName"], option["AppVersion"] }.Where(s => !string.IsNullOrEmpty(s)));
+                var product = string.Join(" ", new[] { option.Company, option.Series, option.AppName, option.AppVersion }.Where(s => !string.IsNullOrEmpty(s)));
                 Application.EnableVisualStyles();
-                Application.Run(new SettingForm(Load(option), forAllUser ? 0 : 2, product, option["AppName"], option["AppVersion"], option["CadId"]));
+                Application.Run(new SettingForm(Load(option), forAllUser ? 0 : 2, product, option.AppName, option.AppVersion, option.CadId));
             }
             return ExitSuccess;
         }
 
-        private static int Shortcut(Option option)
+        private static int Shortcut(SettingUtilOption option)
         {
             var desktop = CadShortcut.DesktopDirectory;
-            var programMenu = CadShortcut.GetProgramMenuDirectory(option["DirectoryNameInProgramMenu"]);
-            if (option.Has("RemoveAllShortcuts"))
+            var programMenu = CadShortcut.GetProgramMenuDirectory(option.DirectoryNameInProgramMenu);
+            if (option.RemoveAllShortcuts)
             {
                 CadShortcut.RemoveAll(desktop);
                 CadShortcut.RemoveAll(programMenu);
             }
 
-            var cadVersions = option.List("CadVersion");
-            var given = option.List("CadId").Zip(cadVersions, Tuple.Create).ToList();
-            if (option.Has("RemoveShortcuts"))
+            var cadVersions = SettingUtilOption.List(option.CadVersion);
+            var given = SettingUtilOption.List(option.CadId).Zip(cadVersions, Tuple.Create).ToList();
+            if (option.RemoveShortcuts)
             {
                 foreach (var cad in given)
                 {
@@ -79,16 +80,18 @@ namespace SettingUtilExe
                 }
             }
 
-            var all = option.Has("CreateAllShortcuts") || (option.Has("ConfirmShortcutCreation") && MessageBox.Show(
+            var all = option.CreateAllShortcuts || (option.ConfirmShortcutCreation && MessageBox.Show(
                 "Create the CAD start shortcuts on the desktop and in the program menu?", "Setting Utility", MessageBoxButtons.YesNo) == DialogResult.Yes);
             // 全ての CAD: 全ユーザーの設定にある CAD とバージョンのうち、無効にされていないもの
-            Load(option).ReadAllCadSettings(out var cadSettings, 0, option["AppName"], option["AppVersion"]);
+            // Preference.GetSUArgumentsForShortcut names the application only for a modified product; else it is the default one's,
+            // under which ShowDialog (always given /AppName:) writes them
+            Load(option).ReadAllCadSettings(out var cadSettings, 0, option.AppName ?? "SmartLauncher", option.AppVersion);
             var configured = cadSettings.GroupBy(s => Tuple.Create(s.Item1, s.Item2))
                 .Where(g => !g.Any(s => s.Item3 == "IsEnabled" && bool.TryParse(s.Item4, out var enabled) && !enabled)).Select(g => g.Key).ToList();
 
             var solrevioProc = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolrevioProc.exe");
-            var toDesktop = all || option.Has("CreateAllShortcutsInDesktop") ? configured : option.Has("CreateShortcutInDesktop") ? given : null;
-            var toProgramMenu = all || option.Has("CreateAllShortcutsInProgramMenu") ? configured : option.Has("CreateShortcutInProgramMenu") ? given : null;
+            var toDesktop = all || option.CreateAllShortcutsInDesktop ? configured : option.CreateShortcutInDesktop ? given : null;
+            var toProgramMenu = all || option.CreateAllShortcutsInProgramMenu ? configured : option.CreateShortcutInProgramMenu ? given : null;
             foreach (var cad in toDesktop ?? Enumerable.Empty<Tuple<string, string>>())
             {
                 CadShortcut.Create(desktop, solrevioProc, cad.Item1, cad.Item2);

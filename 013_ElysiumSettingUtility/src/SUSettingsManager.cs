@@ -47,7 +47,11 @@ namespace SettingUtilImpl
 
         internal string GetSettingsDirectory(V2.ProductInfo productInfo, int user, string appName, string appVersion)
         {
-            var parts = new List<string> { GetScopeDirectory(user), productInfo?.Company, productInfo?.Series, appName };
+            // No company (series) is the default product's, as AdtInstallation names it: Preference passes the product
+            // configuration's values, SettingUtil.exe gets /Company: /Series: only for a modified product.
+            var company = string.IsNullOrEmpty(productInfo?.Company) ? "Elysium" : productInfo.Company;
+            var series = string.IsNullOrEmpty(productInfo?.Series) && company == "Elysium" ? "3DxSUITE" : productInfo?.Series;
+            var parts = new List<string> { GetScopeDirectory(user), company, series, appName };
             if (!string.IsNullOrEmpty(appVersion))
             {
                 parts.Add("Versions");

@@ -125,6 +125,12 @@ namespace SettingUtility.Tests
             Assert.False(File.Exists(Path.Combine(menu, "Start CAD 10 V5.lnk")));
             Assert.True(File.Exists(Path.Combine(desktop, "Start CAD 20 V6.lnk")));
 
+            // 全ての CAD: the default product's enabled ones (GetSUArgumentsForShortcut gives it no /AppName:)
+            TestFolders.Load(null, null).WriteAllSettings(new Dictionary<string, string> { ["Cad/30/V7/IsEnabled"] = "True", ["Cad/40/V8/IsEnabled"] = "False" }, 0, "SmartLauncher", "EX9.0");
+            Assert.Equal(0, Main("/Command:Shortcut", "/CreateAllShortcutsInDesktop", "/AppVersion:EX9.0"));
+            Assert.True(File.Exists(Path.Combine(desktop, "Start CAD 30 V7.lnk")));
+            Assert.False(File.Exists(Path.Combine(desktop, "Start CAD 40 V8.lnk")));
+
             Assert.Equal(0, Main("/Command:Shortcut", "/RemoveAllShortcuts", "/DirectoryNameInProgramMenu:Acme"));
             Assert.Empty(Directory.GetFiles(desktop).Concat(Directory.GetFiles(menu)));
         }

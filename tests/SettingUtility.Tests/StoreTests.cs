@@ -60,6 +60,16 @@ namespace SettingUtility.Tests
         }
 
         [Fact]
+        public void DefaultProductIsTheSameWhetherItsCompanyAndSeriesAreNamedOrNot()
+        {
+            // Preference passes the product configuration's (none), SettingUtil.exe /Company:Elysium [/Series:3DxSUITE]
+            TestFolders.Load(null, null).WriteAllSettings(new Dictionary<string, string> { ["Language"] = "ja" }, 2, "DefaultProduct", "1.0");
+            Assert.Equal(0, TestFolders.Load("Elysium", null).ReadSettings("Language", out var language, 2, "DefaultProduct", "1.0"));
+            Assert.Equal("ja", language);
+            Assert.Equal(0, TestFolders.Load("Elysium", "3DxSUITE").ReadSettings("Language", out language, 2, "DefaultProduct", "1.0"));
+        }
+
+        [Fact]
         public void WriteLockIsExclusiveAndReleased()
         {
             var manager = SUSettingsManager.GetInstance();

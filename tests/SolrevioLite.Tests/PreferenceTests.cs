@@ -58,7 +58,7 @@ namespace SolrevioLite.Tests
 
         private string StoreDirectory(string scope, string appName = App)
         {
-            return Path.Combine(new[] { _root, "store", scope, appName, "Versions", Version }.Where(p => p != null).ToArray());
+            return Path.Combine(new[] { _root, "store", scope, "Elysium", "3DxSUITE", appName, "Versions", Version }.Where(p => p != null).ToArray());
         }
 
         private void RecordInstalledNx()
