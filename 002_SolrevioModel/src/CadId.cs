@@ -16,8 +16,7 @@ namespace Solrevio.Model
         {
             { "100", SourceSystemName.Enf },
             { "114", SourceSystemName.Nx },
-            { "169", SourceSystemName.SolidWorks },
-            { "170", SourceSystemName.CatiaV5 },
+            { "117", SourceSystemName.CatiaV5 },
             { "175", SourceSystemName.Stepbom },
             { "184", SourceSystemName.Jt },
             { "194", SourceSystemName.Plmxml },

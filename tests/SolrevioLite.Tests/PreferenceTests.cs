@@ -39,7 +39,7 @@ namespace SolrevioLite.Tests
             _productJson = Path.Combine(_root, "product.json");
             File.WriteAllText(_productJson, "{ \"product_mode\": { \"company\": \"" + _company + "\", \"application\": \"App\", \"version\": \"1.0\" },"
                 + " \"component_configuration_list\": [ { \"name\": \"nx_writer\", \"default_adapter_type\": \"fwb\" } ],"
-                + " \"reader_enabled_cad_id_list\": [ \"170\" ], \"disable_solrevio_feature\": true,"
+                + " \"reader_enabled_cad_id_list\": [ \"117\" ], \"disable_solrevio_feature\": true,"
                 + " \"common_environment_variable\": { \"ELY_X\": \"1\" }, \"oem_license_dll_path\": \"oem/license.dll\" }");
             using (var key = Registry.CurrentUser.CreateSubKey(string.Format(@"SOFTWARE\{0}\App\Installations\1.0", _company)))
             {
@@ -94,9 +94,9 @@ namespace SolrevioLite.Tests
             Assert.False(nx.ConfigurationList.Single().IsConfigured);
             Assert.Null(nx.ConfigurationList.Single().CadInstallDir);
             Assert.Equal("ug120", nx.PrimaryCadVersion);
-            // ENF has no versions; CAD id 170 counts as configured and enabled without an installation.
+            // ENF has no versions; CATIA V5 has no installation recorded.
             Assert.Null(preference.FindCadConfigurationListByCadId("100"));
-            Assert.True(preference.FindCadConfigurationListByCadId("170").ConfigurationList.Single().IsAvailable);
+            Assert.False(preference.FindCadConfigurationListByCadId("117").ConfigurationList.Single().IsConfigured);
             var optimizer = preference.CadConfigurationListList.Single(list => !list.IsCadConfigurationList);
             Assert.Equal(new[] { "healing", "Healing" }, new[] { optimizer.CadId, optimizer.Label });
 
@@ -121,7 +121,7 @@ namespace SolrevioLite.Tests
             Assert.Equal("ug120", nx.PrimaryCadVersion);
             Assert.False(nx.IsOnMemoryMode);
             Assert.False(preference.IsReaderConfigurationEnabled("114"));
-            Assert.True(preference.IsReaderConfigurationEnabled("170"));
+            Assert.True(preference.IsReaderConfigurationEnabled("117"));
 
             Assert.Equal(new[] { App, Version, _company, "App Suite", "1.0.3" },
                 new[] { preference.AppName, preference.Version, preference.Company, preference.ProductName, preference.ProductVersion });
@@ -149,13 +149,13 @@ namespace SolrevioLite.Tests
             Assert.Empty(preference.CreateSolrevioComponent("nx_reader").CadConfiguration.ElybatchConfig);
 
             var components = preference.CreateSolrevioComponentList();
-            Assert.Equal(new[] { "nx_writer", "nx_reader", "catiav5_writer", "catiav5_reader", "healing" }, components.Select(c => c.ServiceId));
+            Assert.Equal(new[] { "nx_writer", "nx_reader", "healing" }, components.Select(c => c.ServiceId));
 
             // A version switched off gives a component without a CAD, unless availability is ignored.
             preference.FindCadConfigurationListByCadId("114").ConfigurationList.Single().IsEnabled = false;
             Assert.Null(preference.CreateSolrevioComponent("nx_writer").CadConfiguration);
             Assert.NotNull(preference.CreateSolrevioComponent("nx_writer", true).CadConfiguration);
-            Assert.Equal(3, preference.CreateSolrevioComponentList().Count);
+            Assert.Single(preference.CreateSolrevioComponentList());
         }
 
         [Fact]
@@ -258,7 +258,7 @@ namespace SolrevioLite.Tests
         public void OutputTypesTakeTheReadersExtensionsAndDefaults()
         {
             var types = FileType.CreateOutputFileTypeList(Pack);
-            Assert.Equal(new[] { "170", "100", "114" }, types.Select(t => t.CadId));
+            Assert.Equal(new[] { "117", "100", "114" }, types.Select(t => t.CadId));
             var catia = types[0];
             Assert.Equal(new[] { "CATPart", "CATProduct" }, catia.ExtensionList);
             Assert.Equal(new[] { "CATPart", "CATProduct", "CATPart" }, new[] { catia.ExtensionForPart, catia.ExtensionForAssembly, catia.DefaultExtension });

@@ -62,8 +62,8 @@ namespace SolrevioLite.Tests
                 WriterCadId = "114",
                 WriterComponent = new SolrevioComponent(_configuration.FindWriterServiceByCadId("114"), _configuration) { CadConfiguration = new CadConfiguration() },
                 DekComponent = new SolrevioComponent("dek", _configuration),
-                ReaderCadId = "170",
-                ReaderComponent = new SolrevioComponent(_configuration.FindReaderServiceByCadId("170"), _configuration) { CadConfiguration = new CadConfiguration { CadVersion = "B28" } },
+                ReaderCadId = "117",
+                ReaderComponent = new SolrevioComponent(_configuration.FindReaderServiceByCadId("117"), _configuration) { CadConfiguration = new CadConfiguration { CadVersion = "B28" } },
                 OutputDirectory = Path.Combine(_root, "out"),
                 OutputFilePath = Path.Combine(_root, "out", "bracket"),
             };

@@ -95,11 +95,11 @@ namespace SolrevioLite.Tests
         [Fact]
         public void OnMemoryReaderWithoutAnOutputCadFailsWithItsReason()
         {
-            var row = CreateForCadToCadTranslation(new CadToCadTranslation { ReaderCadId = "170", ReaderCadVersion = "B28", WorkingDirectory = NewWorkingDirectory(), RunReaderOnMemory = true },
+            var row = CreateForCadToCadTranslation(new CadToCadTranslation { ReaderCadId = "117", ReaderCadVersion = "B28", WorkingDirectory = NewWorkingDirectory(), RunReaderOnMemory = true },
                 null, null, new UserInteraction(), _factory, null);
 
             Assert.False(row.StartOnMemoryReader(null, Path.Combine(_root, "bracket.enf"), out var errorMessage));
-            Assert.Contains("170 B28", errorMessage);
+            Assert.Contains("117 B28", errorMessage);
         }
 
         [Fact]

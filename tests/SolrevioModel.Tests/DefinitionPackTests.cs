@@ -38,9 +38,9 @@ namespace SolrevioModel.Tests
             Assert.True(cads.Count >= 2);
             Assert.All(cads, cad => Assert.Equal(cad.Id, configSetting.FindCadIdByCadInfoId(cad.Id)));
             Assert.Null(configSetting.FindCadIdByCadInfoId("999"));
-            Assert.Equal("CATIA V5", configSetting.CadInfoList.Items.Single(cad => cad.Id == "170").GetLabel("fr"));
+            Assert.Equal("CATIA V5", configSetting.CadInfoList.Items.Single(cad => cad.Id == "117").GetLabel("fr"));
             // The controller setting of the same pack: every CAD of the option dialog, the three steps.
-            Assert.Equal(new[] { "100", "114", "170" }, _configuration.ControllerSetting.CadList.Items.Select(cad => cad.Id));
+            Assert.Equal(new[] { "100", "114", "117" }, _configuration.ControllerSetting.CadList.Items.Select(cad => cad.Id));
             Assert.Equal(new[] { "cad2enf", "enf2cad", "dek" }, _configuration.ControllerSetting.ComponentList.Components.Select(c => c.Key));
             Assert.NotEmpty(_configuration.ControllerSetting.GetErrorMessageFromElybatchRc(-1));
             Assert.Equal("", _configuration.ControllerSetting.GetErrorMessageFromElybatchRc(12345));
@@ -49,8 +49,8 @@ namespace SolrevioModel.Tests
         }
 
         [Theory]
-        [InlineData("model.CATPart", "170")]
-        [InlineData(@"C:\work\ASSY.catproduct", "170")]
+        [InlineData("model.CATPart", "117")]
+        [InlineData(@"C:\work\ASSY.catproduct", "117")]
         [InlineData("part.prt", "114")]
         [InlineData("top.enf", "100")]
         [InlineData("part.stp", null)]
@@ -74,21 +74,21 @@ namespace SolrevioModel.Tests
         [Fact]
         public void FindsServicesOfCadAndTheirDirection()
         {
-            string writer = _configuration.FindWriterServiceByCadId("170");
-            string reader = _configuration.FindReaderServiceByCadId("170");
+            string writer = _configuration.FindWriterServiceByCadId("117");
+            string reader = _configuration.FindReaderServiceByCadId("117");
             Assert.NotNull(writer);
             Assert.NotNull(reader);
             Assert.NotEqual(writer, reader);
             Assert.Null(_configuration.FindWriterServiceByCadId("100"));
             Assert.Null(_configuration.FindReaderServiceByCadId("999"));
 
-            Assert.Equal("170", _configuration.FindAdapterCadIdByServiceId(writer, out bool? isWriter));
+            Assert.Equal("117", _configuration.FindAdapterCadIdByServiceId(writer, out bool? isWriter));
             Assert.True(isWriter);
-            Assert.Equal("170", _configuration.FindAdapterCadIdByServiceId(reader, out isWriter));
+            Assert.Equal("117", _configuration.FindAdapterCadIdByServiceId(reader, out isWriter));
             Assert.False(isWriter);
             Assert.Null(_configuration.FindAdapterCadIdByServiceId("unknown", out isWriter));
             Assert.Null(isWriter);
-            Assert.Equal("170", _configuration.GuessCadIdByServiceId(reader));
+            Assert.Equal("117", _configuration.GuessCadIdByServiceId(reader));
 
             Assert.NotNull(_configuration.FindServiceInControllerSetting(true, "114"));
             Assert.Null(_configuration.FindServiceInControllerSetting(false, "100"));
@@ -110,8 +110,8 @@ namespace SolrevioModel.Tests
             File.WriteAllText(modulePath, "");
 
             Assert.True(_configuration.IsWriterAdapterComponentInstalled(_moduleDirectory, "114"));
-            Assert.True(_configuration.IsReaderAdapterComponentInstalled(_moduleDirectory, "170"));
-            Assert.True(_configuration.IsAdapterComponentInstalled(_moduleDirectory, "170", "B28"));
+            Assert.True(_configuration.IsReaderAdapterComponentInstalled(_moduleDirectory, "117"));
+            Assert.True(_configuration.IsAdapterComponentInstalled(_moduleDirectory, "117", "B28"));
             // No writer service for the neutral format, and no module folder set: not installed.
             Assert.False(_configuration.IsWriterAdapterComponentInstalled(_moduleDirectory, "100"));
             Assert.False(_configuration.IsWriterAdapterComponentInstalled("", "114"));
@@ -141,7 +141,7 @@ namespace SolrevioModel.Tests
             Assert.Equal(new[] { "1", "0" }, option.Rule.FromList.Select(from => from.Value));
             // The basic key refers to a parameter of the same CAD's component in the pack.
             Assert.Contains(_configuration.ControllerSetting.ComponentList.Components.Single(c => c.Key == "cad2enf")
-                .TypeList.Types.Single(type => type.Key == "170").ParamList.Params, param => param.Key == option.CadParamKey);
+                .TypeList.Types.Single(type => type.Key == "117").ParamList.Params, param => param.Key == option.CadParamKey);
             Assert.NotNull(BasicOptions.Deserialize("NX", "enf2cad", "en"));
             Assert.Null(BasicOptions.Deserialize("ENF", "cad2enf", "en"));
 
