@@ -90,9 +90,6 @@ namespace Elysium.SolrevioLite.ViewModel
             _parentProcessId = parentProcessId;
             _preference = NgxConnector.GetPreference();
             DisplayName = string.IsNullOrEmpty(option.ScenarioLabel) ? Properties.Resources.RunScenario : option.ScenarioLabel;
-            IsUiLessMode = uiLessMode;
-            CadId = cadId;
-            CadVersion = cadVersion;
             IsInputFileEnabled = enableInputFile;
 
             CanvasScenarioList = CanvasScenario.LoadScenarioList(_preference.ScenarioDirectoryList);
@@ -107,9 +104,6 @@ namespace Elysium.SolrevioLite.ViewModel
 
         #region Properties
 
-        public bool IsUiLessMode { get; }
-        public string CadId { get; }
-        public string CadVersion { get; }
         public bool IsInputFileEnabled { get; }
 
         public string InputFilePath
