@@ -45,11 +45,7 @@ namespace SettingUtilExe
                 this.args = new[] { typeof(SettingUtilOption).Assembly.Location }.Concat(args).ToArray();
             }
 
-            public string CommandLine => string.Join(" ", args);
-
             public string[] GetCommandLineArgs() => args;
-
-            public string Program => args[0];
         }
     }
 }

@@ -96,11 +96,7 @@ namespace CmdLine
         /// </summary>
         private class ProcessCommandEnvironment : ICommandEnvironment
         {
-            public string CommandLine => Environment.CommandLine;
-
             public string[] GetCommandLineArgs() => Environment.GetCommandLineArgs();
-
-            public string Program => Environment.GetCommandLineArgs()[0];
         }
     }
 }

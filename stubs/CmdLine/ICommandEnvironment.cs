@@ -6,10 +6,6 @@ namespace CmdLine
     /// </summary>
     public interface ICommandEnvironment
     {
-        string CommandLine { get; }
-
         string[] GetCommandLineArgs();
-
-        string Program { get; }
     }
 }
