@@ -47,6 +47,7 @@ namespace SettingUtilExe
             var ok = new Button { Text = "OK" };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
             ok.Click += (sender, e) => Save();
+            cancel.Click += (sender, e) => Close();
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
             buttons.Controls.Add(cancel);
             buttons.Controls.Add(ok);

@@ -100,9 +100,16 @@ namespace SettingUtility.Tests
             Assert.True(secondThread.Join(10000));
             Assert.Equal(2, second[0]);
 
-            window.Invoke(new Action(window.Close));
+            // Cancel closes the dialog and writes nothing back
+            window.Invoke(new Action(() =>
+            {
+                window.Controls.OfType<DataGridView>().Single().Rows[0].Cells[1].Value = "en";
+                window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick();
+            }));
             Assert.True(firstThread.Join(10000));
             Assert.Equal(0, first[0]);
+            TestFolders.Load("Acme", "Dialog").ReadAllSettings(out var saved, 2, "App", "1.0");
+            Assert.Equal("ja", saved["Language"]);
         }
 
         [Fact]
