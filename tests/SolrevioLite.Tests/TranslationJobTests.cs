@@ -141,6 +141,39 @@ namespace SolrevioLite.Tests
         }
 
         [Fact]
+        public void EnfEndHasNoServiceAndIsTheNeutralFileItself()
+        {
+            // NX → ENF: the dialogs give the ENF end the service FindReaderServiceByCadId("100") finds, none
+            var toEnf = NewTranslation();
+            toEnf.ReaderCadId = "100";
+            toEnf.ReaderComponent = new SolrevioComponent(_configuration.FindReaderServiceByCadId("100"), _configuration);
+
+            var result = Run(toEnf);
+
+            var enf = Path.Combine(_root, "out", "bracket.enf");
+            Assert.True(result.Succeeded, result.ErrorReason);
+            Assert.Equal(enf, result.OutputTopFilePath);
+            Assert.Contains("dek (optimizer)", File.ReadAllText(enf));
+            Assert.True(CadToCadTranslationResult.LoadResultFromWorkingDirectory(_workingDirectory).Succeeded);
+
+            // ENF → CATIA V5: the ENF input goes to DEK and the reader as it is
+            Directory.Delete(_workingDirectory, true);
+            var fromEnf = NewTranslation();
+            fromEnf.InputFilePath = enf;
+            fromEnf.WriterCadId = "100";
+            fromEnf.WriterComponent = new SolrevioComponent(_configuration.FindWriterServiceByCadId("100"), _configuration);
+
+            result = Run(fromEnf);
+
+            Assert.True(result.Succeeded, result.ErrorReason);
+            Assert.Equal(Path.Combine(_root, "out", "bracket.CATPart"), result.OutputTopFilePath);
+            var content = File.ReadAllText(result.OutputTopFilePath);
+            Assert.Contains("catiav5_reader (reader)", content);
+            Assert.EndsWith(File.ReadAllText(enf), content);
+            Assert.True(CadToCadTranslationResult.LoadResultFromWorkingDirectory(_workingDirectory).Succeeded);
+        }
+
+        [Fact]
         public void ResumedTranslationStartsFromTheNeutralFileOfTheOnMemoryWriter()
         {
             var translation = NewTranslation();

@@ -18,7 +18,8 @@ namespace Elysium.SolrevioLite.Model
     /// cad_to_cad_result.json. An on-memory writer (in the CAD) resumes the job with the neutral
     /// file it wrote: restart_cad_to_cad_input.json (OnMemoryWriterResult) makes Execute skip the
     /// writer; with RunReaderOnMemory the reader is left to the CAD and Execute hands the neutral
-    /// file over in OnMemoryReaderInputDirectory.
+    /// file over in OnMemoryReaderInputDirectory. An ENF end (CAD id 100) is a component without a
+    /// service: an ENF input is the neutral file itself, an ENF output is the neutral file copied.
     /// </summary>
     public class CadToCadTranslation
     {
@@ -141,7 +142,7 @@ namespace Elysium.SolrevioLite.Model
             try
             {
                 runner.Log($"Translation {InputFilePath} -> {OutputFilePath}");
-                runner.StartProgress(steps.Where(component => component != null).Select(component => component.ServiceId));
+                runner.StartProgress(steps.Where(component => component?.ServiceId != null).Select(component => component.ServiceId));
                 string name = SolrevioConfiguration.GetFileNameWithoutExtension(InputFilePath ?? OutputFilePath);
                 string neutralFilePath;
                 if (resuming)
@@ -151,7 +152,9 @@ namespace Elysium.SolrevioLite.Model
                 }
                 else
                 {
-                    neutralFilePath = RunStep(runner, 0, WriterComponent, InputFilePath, Path.Combine(runner.StepDirectory(0, WriterComponent.ServiceId), name + ".enf"));
+                    // ENF の入力 (ライタのサービス無し) はそのまま中間ファイル
+                    neutralFilePath = WriterComponent.ServiceId == null ? InputFilePath
+                        : RunStep(runner, 0, WriterComponent, InputFilePath, Path.Combine(runner.StepDirectory(0, WriterComponent.ServiceId), name + ".enf"));
                 }
                 if (DekComponent != null)
                 {
@@ -171,7 +174,17 @@ namespace Elysium.SolrevioLite.Model
                     {
                         outputFilePath += runner.OutputExtension(ReaderComponent.ServiceId);
                     }
-                    result.OutputTopFilePath = RunStep(runner, 3, ReaderComponent, neutralFilePath, outputFilePath);
+                    if (ReaderComponent.ServiceId == null)
+                    {
+                        // ENF の出力 (リーダのサービス無し): 中間ファイルがそのまま出力
+                        Directory.CreateDirectory(Path.GetDirectoryName(outputFilePath));
+                        File.Copy(neutralFilePath, outputFilePath, true);
+                        result.OutputTopFilePath = outputFilePath;
+                    }
+                    else
+                    {
+                        result.OutputTopFilePath = RunStep(runner, 3, ReaderComponent, neutralFilePath, outputFilePath);
+                    }
                 }
                 result.Succeeded = true;
             }
