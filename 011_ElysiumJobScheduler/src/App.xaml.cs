@@ -279,8 +279,6 @@ namespace Elysium.JobScheduler
             }
 
             Solrevio.Model.ExecutorService.ExecutorServiceFactory.Instance.ExecutorService?.Terminate();
-            // removes the tray icon with the window
-            (MainWindow as IDisposable)?.Dispose();
         }
 
         public void Dispose()

@@ -37,6 +37,8 @@ namespace Elysium.JobScheduler.View
             // created in that process.
             if (App.ShuttingDown)
                 return;
+            // The tray icon goes with the window: once it has closed, App.MainWindow is null.
+            Closed += (s, e) => Dispose();
 
             if (!App.WindowVisibleStartup)
             {
