@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Elysium.ApplicationIntegrator;
 using Elysium.SettingUtility;
 using Elysium.SolrevioLite.Model;
@@ -173,6 +175,40 @@ namespace SolrevioLite.Tests
 
             preference.RemoveSuppressedMessageId(MessageIdForSuppress.ConfirmExportingToNotEmptyDirectory);
             Assert.False(Load().AreThereSuppressedMessage());
+        }
+
+        [Fact]
+        public void OverrideFileKeepsTheStoredOnMemoryFlagsItShares()
+        {
+            var pack = ShippedPack();
+            pack.CadInfoList.Items.Single(cadInfo => cadInfo.Id == "114").IsOnMemoryModeSupported = "1";
+            _store.WriteAllSettings(new Dictionary<string, string>
+            {
+                { "Translation/114/IsOnMemoryMode", "false" },
+                { "Translation/117/IsOnMemoryMode", "false" },
+            }, 2, App, Version);
+            // The user's file keeps NX off memory (its default is on) and turns CATIA V5 on.
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(StoreDirectory("LocalAppData")).FullName, "sl_preference_v1.json"),
+                "{ \"CadIdToIsOnMemoryMode\": { \"114\": false, \"117\": true } }");
+            var preference = Preference.Load(pack, _modules, null, _productJson, forceReload: true);
+            Assert.False(preference.FindCadConfigurationListByCadId("114").IsOnMemoryMode);
+        }
+
+        [Fact]
+        public void StoredCoefficientIsReadWithADecimalPointUnderAnyCulture()
+        {
+            _store.WriteAllSettings(new Dictionary<string, string> { { "Coefficient,length,False", "25.4" } }, 2, App, Version);
+            var preference = Load();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(25.4, preference.CalcLengthUnitCoefficient("length", false));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -35,8 +35,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
             = new System.Collections.Generic.Dictionary<Tuple<int, string, string, bool>, PreferenceData>();
 
         /// <summary>
-        /// Initialized once per process. It can be null, and every use below either checks for that
-        /// or relies on it being set.
+        /// Initialized once per process. It can be null, and every use below checks for that.
         /// </summary>
         static private readonly Elysium.SettingUtility.V2.ISettingUtility settingUtil = InitializeSettingUtil();
 
@@ -128,7 +127,9 @@ namespace Elysium.SolrevioLite.Model.DataStore
                         object saveObj = null;
                         if (CreateMemberValueForSave(propInfoSL.PropertyType, currentValue, newValue, ref saveObj))
                         {
-                            propInfoPreferenceDataBase.SetValue(preference, saveObj);
+                            // The file holds whole values (see CreateSLSettingsForSave), so a changed
+                            // list or dictionary is taken as it is, not as its difference.
+                            propInfoPreferenceDataBase.SetValue(preference, newValue);
                         }
                     }
                 }
@@ -692,8 +693,10 @@ namespace Elysium.SolrevioLite.Model.DataStore
         {
             // sl_preference_v1.jsonのパスを返す
             var wVersion = GetVersionString(appName, appVersion, false);
-            // The override file always lives in the LocalAppData settings directory for this app.
-            return System.IO.Path.Combine(GetAppDataDirectory(appName, wVersion), FileNameSLPreferenceV1);
+            // The override file always lives in the LocalAppData settings directory for this app;
+            // null when that directory is unknown, so there is no file to read or write.
+            var directory = GetAppDataDirectory(appName, wVersion);
+            return directory != null ? System.IO.Path.Combine(directory, FileNameSLPreferenceV1) : null;
         }
 
         public static string GetScenarioEditorPath(string appVersion)
@@ -720,9 +723,9 @@ namespace Elysium.SolrevioLite.Model.DataStore
         {
             // The key embeds the quantity and the bool as formatted by string.Format. For example,
             // quantity "q" with isNegative false gives "Coefficient,q,False".
-            if (settingUtil.ReadSettings(string.Format("Coefficient,{0},{1}", quantity, isNegative), out var readValue, (int)userType, appName, appVersion) == 0 && !string.IsNullOrEmpty(readValue))
+            if (settingUtil?.ReadSettings(string.Format("Coefficient,{0},{1}", quantity, isNegative), out var readValue, (int)userType, appName, appVersion) == 0 && !string.IsNullOrEmpty(readValue))
             {
-                if (double.TryParse(readValue, out var value))
+                if (double.TryParse(readValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
                 {
                     return value;
                 }
@@ -739,7 +742,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
         /// <returns> Language code. (ex. en, ja, de, fr, zh-chs, zh-cht, or others)  </returns>
         public static string GetLanguage(UserType userType, string appName, string appVersion)
         {
-            if (settingUtil.ReadSettings("Language", out var readValue, (int)userType, appName, appVersion) == 0)
+            if (settingUtil?.ReadSettings("Language", out var readValue, (int)userType, appName, appVersion) == 0)
             {
                 return readValue;
             }
@@ -761,7 +764,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
             var version = appVersion;
 
             // Investigate whether the component module directory is overridden from user settings.
-            if (settingUtil.ReadSettings("ComponentModuleDirectory", out var componentDirectory, (int)userType, appName, appVersion) == 0)
+            if (settingUtil?.ReadSettings("ComponentModuleDirectory", out var componentDirectory, (int)userType, appName, appVersion) == 0)
             {
                 // The version tied to a custom component directory is looked up for all users
                 // without an app name. The directory is quoted inside the key.
@@ -773,7 +776,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
 
             // The definition directory is always read at AllUser level, with either the given
             // version or the overriding component version.
-            if (settingUtil.ReadSettings("DefinitionDirectory", out var directory, (int)UserType.AllUser, appName: null, appVersion: version) == 0)
+            if (settingUtil?.ReadSettings("DefinitionDirectory", out var directory, (int)UserType.AllUser, appName: null, appVersion: version) == 0)
             {
                 return directory;
             }
