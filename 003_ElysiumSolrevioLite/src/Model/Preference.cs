@@ -576,7 +576,7 @@ namespace Elysium.SolrevioLite.Model
                 // 設定データからオブジェクトを初期化するときはSolrevioModuleDirectory初期化処理を飛ばす
                 CopyFromPreference(preference);
                 SolrevioConfiguration = preference.SolrevioConfiguration;
-                ApplicationConfiguration = preference.ApplicationConfiguration;
+                ApplicationConfiguration = preference.ApplicationConfiguration ?? ApplicationConfiguration;
                 AdcInstallation = preference.AdcInstallation;
 
                 GemfilePath = preference.GemfilePath;
@@ -599,7 +599,7 @@ namespace Elysium.SolrevioLite.Model
                            cadConfigurationList.Label,
                            cadConfigurationList.IsOnMemoryModeSupported,
                            cadConfigurationList.IsWriterOnMemoryModeSupported,
-                           true)
+                           cadConfigurationList.IsCadConfigurationList)
                     {
                         ConfigurationList = new Collection<ConfigurationCad>(cadConfigurationList.ConfigurationList.Select(existingConfigurationCad =>
                         {
@@ -1061,6 +1061,7 @@ namespace Elysium.SolrevioLite.Model
         {
             // solrevioConfiguration_jsonの設定を取得する
             var solrevioConfiguration = configSetting != null ? new SolrevioConfiguration(configSetting) : NgxConnector.SolrevioConfiguration;
+            configSetting = solrevioConfiguration.ConfigSetting;
 
             // applicationConfiguration_jsonの設定を取得する
             var applicationConfiguration = ApplicationConfiguration.Deserialize(solrevioConfiguration, applicationConfigurationJsonPath);
@@ -1674,7 +1675,7 @@ namespace Elysium.SolrevioLite.Model
             var module = Assembly.GetEntryAssembly();
             var path = (_adtInstallation != null) ?
                         Path.Combine(_adtInstallation.Location, @"bin", @"SolrevioProc.exe")
-                        : Path.Combine(Path.GetDirectoryName(module.Location), @"SolrevioProc.exe");
+                        : Path.Combine(Path.GetDirectoryName((module ?? Assembly.GetExecutingAssembly()).Location), @"SolrevioProc.exe");
             //テストのため
             var isTest = false;
             // CadMockApplication.exe から起動された場合
@@ -1962,8 +1963,10 @@ namespace Elysium.SolrevioLite.Model
 
                 File.WriteAllText(scriptBat, contents);
 
-                var process = Process.Start(scriptBat);
-                process.WaitForExit();
+                using (var process = Process.Start(scriptBat))
+                {
+                    process.WaitForExit();
+                }
                 var lines = File.ReadAllLines(resultFile);
                 foreach (var line in lines)
                 {
