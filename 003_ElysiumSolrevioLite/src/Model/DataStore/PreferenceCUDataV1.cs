@@ -100,6 +100,8 @@ namespace Elysium.SolrevioLite.Model.DataStore
                 {
                     preference = new PreferenceCUDataV1();
                 }
+                // A copy, so the local file below does not change the cached common settings.
+                preference = JsonConvert.DeserializeObject<PreferenceCUDataV1>(JsonConvert.SerializeObject(preference));
                 // The version is passed as null, so all versions of one app share a single local
                 // file.
                 string reducedPreferencePath = Path.Combine(GetAppDataDirectory(appName, null), FileNameSLPreferenceV1);
@@ -220,6 +222,9 @@ namespace Elysium.SolrevioLite.Model.DataStore
                 if (appName != null)
                 {
                     LoadSUSettings(userType, null, appVersion, recursive, out preference);
+                    // A copy, so the app-level values below do not change the cached common
+                    // settings.
+                    preference = JsonConvert.DeserializeObject<PreferenceCUDataV1>(JsonConvert.SerializeObject(preference));
                 }
                 // The nullable flags are reset to null so that "not present in the store" can be
                 // told apart from false or 0. CreateUpdatePreference and the writers skip null
@@ -569,10 +574,13 @@ namespace Elysium.SolrevioLite.Model.DataStore
                     oldPref = new PreferenceCUDataV1();
                 }
                 bool updated = false;
-                // The local file is rewritten as a whole with only the license and scenario values
-                // and the on-memory flags that differ from the merged view. Other fields of
-                // newPref are not stored on this path.
-                PreferenceCUDataV1 updatePref = new PreferenceCUDataV1();
+                // The local file is rewritten as a whole: it keeps its earlier values and takes the
+                // license and scenario values and the on-memory flags that differ from the merged
+                // view. Other fields of newPref are not stored on this path.
+                string reducedPreferencePath = Path.Combine(GetAppDataDirectory(appName, null), FileNameSLPreferenceV1);
+                PreferenceCUDataV1 updatePref = File.Exists(reducedPreferencePath) ?
+                    JsonConvert.DeserializeObject<PreferenceCUDataV1>(File.ReadAllText(reducedPreferencePath)) :
+                    new PreferenceCUDataV1() { EnableScenarioExecute = null };
                 if (newPref.LicenseServer != null && newPref.LicenseServer != oldPref.LicenseServer)
                 {
                     updatePref.LicenseServer = newPref.LicenseServer;
