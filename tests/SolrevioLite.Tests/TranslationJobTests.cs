@@ -306,5 +306,16 @@ namespace SolrevioLite.Tests
             Assert.Contains("Input file is empty", result.ErrorReason);
             Assert.Null(result.LastOutputFilePath);
         }
+
+        [Fact]
+        public void FreeInputParameterHasNoValueListAndTakesAnyValue()
+        {
+            var option = new Elysium.SolrevioLite.ViewModel.AdvancedOptionViewModel(
+                new Solrevio.Model.AdcSetting.Param { Key = "Tolerance", Default = "0.01", InputType = "free_input" }, "nx_writer", false, null);
+            Assert.Equal("0.01", option.Value);
+            option.Value = "0.02";
+            Assert.Equal("0.02", option.Value);
+            Assert.False(option.UseDefaultValue);
+        }
     }
 }

@@ -44,8 +44,8 @@ namespace Elysium.SolrevioLite.ViewModel
 			this._selectedValue = null;
 			if ( null != _param.ParamValueList )
 			{
-				// Without a value list _parameterValueList stays null, and SetSelectedValue then
-				// throws on its foreach.
+				// Without a value list (free input) _parameterValueList stays null, and
+				// SetSelectedValue then has nothing to select.
 				_parameterValueList = _param.ParamValueList.ParamValues.ToList().ConvertAll( paramValue => new ParameterValueViewModel( paramValue, this, _hideSolrevioOption ) );
 			}
 			// The value is set before the default flag so the flag ends up true even if assigning
@@ -94,6 +94,10 @@ namespace Elysium.SolrevioLite.ViewModel
 		{
 			// Keeps the previous selection when no entry matches, because the loop returns only on
 			// a match.
+			if ( null == this._parameterValueList )
+			{
+				return;
+			}
 			foreach ( var paramValue in this._parameterValueList )
 			{
 				if ( paramValue.Value == this.Value )
@@ -285,8 +289,11 @@ namespace Elysium.SolrevioLite.ViewModel
 				if ( this._selectedValue != value )
 				{
 					this._selectedValue = value;
-					// Setting SelectedValue to null throws here, since its Value is read.
-					this.Value = this._selectedValue.Value;
+					// A cleared selection (null) leaves the value as it is.
+					if ( null != this._selectedValue )
+					{
+						this.Value = this._selectedValue.Value;
+					}
 					OnPropertyChanged( "SelectedValue" );
 				}
 			}
