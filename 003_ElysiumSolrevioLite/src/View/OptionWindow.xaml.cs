@@ -208,8 +208,8 @@ namespace Elysium.SolrevioLite.View
         /// <summary>
         /// Returns groupBoxCad with version selectors added, or a new CAD group if groupBoxCad was
         /// null and selectors were needed. It can return null when no CAD is versioned. If
-        /// groupBoxCad is not null and the Export or Import branch runs, that group's existing
-        /// content is replaced by the selector row.
+        /// groupBoxCad already holds a StackPanel of parameter controls, the selector rows are
+        /// inserted above them; any other content is replaced.
         /// </summary>
         private GroupBox CreateCadVersionCategoryGroupBox(GroupBox groupBoxCad)
         {
@@ -277,7 +277,15 @@ namespace Elysium.SolrevioLite.View
                         Path = new PropertyPath("SelectedConfigurationCad")
                     });
                     stackPanel.Children.Add(listBoxVersionedCad);
-                    groupBox.Content = stackPanel;
+                    var parameterStackPanel = groupBox.Content as StackPanel;
+                    if (parameterStackPanel == null)
+                    {
+                        groupBox.Content = stackPanel;
+                    }
+                    else
+                    {
+                        parameterStackPanel.Children.Insert(0, stackPanel);
+                    }
                 }
             }
 
