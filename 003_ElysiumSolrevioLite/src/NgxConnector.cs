@@ -570,14 +570,16 @@ namespace Elysium.SolrevioLite
                 viewModel.CadToCadTranslation.ReaderComponent.CadConfiguration.ElybatchConfig = readerConfiguration.GetElybatchConfig("reader");
             }
 
-            if (!Directory.Exists(outputResultPath))
+            // Without a progress file there is no result directory to create: the translation
+            // then works in a working directory of its own.
+            if (outputResultPath != null && !Directory.Exists(outputResultPath))
             {
                 Directory.CreateDirectory(outputResultPath);
             }
             else
             {
-                // An old result file is deleted only when the result directory already exists. A
-                // freshly created directory cannot contain one.
+                // An old result file is deleted only when the result directory already exists or
+                // none is given. A freshly created directory cannot contain one.
                 if (File.Exists(transInfo.OutputResultPath))
                 {
                     File.Delete(transInfo.OutputResultPath);
@@ -906,7 +908,7 @@ namespace Elysium.SolrevioLite
                 FileType fileType = fileTypeList[dialog.SelectedFileTypeIndex - 1];
                 if (fileType != null)
                 {
-                    outputFileViewModel.SetFileTypeByCadId(fileType.CadId, fileType.ExtensionList[0]);
+                    outputFileViewModel.SetFileTypeByCadId(fileType.CadId, fileType.ExtensionList.FirstOrDefault());
                     dialog.Title = viewModel.DisplayName;
                 }
             };
@@ -1301,7 +1303,7 @@ namespace Elysium.SolrevioLite
                         // the reader settings.
                         foreach (var config in list.ConfigurationList)
                         {
-                            if (config.CadVersion == option.ConfigurationCad.CadVersion)
+                            if (option.ConfigurationCad != null && config.CadVersion == option.ConfigurationCad.CadVersion)
                             {
                                 elybatchConfig = config.GetElybatchConfig("reader");
                             }
@@ -1314,8 +1316,8 @@ namespace Elysium.SolrevioLite
                 string onMemoryOutputDirectory;
                 return ImportImpl(option.ServiceId, new Solrevio.Model.CadConfiguration
                 {
-                    CadInstallationDirectory = option.ConfigurationCad.CadInstallDir,
-                    CadVersion = option.ConfigurationCad.CadVersion,
+                    CadInstallationDirectory = option.ConfigurationCad != null ? option.ConfigurationCad.CadInstallDir : "",
+                    CadVersion = option.ConfigurationCad != null ? option.ConfigurationCad.CadVersion : "",
                     ElybatchConfig = elybatchConfig,
                 }, preference, ignoreOnMemory, out sessionUuid, out inputFilePath, out isOnMemoryMode, out onMemoryOutputDirectory);
             },
@@ -2148,7 +2150,7 @@ namespace Elysium.SolrevioLite
                     FileType fileType = fileTypeList[dialog.SelectedFileTypeIndex - 1];
                     if (fileType != null)
                     {
-                        outputFileViewModel.SetFileTypeByCadId(fileType.CadId, fileType.ExtensionList[0]);
+                        outputFileViewModel.SetFileTypeByCadId(fileType.CadId, fileType.ExtensionList.FirstOrDefault());
                         // The default extension follows the newly picked type's part extension.
                         dialog.DefaultExtension = fileType.ExtensionForPart;
                         optionButton.Visible = fileType.CadId != "100" && !preference.ApplicationConfiguration.DisableTranslationOptionCadIdList.Contains(fileType.CadId);
