@@ -258,7 +258,9 @@ namespace Elysium.SolrevioLite.ViewModel
             }
 
             // && binds tighter than ||. A DEK component is skipped for a healed ENF input written
-            // to "100", and for any "177" or "130" reader; every other pair gets one.
+            // to "100", and for any "177" or "130" reader; every other pair gets one. One from an
+            // earlier OK is dropped first.
+            _cadToCadTranslation.DekComponent = null;
             if (!(toCadId == "100" && InputFileAndFileTypeViewModel.FileName != null && OptionViewModel.IsHealedEnf(InputFileAndFileTypeViewModel.FilePath)
                 || fromCadId == "177" || fromCadId == "130"))
             {
@@ -385,11 +387,12 @@ namespace Elysium.SolrevioLite.ViewModel
 
                             // Closing from the view model also detaches the basic-options refresh,
                             // so a closed window is not regenerated.
-                            _optionViewModel.RequestClose += (a, c) =>
+                            EventHandler requestClose = (a, c) =>
                             {
                                 _optionViewModel.UpdateViewBasic -= updateViewBasic;
                                 window.Close();
                             };
+                            _optionViewModel.RequestClose += requestClose;
 
                             _optionViewModel.UpdateViewBasic += updateViewBasic;
 
@@ -417,6 +420,9 @@ namespace Elysium.SolrevioLite.ViewModel
                             };
 
                             window.ShowDialog();
+                            // However the window closed, its handlers leave the shared view model.
+                            _optionViewModel.RequestClose -= requestClose;
+                            _optionViewModel.UpdateViewBasic -= updateViewBasic;
 
                             if (_optionViewModel.IsOk)
                             {

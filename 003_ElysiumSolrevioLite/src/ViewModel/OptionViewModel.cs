@@ -1216,8 +1216,6 @@ namespace Elysium.SolrevioLite.ViewModel
                         }
                         BasicOptionViewModel vm = CreateBasicOptionViewModel(optionW, option, parentCategoryVm, directCategoryVm);
                         // Dictionary.Add throws on a reader key that repeats.
-                        // CreateBasicOptionViewModel can also return null on failure, and that
-                        // null is stored here.
                         basicKeyToBasicOptionViewModelMap.Add(option.Key, vm);
                     }
                 }
@@ -1579,7 +1577,7 @@ namespace Elysium.SolrevioLite.ViewModel
                         foreach (var toItem in rule.ToList)
                         {
                             // Add throws on a repeated To key or From value, and the catch below
-                            // then drops the whole option.
+                            // passes that on to the caller.
                             mapTo.Add(toItem.Key, toItem.Value);
                         }
                         vm.CadParamMapW.Add(rule.Value, mapTo);
@@ -1608,12 +1606,13 @@ namespace Elysium.SolrevioLite.ViewModel
                 {
                     directCategoryVm.DirectOptionVM = vm;
                 }
-                // Any failure while building the option is swallowed, and the caller receives null
-                // or a partly built view model.
+                // Any failure while building the option is passed on, so no null or partly built
+                // view model reaches the caller.
                 vm.PostInitialize();
             }
             catch (Exception)
             {
+                throw;
             }
             return vm;
         }

@@ -606,15 +606,16 @@ namespace Elysium.SolrevioLite.ViewModel
                     _okCommandViewModel = new CommandViewModel(Elysium.ApplicationBase.Properties.Resources.Ok, new RelayCommand(
                         param =>
                         {
-                            // Any failure while building the job cancels OK silently except for an
-                            // info log, and the dialog stays open.
+                            // Any failure while building the job cancels OK with an error log and
+                            // a message, and the dialog stays open.
                             try
                             {
                                 PrepareCadToCadTranslation();
                             }
                             catch (Exception ex)
                             {
-                                _logger.InfoFormat("{0}", ex.Message);
+                                _logger.ErrorFormat("{0}", ex.Message);
+                                MessageBox.Show(ex.Message);
                                 return;
                             }
                             // オプション画面での設定項目についてコンポーネントの有無を確認
@@ -648,10 +649,9 @@ namespace Elysium.SolrevioLite.ViewModel
                             tempTranslationConfiguration.ExportDirectoryHistroy.Add(OutputFileAndFileTypeViewModel.Directory);
                             var cadId = OutputFileAndFileTypeViewModel.SelectedFileType.CadId;
                             tempTranslationConfiguration.PreviousExportCadId = cadId;
-                            // This takes the first extension of the selected type, so a type with
-                            // an empty ExtensionList would throw here, after the job has already
-                            // been queued.
-                            var extension = OutputFileAndFileTypeViewModel.SelectedFileType.ExtensionList[0];
+                            // This takes the first extension of the selected type; a type with an
+                            // empty ExtensionList records none.
+                            var extension = OutputFileAndFileTypeViewModel.SelectedFileType.ExtensionList.FirstOrDefault();
                             tempTranslationConfiguration.PreviousExportExtension = extension;
                             if (OutputFileAndFileTypeViewModel.SelectedConfigurationCad != null)
                             {
@@ -735,8 +735,8 @@ namespace Elysium.SolrevioLite.ViewModel
                                 // The window is closed only on this method, by handling the RequestClose Event
                                 EventHandler handler = null;
                                 // The handler unsubscribes the language-update hook before closing
-                                // the window. The RequestClose handler itself stays attached, so
-                                // each opening adds another one to the shared option view model.
+                                // the window. Both handlers leave the shared option view model once
+                                // the window has closed.
                                 handler = delegate
                                 {
                                     _optionViewModel.UpdateViewBasic -= updateViewBasicFunc;
@@ -762,6 +762,8 @@ namespace Elysium.SolrevioLite.ViewModel
                                 };
 
                                 window.ShowDialog();
+                                _optionViewModel.RequestClose -= handler;
+                                _optionViewModel.UpdateViewBasic -= updateViewBasicFunc;
                                 // Settings are persisted only when the option window was
                                 // confirmed.
                                 if (_optionViewModel.IsOk)
