@@ -88,7 +88,7 @@ namespace Elysium.JobScheduler.View
             // The connector's appender is redirected to job_scheduler.log in the same folder.
             // ActivateOptions must follow the File change so the appender reopens on the new path.
             var hierarchy = (Hierarchy)LogManager.GetRepository();
-            var logger = hierarchy.LoggerFactory.CreateLogger(LogManager.GetRepository(), null);
+            var logger = hierarchy.Root;
             var logAppender = connector.GetLogAppender() as RollingFileAppender;
             if (logAppender != null)
             {
