@@ -65,17 +65,20 @@ namespace Elysium.JobScheduler
             }
 
             /// <summary>
-            /// The default of 0 polls without blocking. A wait that throws is swallowed and counts
-            /// as not acquired.
+            /// The default of 0 polls without blocking. A mutex left by a copy that ended without
+            /// releasing it is acquired all the same (AbandonedMutexException); any other wait that
+            /// throws is swallowed and counts as not acquired.
             /// </summary>
             public Result GetMutex(int millisecconds = 0)
             {
                 var ret = new Result() { SucceedToGetGlobalMutex = false, SucceedToGetUserMutex = false };
 
                 try { ret.SucceedToGetGlobalMutex = _globalMutex.WaitOne(millisecconds, false); }
+                catch (AbandonedMutexException) { ret.SucceedToGetGlobalMutex = true; }
                 catch { }
 
                 try { ret.SucceedToGetUserMutex = _userMutex.WaitOne(millisecconds, false); }
+                catch (AbandonedMutexException) { ret.SucceedToGetUserMutex = true; }
                 catch { }
 
                 return ret;
@@ -162,7 +165,9 @@ namespace Elysium.JobScheduler
                         ShuttingDown = true;
                         //IPCリモートオブジェクトからIpcRemoteObjectクラスのインスタンスを取得する
                         //サーバーとの接続に失敗したときは、サーバーができるまで待機一
-                        while (true)
+                        // Tries every 100 ms for about 10 seconds; a running copy that never
+                        // opens its queue ends this launch through the catch below.
+                        for (int retry = 0; ; retry++)
                         {
                             try
                             {
@@ -173,6 +178,9 @@ namespace Elysium.JobScheduler
                             }
                             catch (Exception)
                             {
+                                if (retry >= 100)
+                                    throw;
+                                Thread.Sleep(100);
                             }
                         }
 
