@@ -44,20 +44,25 @@ namespace Elysium.JobScheduler.ViewModel {
         /// <summary>
         /// Maps a mutex id to the token source that keeps that id's MonitorMutex thread holding the
         /// mutex. Creating an id again replaces the entry without cancelling the old source. Cancel
-        /// returns false for an unknown id, so cancelling twice is harmless.
+        /// returns false for an unknown id, so cancelling twice is harmless. The holder tasks register
+        /// on pool threads while the executer thread cancels, so every access takes the lock.
         /// </summary>
         private class CancelTokenManager {
             private Dictionary<string, CancellationTokenSource> tokenSourceDic = new Dictionary<string, CancellationTokenSource>();
             public CancellationToken CreateCancelToken(string id) {
                 var tokenSource = new CancellationTokenSource();
-                tokenSourceDic[id] = tokenSource;
+                lock (tokenSourceDic) {
+                    tokenSourceDic[id] = tokenSource;
+                }
                 return tokenSource.Token;
             }
             public bool Cancel(string id) {
-                if (tokenSourceDic.TryGetValue(id, out var tokenSource)) {
-                    tokenSource.Cancel();
-                    tokenSourceDic.Remove(id);
-                    return true;
+                lock (tokenSourceDic) {
+                    if (tokenSourceDic.TryGetValue(id, out var tokenSource)) {
+                        tokenSource.Cancel();
+                        tokenSourceDic.Remove(id);
+                        return true;
+                    }
                 }
                 return false;
             }
@@ -725,7 +730,7 @@ namespace Elysium.JobScheduler.ViewModel {
         /// Creates and owns the named mutex on this thread until ct is cancelled, then releases it.
         /// ReleaseMutex must run on the thread that took ownership, which is why the whole lifetime
         /// stays inside one task. Errors on release, for example when the mutex already existed and
-        /// was not owned, are ignored.
+        /// was not owned, are ignored; the handle is closed either way.
         /// </summary>
         private static void MonitorMutex(string mutexId, CancellationToken ct) {
             bool newMutex;
@@ -735,9 +740,9 @@ namespace Elysium.JobScheduler.ViewModel {
             }
             try {
                 mutex.ReleaseMutex();
-                mutex.Close();
             } catch (Exception) {
             }
+            mutex.Close();
         }
 
         /// <summary>
@@ -759,6 +764,7 @@ namespace Elysium.JobScheduler.ViewModel {
                 }
                 Thread.Sleep(waitInterval);
             }
+            mutex.Close();
             return true;
         }
 
@@ -776,6 +782,8 @@ namespace Elysium.JobScheduler.ViewModel {
             for (int i = 1; i >= 0; i--) {
                 if (!CreateMutexAndWait(mutexIds[i])) {
                     _logger.Error("Failed to Create Mutex for OnMemoryWriter");
+                    cancelTokenManager.Cancel(mutexIds[1]);
+                    cancelTokenManager.Cancel(mutexIds[0]);
                     return;
                 }
             }
@@ -796,8 +804,9 @@ namespace Elysium.JobScheduler.ViewModel {
                         while (!cadProcess.WaitForExit(0)) {
                             TranslationViewModel translationViewModel;
                             // The session is matched by the working directory's folder name,
-                            // compared case-insensitively.
-                            translationViewModel = this.TranslationListViewModel.TranslationList.FirstOrDefault(viewModel => Path.GetFileName(viewModel.WorkingDirectory).ToLower() == sessionId);
+                            // compared case-insensitively. The list is read on the UI thread, which
+                            // adds to it.
+                            translationViewModel = Application.Current.Dispatcher.Invoke(() => this.TranslationListViewModel.TranslationList.FirstOrDefault(viewModel => Path.GetFileName(viewModel.WorkingDirectory).ToLower() == sessionId));
                             if ((translationViewModel != null && translationViewModel.IsFinished) || File.Exists(onMemeryWriterErrorPath)) {
                                 break;
                             }
@@ -912,6 +921,8 @@ namespace Elysium.JobScheduler.ViewModel {
                 for (int i = 1; i >= 0; i--) {
                     if (!CreateMutexAndWait(mutexIds[i])) {
                         _logger.Error("Failed to Create Mutex for OnMemoryWriter");
+                        cancelTokenManager.Cancel(mutexIds[1]);
+                        cancelTokenManager.Cancel(mutexIds[0]);
                         return;
                     }
                 }
@@ -1279,11 +1290,14 @@ namespace Elysium.JobScheduler.ViewModel {
                     }
                 }
                 // After shutdown, every job still queued gets Invoke(true), which only sends its
-                // cancel command and does not run it. This list is walked without the lock.
+                // cancel command and does not run it. The list is walked under the lock, as an IPC
+                // command may still add to it.
                 if (App.ShuttingDown) {
-                    _actionList.ForEach(action => {
-                        action.Invoke(true);
-                    });
+                    lock (_actionList) {
+                        _actionList.ForEach(action => {
+                            action.Invoke(true);
+                        });
+                    }
                 }
             });
         }
