@@ -6,8 +6,11 @@ using Elysium.ApplicationBase;
 using Elysium.ApplicationBase.Model;
 using Elysium.SolrevioLite.Model;
 using Elysium.SolrevioLite.Model.DataStore;
+using Elysium.SolrevioLite.Model.Dfms;
 using Elysium.SolrevioLite.ViewModel;
 using Elysium.SolrevioLite.ViewModel.OutputResult;
+using log4net;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Solrevio.Model;
 using Xunit;
@@ -120,6 +123,55 @@ namespace SolrevioLite.Tests
             }
             Assert.False(Directory.Exists(running.WorkingDirectory));
             Assert.Equal(1, requests);
+        }
+
+        private const string InspectorKey = @"SOFTWARE\Elysium\DFX Series\Installations\Inspector";
+
+        /// <summary>
+        /// Records an installed inspector of the given EPC version and returns a reader of it; no
+        /// dfms_inspector.json lies beside SolrevioLite.dll, so Initialize finds no config.
+        /// </summary>
+        private InspectorUtil NewInspectorUtil(string epcDfmVersion, out string inspectorPath)
+        {
+            inspectorPath = Path.Combine(_root, "dsinspect.exe");
+            File.WriteAllText(inspectorPath, "");
+            using (var key = Registry.LocalMachine.CreateSubKey(InspectorKey))
+            {
+                key.SetValue("ExecutablePath", inspectorPath);
+                key.SetValue("EpcDfmVersion", epcDfmVersion);
+            }
+            var inspector = new InspectorUtil(new Preference(null, _root, -1, new ApplicationConfiguration()), LogManager.GetLogger("dsinspect"));
+            Assert.False(inspector.Initialize());
+            return inspector;
+        }
+
+        [Fact]
+        public void InstalledInspectorIsFoundWithoutAConfigFile()
+        {
+            try
+            {
+                var inspector = NewInspectorUtil("2.4", out var inspectorPath);
+                Assert.Equal(inspectorPath, inspector.InspectorExepath);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(InspectorKey, false);
+            }
+        }
+
+        [Fact]
+        public void InstalledInspectorOfAnOlderEpcVersionIsRefusedEveryTime()
+        {
+            try
+            {
+                var inspector = NewInspectorUtil("2.3", out _);
+                Assert.Equal("", inspector.InspectorExepath);
+                Assert.Equal("", inspector.InspectorExepath);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(InspectorKey, false);
+            }
         }
     }
 

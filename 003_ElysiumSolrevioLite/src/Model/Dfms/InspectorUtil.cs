@@ -368,8 +368,8 @@ namespace Elysium.SolrevioLite.Model.Dfms
                 }
                 
                 // A configured path is returned without the version check that applies to the
-                // registry path. This throws if Initialize failed before deserializing the config.
-                if (!string.IsNullOrEmpty(_inspectorConfig.InspectorExePath))
+                // registry path. Without a config (Initialize failed) the registry is read.
+                if (!string.IsNullOrEmpty(_inspectorConfig?.InspectorExePath))
                 {
                     _inspectorExePath = _inspectorConfig.InspectorExePath;
                     return _inspectorExePath;
@@ -379,8 +379,8 @@ namespace Elysium.SolrevioLite.Model.Dfms
                 {
                     if (regkey != null)
                     {
-                        // The registry path is cached even when the version check below fails. The
-                        // next call still returns it through the cache, provided the file exists.
+                        // The registry path is cached only when the version check below passes, so
+                        // an incompatible inspector is not returned through the cache later.
                         _inspectorExePath = regkey.GetValue("ExecutablePath") as string;
                         string epcDfmVersion = regkey.GetValue("EpcDfmVersion") as string ?? "";
 
@@ -388,6 +388,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
                         {
                             // EPCのバージョンが古い
                             _logger.Error(string.Format("EPC vesion is not correct: " + epcDfmVersion + "."));
+                            _inspectorExePath = "";
                             return "";
                         }
 
@@ -564,6 +565,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
                     _logger.Error("Failed to start Inspector process");
                     return 99;
                 }
+                process.Dispose();
             }
             catch (Exception ex)
             {
