@@ -238,6 +238,17 @@ namespace SolrevioLite.Tests
         }
 
         [Fact]
+        public void ParameterSetsOfAFolderGivenWithATrailingSeparatorAreListed()
+        {
+            var fine = Write(Path.Combine("heal", "fine.ini"), "[DEK]\n");
+
+            var list = CanvasParamset.LoadParamsetList(Path.Combine(_root, "heal") + Path.DirectorySeparatorChar, false);
+
+            Assert.Equal(new[] { "fine" }, list.Select(paramset => paramset.Name));
+            Assert.Equal(fine, list.Single().FilePath);
+        }
+
+        [Fact]
         public void OkQueuesTheScriptJobAndWritesItsArgumentFile()
         {
             var configuration = new SolrevioConfiguration(Solrevio.Model.SolrevioConfigSetting.ConfigSetting.Deserialize(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "definition")));

@@ -32,7 +32,7 @@ namespace Elysium.SolrevioLite.Model
 
             foreach (string paramFile in Directory.GetFiles(paramDir, "*.ini"))
             {
-                string name = Path.GetDirectoryName(paramFile).Substring(paramDirRoot.Length).TrimStart('\\');
+                string name = Path.GetDirectoryName(paramFile).Substring(paramDirRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length).TrimStart('\\');
                 var paramset = new CanvasParamset
                 {
                     Name = Path.Combine(name, Path.GetFileNameWithoutExtension(paramFile)).Replace("\\", "/"),
