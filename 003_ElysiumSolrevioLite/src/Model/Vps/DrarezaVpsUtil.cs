@@ -246,9 +246,10 @@ namespace Elysium.SolrevioLite.Model.Vps
             {
                 _logger.Error("Failed to apply parameter file to drareza vps ini");
                 _logger.Error(ex.Message);
+                return false;
             }
-            // Reflects only the helper's exit code. An exception from the copy is logged but does
-            // not make the result false.
+            // Reflects the helper's exit code. An exception, such as a failed copy, is logged and
+            // returns false above.
             return (exitCode >= 0);
         }
 
@@ -338,14 +339,15 @@ namespace Elysium.SolrevioLite.Model.Vps
                 UseShellExecute = false
             };
 
-            var p = System.Diagnostics.Process.Start(psi);
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                if (p != null)
+                    p.WaitForExit();
 
-            if (p != null)
-                p.WaitForExit();
-
-            // If Process.Start returned null, this line throws NullReferenceException rather than
-            // returning a code.
-            return p.ExitCode;
+                // If Process.Start returned null, this line throws NullReferenceException rather
+                // than returning a code.
+                return p.ExitCode;
+            }
         }
     }
 }
