@@ -121,8 +121,9 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                         }
 
                         // Waits up to 5000 ms for the new process to go idle, then tries up to 10
-                        // immediate opens with no delay between them.
+                        // opens, one second apart, while the viewer starts accepting connections.
                         process.WaitForInputIdle(5000);
+                        process.Dispose();
                         for (int i = 0; i < 10; ++i)
                         {
                             res = connector.OpenXcrFile(filePath);
@@ -130,6 +131,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                             {
                                 return true;
                             }
+                            System.Threading.Thread.Sleep(1000);
                         }
 
                         // The .xcr failures are only logged and never shown in a message box.
