@@ -15,10 +15,16 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
         /// </summary>
         public override bool Start(string filePath, string workingDirectory, Dictionary<string, string> additionalJsonData, bool dryRunForDebug = false)
         {
+            if (dryRunForDebug)
+            {
+                _openResultcommandForDebug = filePath;
+                return true;
+            }
 
             Process process = new Process();
             process.StartInfo.FileName = filePath;
             process.Start();
+            process.Dispose();
 
             return true;
         }
