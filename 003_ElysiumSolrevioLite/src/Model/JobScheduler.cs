@@ -211,6 +211,7 @@ namespace Elysium.SolrevioLite.Model
                 // Blocks the calling thread with no timeout until the job-runner exits.
                 process.WaitForExit();
             }
+            process.Dispose();
 
             return true;
         }
