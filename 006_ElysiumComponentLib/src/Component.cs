@@ -43,9 +43,12 @@ namespace Elysium.ComponentLib
             }
         }
 
+        [DataContract]
         public class ComponentAttribute
         {
+            [DataMember]
             public string Type { get; private set; }
+            [DataMember]
             public string Value { get; private set; }
 
             internal ComponentAttribute(string type, string value)
@@ -299,9 +302,12 @@ namespace Elysium.ComponentLib
         void OnDeserialized(StreamingContext context)
         {
             // DataContract deserialization skips constructors, so the collections must be rebuilt
-            // here; this also replaces any deserialized Properties and UserAttributes with empty
-            // ones.
+            // here; the deserialized Properties and UserAttributes are kept.
+            var properties = Properties;
+            var userAttributes = UserAttributes;
             initializeCollections();
+            Properties = properties ?? Properties;
+            UserAttributes = userAttributes ?? UserAttributes;
 
             // Set after the rebuild, otherwise the fresh dictionary would drop it.
             Properties["UserFileName"] = ComponentName;

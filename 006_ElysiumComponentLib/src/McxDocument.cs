@@ -199,13 +199,13 @@ namespace Elysium.ComponentLib {
 				var compType = componentElem.GetAttribute("Type");
 				var compSrcCadFilePath = componentElem.GetAttribute("SourceCADFileName");
 				// When $ComponentExternalFileName is present and non-empty, the source path
-				// becomes that value resolved against outputDirectory, replacing
-				// SourceCADFileName.
+				// becomes that value resolved against outputDirectory (the value itself without
+				// one), replacing SourceCADFileName.
 				var compPathNode = componentElem.SelectSingleNode(@"./UserAttributeArray/UserAttribute/Name[@value='$ComponentExternalFileName']");
 				if (compPathNode != null) {
 					GetUserAttributeInfo(compPathNode.ParentNode, out _, out string compPathValue);
 					if (!string.IsNullOrEmpty(compPathValue)) {
-						compSrcCadFilePath = Path.Combine(outputDirectory, compPathValue);
+						compSrcCadFilePath = Path.Combine(outputDirectory ?? "", compPathValue);
 					}
 				}
 				var epfNameValue = componentElem.GetAttribute("EPFName");
@@ -213,7 +213,7 @@ namespace Elysium.ComponentLib {
 				var component = new Component(compName, compType, systemName, compSrcCadFilePath, compConfA, compConfB, compDefaultConfName, compTranslationMode);
 				if (outputDirectory != null) {
 					var attrTargetRelativePath = componentElem.GetAttribute("TargetRelativePath");
-					if (attrTargetRelativePath != null) {
+					if (!string.IsNullOrEmpty(attrTargetRelativePath)) {
 						// A leading ".\" is removed because Path.Combine would otherwise keep it
 						// in the target path.
 						if (attrTargetRelativePath.StartsWith(@".\")) {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Xml;
 using Elysium.ComponentLib;
 using Xunit;
@@ -111,6 +112,38 @@ namespace ComponentLib.Tests
             var keys = doc.TopComponent.UserAttributes.Keys.Where(k => k != SystemProperty.ComponentPartNumber);
             Assert.Equal(new[] { @"$$Q1\Mass", @"$$Q1\Density", @"$$Q1\Color", "Other", "$$Lone", @"$$Q9\Y" }, keys);
             Assert.Equal("1", doc.TopComponent.UserAttributes[@"$$Q1\Mass"].Value);
+        }
+
+        [Fact]
+        public void ExternalFileNameWithoutOutputDirectoryIsTheSourcePath()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mcx");
+            File.WriteAllText(path, "<Package SourceSystemName='SolidWorks2020' TopComponentName='X'><ComponentArray>" +
+                Comp("X", "ElPart", "/d/X.sldprt", Attrs(Attr("$ComponentExternalFileName", "ext/X.sldprt"))) + "</ComponentArray></Package>");
+            var xml = new XmlDocument();
+            xml.Load(path);
+            File.Delete(path);
+
+            var doc = McxDocument.LoadMcx(xml, "", null, "", false);
+            Assert.Equal("ext/X.sldprt", doc.TopComponent.SourceCadFilePath);
+        }
+
+        [Fact]
+        public void DeserializedComponentKeepsItsPropertiesAndUserAttributes()
+        {
+            var component = Load("SolidWorks2020", "Bolt",
+                Comp("Bolt", "ElPart", "/d/Bolt.sldprt", Attrs(Attr("Material", "Steel")))).TopComponent;
+            component.Properties["Mass"] = "2";
+
+            var serializer = new DataContractSerializer(typeof(Component));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, component);
+            stream.Position = 0;
+            var read = (Component)serializer.ReadObject(stream);
+
+            Assert.Equal("2", read.Properties["Mass"]);
+            Assert.Equal("Bolt", read.Properties["UserFileName"]);
+            Assert.Equal("Steel", read.UserAttributes["Material"].Value);
         }
     }
 }
