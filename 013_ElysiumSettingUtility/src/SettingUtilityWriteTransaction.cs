@@ -11,7 +11,7 @@ namespace Elysium.SettingUtility
         private readonly SUSettingsManager settingsManager;
         internal SUSettingsManager SettingsManager
         {
-            get { return SUSettingsManager.GetInstance(); }
+            get { return settingsManager; }
         }
 
         internal SettingUtilityWriteTransaction(SUSettingsManager settingsManager)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Elysium.SettingUtility;
@@ -96,6 +97,17 @@ namespace SettingUtility.Tests
             release.Set();
             Assert.True(secondLocked.Wait(5000));
             Assert.True(Task.WaitAll(new[] { first, second }, 5000));
+        }
+
+        [Fact]
+        public void WriteTransactionHandsBackTheManagerItLocked()
+        {
+            var manager = new SUSettingsManager();
+            var type = typeof(SUSettingsManager).Assembly.GetType("Elysium.SettingUtility.SettingUtilityWriteTransaction");
+            using (var transaction = (IDisposable)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { manager }, null))
+            {
+                Assert.Same(manager, type.GetProperty("SettingsManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(transaction));
+            }
         }
     }
 }
