@@ -48,8 +48,10 @@ namespace SettingUtilExe
                 if (!this.IsSameRoleAccessing)
                 {
                     // Created already owned, so this instance holds the lock until Dispose
-                    // releases it.
-                    this._mutex = new Mutex(true, this.MutexName);
+                    // releases it; one that another process created meanwhile is not owned, and
+                    // counts as that process accessing.
+                    this._mutex = new Mutex(true, this.MutexName, out bool createdNew);
+                    this.IsSameRoleAccessing = !createdNew;
                 }
             }
             catch (UnauthorizedAccessException)
@@ -61,6 +63,7 @@ namespace SettingUtilExe
                 //   2 : (ドメイン / ローカル) _ OK
                 //   3 : (ドメイン / ドメイン) _ OK
                 MessageBox.Show("Another user is running this application.");
+                this.IsSameRoleAccessing = true;
             }
             catch (Exception ex)
             {
