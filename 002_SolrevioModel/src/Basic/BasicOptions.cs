@@ -37,10 +37,9 @@ namespace Solrevio.Model.Basic
         {
             BasicOptions basicOptions = null;
 
-            // The key ignores lang, so the first language loaded for a cad and step is returned
-            // for every later language. Plain concatenation can also collide, for example "ab"+"c"
-            // and "a"+"bc".
-            string cacheKey = cad + step;
+            // One entry per cad, step and language; the tab keeps, for example, "ab"+"c" and
+            // "a"+"bc" apart.
+            string cacheKey = cad + "\t" + step + "\t" + lang;
             // Failed or missing loads are not cached, so they are retried on each call.
             if (_basicOptionMap.ContainsKey(cacheKey))
             {

@@ -249,6 +249,21 @@ namespace Solrevio.Model.ExecutorService
 
             if (!terminated)
             {
+                try
+                {
+                    // Kill below ends only the batch file's cmd.exe, not the service it started, so
+                    // under Windows taskkill ends the whole tree first, while cmd.exe still links it.
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        using (Process taskkill = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "taskkill.exe"), $"/F /T /PID {_process.Id}") { CreateNoWindow = true, UseShellExecute = false }))
+                        {
+                            taskkill.WaitForExit();
+                        }
+                    }
+                }
+                catch
+                {
+                }
                 try                
                 {
                     // Kill can throw if the process has already exited or cannot be ended; the
