@@ -325,7 +325,7 @@ namespace Elysium.AtsSdk.Model
             }
 
             // エラーメッセージ格納
-            throw new Exception(response.Errors[0].Message);
+            throw new Exception(CreateErrorMessage(response));
         }
 
         /// <summary>
