@@ -48,6 +48,7 @@ namespace Elysium.SolrevioProc.Model
                 };
                 p.Start();
                 p.WaitForExit();
+                exitcode = p.ExitCode;
                 p.Close();
             }
             else if (Option.ConfirmCadInstallation)
@@ -61,8 +62,8 @@ namespace Elysium.SolrevioProc.Model
             }
             else if (Option.InitializePreferenceData)
             {
-                // Failures are only logged, and only when a logger exists; the exit code is
-                // unchanged.
+                // Failures are logged, when a logger exists, and give the failed command's exit
+                // code 99.
                 try
                 {
                     preference.InitializePreferenceData(Option.PreferenceInitialDataFolder);
@@ -73,6 +74,7 @@ namespace Elysium.SolrevioProc.Model
                     {
                         Logger.Error(ex);
                     }
+                    exitcode = 99;
                 }
             }
             else if (Option.Command == "PreferenceSU")
