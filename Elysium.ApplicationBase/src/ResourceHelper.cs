@@ -35,9 +35,9 @@ namespace Elysium.ApplicationBase
 
             // Keys in the .g resource are stored lower-cased, so the lookup lowers the path before
             // comparing; "Images/Logo.png" matches "images/logo.png".
-            var svc = resourcePath.ToLower();
+            var lowerCasePath = resourcePath.ToLower();
 
-            return paths.Contains(svc);
+            return paths.Contains(lowerCasePath);
         }
 
         /// <summary>
@@ -50,8 +50,8 @@ namespace Elysium.ApplicationBase
             var culture = Thread.CurrentThread.CurrentCulture;
             // WPF compiles XAML and loose resources into the "<AssemblyName>.g" resource; for an
             // assembly named App this is "App.g".
-            var resources = assembly.GetName().Name + ".g";
-            var resourceManager = new ResourceManager(resources, assembly);
+            var resourceName = assembly.GetName().Name + ".g";
+            var resourceManager = new ResourceManager(resourceName, assembly);
             try
             {
                 var resourceSet = resourceManager.GetResourceSet(culture, true, true);
