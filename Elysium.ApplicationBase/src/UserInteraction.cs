@@ -33,12 +33,12 @@ namespace Elysium.ApplicationBase
             DialogResult result;
             // A temporary owner form is created and disposed around the box so the prompt is not
             // hidden behind other windows.
-            using (var new_owner = new Form())
+            using (var owner = new Form())
             {
                 // メッセージボックスが前面に表示されるのを保証
-                new_owner.TopMost = true;
-                result = MessageBox.Show(new_owner, text, caption, MessageBoxButtons.YesNo);
-                new_owner.TopMost = false;
+                owner.TopMost = true;
+                result = MessageBox.Show(owner, text, caption, MessageBoxButtons.YesNo);
+                owner.TopMost = false;
             }
             return (result == DialogResult.Yes);
         }
