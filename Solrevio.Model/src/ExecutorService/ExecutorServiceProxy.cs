@@ -224,9 +224,7 @@ namespace Solrevio.Model.ExecutorService
             
             // This blocks until the service replies; on failure, message holds the service reply
             // or the pipe error.
-            bool convert = _connector.Sync(ExecutorServiceRequest.ConvertRequest(command, inputFilePath), out message);
-
-            return convert;
+            return _connector.Sync(ExecutorServiceRequest.ConvertRequest(command, inputFilePath), out message);
         }
 
         /// <summary>

@@ -75,10 +75,7 @@ namespace Solrevio.Model.ExecutorService
             {
                 // Lists the local pipe namespace and matches the full path exactly, so a pipe name
                 // differing only in case is not found.
-                bool pipePath = Directory.GetFiles( @"\\.\pipe\" ).Any( x => @"\\.\pipe\" + _pipeName == x );
-                {
-                    return pipePath;
-                }
+                return Directory.GetFiles( @"\\.\pipe\" ).Any( x => @"\\.\pipe\" + _pipeName == x );
             }
             catch (Exception ex)
             {
