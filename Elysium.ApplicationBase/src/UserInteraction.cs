@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using Elysium.ApplicationBase.Model;
-using Application = System.Windows.Application;
 
 namespace Elysium.ApplicationBase
 {

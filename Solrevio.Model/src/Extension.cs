@@ -1,5 +1,3 @@
-using Solrevio.Model;
-
 namespace Solrevio.Model
 {
     /// <summary>
