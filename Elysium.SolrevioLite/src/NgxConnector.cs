@@ -519,11 +519,11 @@ namespace Elysium.SolrevioLite
             if (!ConfirmCadConfiguration(viewModel.InputFileAndFileTypeViewModel.SelectedFileType.CadId, preference))
                 return 0;
 
-            var outputExe = "";
+            var outputExtension = "";
 
             try
             {
-                outputExe = Path.GetExtension(outputFilePath);
+                outputExtension = Path.GetExtension(outputFilePath);
             }
             catch
             {
@@ -531,17 +531,17 @@ namespace Elysium.SolrevioLite
                 return 2;
             }
 
-            if (!string.IsNullOrEmpty(outputExe))
+            if (!string.IsNullOrEmpty(outputExtension))
             {
                 // Example: "out.stp" gives ".stp", which becomes "stp" here to match the form
                 // SetFileTypeByCadId is given.
-                outputExe = outputExe.TrimStart('.');
+                outputExtension = outputExtension.TrimStart('.');
             }
 
             // This call fills the output file type list before SetFileTypeByCadId looks up the
             // reader id in it. Its return value is not used.
             viewModel.OutputFileAndFileTypeViewModel.GetFileTypeListForSelectionDialog(transInfo.ReaderCadId);
-            viewModel.OutputFileAndFileTypeViewModel.SetFileTypeByCadId(transInfo.ReaderCadId, outputExe);
+            viewModel.OutputFileAndFileTypeViewModel.SetFileTypeByCadId(transInfo.ReaderCadId, outputExtension);
             viewModel.OutputFileAndFileTypeViewModel.SelectedConfigurationCad = readerConfiguration;
             viewModel.OutputFileAndFileTypeViewModel.FileName = outputFilePath;
             viewModel.OutputFileAndFileTypeViewModel.Directory = Path.GetDirectoryName(outputFilePath);
@@ -706,21 +706,21 @@ namespace Elysium.SolrevioLite
             {
                 // The UI-less path takes the output path and type from TranslationConfiguration. A
                 // missing path aborts without running anything.
-                var translatonConfig = TranslationConfiguration.Load(true);
+                var translationConfig = TranslationConfiguration.Load(true);
 
-                var outputFilePath = translatonConfig.OutputFilePathForUILessMode;
+                var outputFilePath = translationConfig.OutputFilePathForUILessMode;
                 if (outputFilePath == null)
                 {
                     _logger.Error("OutputFilePathForUILessMode is not specified in TranslationConfiguration. Abort Conversion.");
                     return;
                 }
-                var outputExe = Path.GetExtension(outputFilePath);
-                if (!string.IsNullOrEmpty(outputExe))
+                var outputExtension = Path.GetExtension(outputFilePath);
+                if (!string.IsNullOrEmpty(outputExtension))
                 {
-                    outputExe = outputExe.TrimStart('.');
+                    outputExtension = outputExtension.TrimStart('.');
                 }
 
-                viewModel.OutputFileAndFileTypeViewModel.SetFileTypeByCadId(translatonConfig.OutputFileCadIdForUILessMode, outputExe);
+                viewModel.OutputFileAndFileTypeViewModel.SetFileTypeByCadId(translationConfig.OutputFileCadIdForUILessMode, outputExtension);
                 // The configuration must be selected after the file type is set, because the
                 // selection depends on the chosen type.
                 viewModel.OutputFileAndFileTypeViewModel.SelectConfigurationCad();
@@ -1541,8 +1541,8 @@ namespace Elysium.SolrevioLite
             {
                 // Both inspector values are stripped of quotes. A missing value becomes an empty
                 // string.
-                InspectorInfo _info = new InspectorInfo { Cadview = (option.DsInspectCadView ?? "").Trim('"'), Server = (option.DsInspectServer ?? "").Trim('"')};
-                var serializedInfo = _info.Serialize();
+                InspectorInfo inspectorInfo = new InspectorInfo { Cadview = (option.DsInspectCadView ?? "").Trim('"'), Server = (option.DsInspectServer ?? "").Trim('"')};
+                var serializedInfo = inspectorInfo.Serialize();
                 additionalParam.Add("InspectorInfo", serializedInfo);
             }
 
@@ -1845,12 +1845,12 @@ namespace Elysium.SolrevioLite
                         vm.OptionViewModel.LoadOptionData(false, true);
                         // Several picked files are joined with '|' into a single InputFilePath.
                         var filePath = inputFilePath ?? string.Join("|", dialog.FileNames);
-                        if (GetInternalFileType(filePath, writerCadId, out var cadIds2) && cadIds2?.Count > 0)
+                        if (GetInternalFileType(filePath, writerCadId, out var internalCadIds) && internalCadIds?.Count > 0)
                         {
                             // The internal CAD ids are narrowed to the ids the caller allows.
                             if (cadIds != null)
-                                cadIds2.RemoveAll(id => !cadIds.Contains(id));
-                            vm.OptionViewModel.SetConvertInternalComponentParameter(writerCadId, cadIds2);
+                                internalCadIds.RemoveAll(id => !cadIds.Contains(id));
+                            vm.OptionViewModel.SetConvertInternalComponentParameter(writerCadId, internalCadIds);
                             vm.OptionViewModel.UpdateParameterText();
                         }
                         vm.OptionViewModel.SaveOptionFile(outputFilePathForParam);
@@ -1962,7 +1962,7 @@ namespace Elysium.SolrevioLite
             return Path.Combine(GetPreference().SolrevioModuleDirectory, "tools\\win\\dek");
         }
 
-        private static bool GetAdapterMoudlePath(string cadId, out string modulePath)
+        private static bool GetAdapterModulePath(string cadId, out string modulePath)
         {
             modulePath = null;
             if (GetAdapterModuleRelativePath(cadId, out var relativePath))
@@ -1982,7 +1982,7 @@ namespace Elysium.SolrevioLite
         {
             internalCadIds = null;
             // Without the adapter executable installed, no internal types are reported.
-            if (!GetAdapterMoudlePath("175", out var adapterPath))
+            if (!GetAdapterModulePath("175", out var adapterPath))
                 return false;
 
             // A unique temporary directory keeps runs running at the same time from sharing the
@@ -2078,7 +2078,7 @@ namespace Elysium.SolrevioLite
 
             // Return codes: -1 when the dialog flow ends without a job file, 0 when the job file
             // was written, 1 when writing it failed.
-            int peformExportDialog = -1;
+            int exportDialogResult = -1;
             var preference = Preference.Load(ConfigSetting, componentModule, null, null, _appName, _appVersion);
 
             var writerId = "100";
@@ -2087,7 +2087,7 @@ namespace Elysium.SolrevioLite
             var viewModel = new SaveAsViewModel(writerId, null, inputFilePath ?? "output.enf_asl", preference, _userInteraction, _jobScheduler, false, null, true, true, true, null, null, true);    // OutputFileName dummy
             viewModel.RunWriterOnMemory = false;
             if (!ConfirmCadConfiguration(viewModel.InputFileAndFileTypeViewModel.SelectedFileType.CadId, preference))
-                return peformExportDialog;
+                return exportDialogResult;
 
             var translationConfig = TranslationConfiguration.Load(false);
             var defaultTranslationCadId = GetDefaultTranslationCadId(preference, translationConfig, false);
@@ -2097,7 +2097,7 @@ namespace Elysium.SolrevioLite
                 fileTypeList.RemoveAll(fileType => Array.FindIndex(cadIds, id => id == fileType.CadId) < 0);
             // If the caller's id filter leaves no type, nothing is shown and -1 is returned.
             if (fileTypeList.Count == 0)
-                return peformExportDialog;
+                return exportDialogResult;
             if (fileTypeIndex >= 0 && fileTypeIndex < noFiltFileTypeList.Count)
             {
                 var ft = noFiltFileTypeList[fileTypeIndex] as FileType;
@@ -2178,7 +2178,7 @@ namespace Elysium.SolrevioLite
 
                             if (!ConfirmCadConfiguration(viewModel.OutputFileAndFileTypeViewModel.SelectedFileType.CadId,
                                 preference))
-                                return peformExportDialog;
+                                return exportDialogResult;
 
                             var outputDirectory = viewModel.OutputFileAndFileTypeViewModel.Directory;
                             if (outputDirectory != null && Directory.Exists(outputDirectory) &&
@@ -2227,11 +2227,11 @@ namespace Elysium.SolrevioLite
                             else
                             {
                                 if (installedAndRelated.Count == 0)
-                                    return peformExportDialog;
+                                    return exportDialogResult;
                                 readerCadId = installedAndRelated[0];
                             }
                             if (readerCadId == null)
-                                return peformExportDialog;
+                                return exportDialogResult;
                         }
 
                         var outputFilePathForParam = Path.Combine(Path.GetDirectoryName(outputJson), Path.GetFileNameWithoutExtension(outputJson) + ".prm");
@@ -2284,7 +2284,7 @@ namespace Elysium.SolrevioLite
                             return 1;
                         }
 
-                        peformExportDialog = 0;
+                        exportDialogResult = 0;
                         break;
                     }
 
@@ -2299,7 +2299,7 @@ namespace Elysium.SolrevioLite
                 break;
             }
 
-            return peformExportDialog;
+            return exportDialogResult;
         }
 
         public bool ShowPreference()
