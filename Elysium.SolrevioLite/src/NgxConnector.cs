@@ -990,7 +990,7 @@ namespace Elysium.SolrevioLite
             const int csTick = 100;
             // The wait budget counts polls, not time: 100 * (1000 / 100) = 1000 polls of 100 ms
             // each, which gives about 100 seconds for the start mutex to appear.
-            int counterTimeout = (int)(100 * (1000 / csTick));
+            int counterTimeout = 100 * (1000 / csTick);
             System.Threading.Mutex mutexStart = null;
             // The loop stops as soon as the start mutex can be opened. If the budget runs out
             // first, mutexStart stays null and the check below reports failure.
@@ -1542,8 +1542,7 @@ namespace Elysium.SolrevioLite
                 // Both inspector values are stripped of quotes. A missing value becomes an empty
                 // string.
                 InspectorInfo inspectorInfo = new InspectorInfo { Cadview = (option.DsInspectCadView ?? "").Trim('"'), Server = (option.DsInspectServer ?? "").Trim('"')};
-                var serializedInfo = inspectorInfo.Serialize();
-                additionalParam.Add("InspectorInfo", serializedInfo);
+                additionalParam.Add("InspectorInfo", inspectorInfo.Serialize());
             }
 
 
@@ -1654,7 +1653,6 @@ namespace Elysium.SolrevioLite
                 };
 
                 var vm = new OpenViewModel(component, preference, _userInteraction, _jobScheduler);
-                var sessionUuid = vm.SessionUuid;
 
                 var inputFileViewModel = vm.InputFileAndFileTypeViewModel;
                 var translationConfig = Model.TranslationConfiguration.Load(false);
@@ -1679,7 +1677,7 @@ namespace Elysium.SolrevioLite
                 // front only if filtering kept it, so it becomes the first filter shown.
                 if (fileTypeIndex >= 0 && fileTypeIndex < noFiltFileTypeList.Count)
                 {
-                    var ft = noFiltFileTypeList[fileTypeIndex] as FileType;
+                    var ft = noFiltFileTypeList[fileTypeIndex];
                     if (fileTypeList.Remove(ft))
                         fileTypeList.Insert(0, ft);
                 }
@@ -2100,7 +2098,7 @@ namespace Elysium.SolrevioLite
                 return exportDialogResult;
             if (fileTypeIndex >= 0 && fileTypeIndex < noFiltFileTypeList.Count)
             {
-                var ft = noFiltFileTypeList[fileTypeIndex] as FileType;
+                var ft = noFiltFileTypeList[fileTypeIndex];
                 if (fileTypeList.Remove(ft))
                     fileTypeList.Insert(0, ft);
             }
