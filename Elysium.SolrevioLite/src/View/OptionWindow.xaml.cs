@@ -475,7 +475,7 @@ namespace Elysium.SolrevioLite.View
 
             // Every child category becomes a sub-group with a tri-state-capable header check box
             // bound to its Value. A sub-group that has no options is left out.
-            foreach (var childKategory in category.ChildCategoryVMs)
+            foreach (var childCategory in category.ChildCategoryVMs)
             {
                 var childrenGroup = new GroupBox()
                 {
@@ -483,10 +483,10 @@ namespace Elysium.SolrevioLite.View
                 };
                 var childrenHeader = new CheckBox()
                 {
-                    DataContext = childKategory,
+                    DataContext = childCategory,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = BasicOptionMargin,
-                    Content = childKategory.Name,
+                    Content = childCategory.Name,
                     Foreground = EmphasisStringBrush,
                     FontSize = 14,
                 };
@@ -497,9 +497,9 @@ namespace Elysium.SolrevioLite.View
                 };
                 childrenHeader.SetBinding(CheckBox.IsCheckedProperty, binding);
 
-                var tmpStackPanel = CreateBasicOptionsStackPanel(childKategory);
+                var tmpStackPanel = CreateBasicOptionsStackPanel(childCategory);
                 // 先にバインディングのための処理を行う
-                foreach (var subChildKategory in childKategory.ChildCategoryVMs)
+                foreach (var subChildCategory in childCategory.ChildCategoryVMs)
                 {
 
                     var subChildrenGroup = new GroupBox()
@@ -508,10 +508,10 @@ namespace Elysium.SolrevioLite.View
                     };
                     var subChildrenHeader = new CheckBox()
                     {
-                        DataContext = subChildKategory,
+                        DataContext = subChildCategory,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Margin = BasicOptionMargin,
-                        Content = subChildKategory.Name,
+                        Content = subChildCategory.Name,
                         Foreground = EmphasisStringBrush,
                         FontSize = 14,
                     };
@@ -522,7 +522,7 @@ namespace Elysium.SolrevioLite.View
                     };
                     subChildrenHeader.SetBinding(CheckBox.IsCheckedProperty, subBinding);
 
-                    var tmpSubPanel = CreateBasicOptionsStackPanel(subChildKategory);
+                    var tmpSubPanel = CreateBasicOptionsStackPanel(subChildCategory);
                     if (0 < tmpSubPanel.Children.Count)
                     {
                         subChildrenGroup.Content = tmpSubPanel;
