@@ -2334,7 +2334,7 @@ namespace Elysium.SolrevioLite
 
         public bool ShowPreferenceCadConfiguration(Preference preference, string selectedCadId = null)
         {
-            return preference.ShowDialog(selectedCadId, 2);
+            return preference.ShowDialog(selectedCadId, (int)Preference.TabIndex.Cad);
         }
 
         private static string GetFullPathWithoutException(string filePath)
