@@ -1,7 +1,7 @@
 namespace Elysium.NgxEpcConnectionInterface
 {
     /// <summary>
-    /// Contract of the CAD-side link NgxEpcConnection.dll (012), which SolrevioLite loads by path
+    /// Contract of the CAD-side link NgxEpcConnection.dll, which SolrevioLite loads by path
     /// from its x64 or x86 folder and calls through this interface. The int results are the CAD
     /// library's status codes: 0 succeeded, -3 the CAD system or viewer could not be reached.
     /// </summary>
