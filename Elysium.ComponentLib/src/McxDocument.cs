@@ -184,10 +184,10 @@ namespace Elysium.ComponentLib {
 				}
 			}
 
-			// owerr is keyed by Name and Type; a later element with the same pair replaces the
-			// earlier one.
-			var owerr = new Dictionary<ComponentNameAndType, Component>();
-			var srcCadFilePathTcomponent = new Dictionary<string, Component>();
+			// nameAndTypeToComponent is keyed by Name and Type; a later element with the same pair
+			// replaces the earlier one.
+			var nameAndTypeToComponent = new Dictionary<ComponentNameAndType, Component>();
+			var srcCadFilePathToComponent = new Dictionary<string, Component>();
 			var sourceCadFilePathToMultipleComponents = new Dictionary<string, List<Component>>();
 			var epfName2Component = new Dictionary<string, Component>();
 			foreach (XmlNode node in componentNodes) {
@@ -231,9 +231,9 @@ namespace Elysium.ComponentLib {
 					component.SubType = Component.ComponentSubType.GenericPart;
 				}
 
-				var owerrKey = new ComponentNameAndType(compName, compType);
-				owerr[owerrKey] = component;
-				srcCadFilePathTcomponent[compSrcCadFilePath] = component;
+				var nameAndTypeKey = new ComponentNameAndType(compName, compType);
+				nameAndTypeToComponent[nameAndTypeKey] = component;
+				srcCadFilePathToComponent[compSrcCadFilePath] = component;
 				UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, component);
 				if (!string.IsNullOrEmpty(epfNameValue)) {
 					component.EpfName = epfNameValue;
@@ -248,7 +248,7 @@ namespace Elysium.ComponentLib {
 						var componentSimu = new Component(compSimuName, Component.ComponentType.ElSimulation.ToString(), systemName, compSimuSrcCadFilePath, "", "", "", compTranslationMode);
 						UpdateComponentAttribute(componentSimu, simuElem);
 						componentSimu.AddUserAttribute("$ComponentPartNumber", compSimuName, "ElString");
-						srcCadFilePathTcomponent[compSimuSrcCadFilePath] = componentSimu;
+						srcCadFilePathToComponent[compSimuSrcCadFilePath] = componentSimu;
 						UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, componentSimu);
 						// The simulation is made a parent of the part it simulates, and the
 						// results component a child of the simulation.
@@ -260,7 +260,7 @@ namespace Elysium.ComponentLib {
 							var componentResults = new Component(resultsName, Component.ComponentType.ElSimulationResults.ToString(), systemName, resultsSrcCadFilePath, "", "", "", compTranslationMode);
 							componentResults.AddUserAttribute("$ComponentPartNumber", resultsName, "ElString");
 							componentResults.AddParent(componentSimu);
-							srcCadFilePathTcomponent[resultsSrcCadFilePath] = componentResults;
+							srcCadFilePathToComponent[resultsSrcCadFilePath] = componentResults;
 							UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, componentResults);
 						}
 					}
@@ -282,9 +282,9 @@ namespace Elysium.ComponentLib {
 				var type = componentElem.GetAttribute("Type");
 
 				var key = new ComponentNameAndType(name, type);
-				// owerr holds every Name/Type pair from the first pass, so this lookup only fails
-				// if the first pass skipped an element.
-				var relatedComp = owerr[key];
+				// nameAndTypeToComponent holds every Name/Type pair from the first pass, so this lookup
+				// only fails if the first pass skipped an element.
+				var relatedComp = nameAndTypeToComponent[key];
 
 				var refCompNodes = componentElem.SelectNodes(@"./ReferenceComponents/Component");
 				foreach (XmlNode refNode in refCompNodes) {
@@ -295,19 +295,19 @@ namespace Elysium.ComponentLib {
 					var refKey = new ComponentNameAndType(refName, refType);
 					// A reference to a Name/Type pair not declared as a component in the package
 					// throws here.
-					var refComp = owerr[refKey];
+					var refComp = nameAndTypeToComponent[refKey];
 
 					// When a reference names a component with the same source file, the two
-					// entries describe one file; relatedComp takes over the path, the owerr slot
-					// and the referenced component's children, and keeps the other type as
-					// SecondaryType.
+					// entries describe one file; relatedComp takes over the path, the
+					// nameAndTypeToComponent slot and the referenced component's children, and keeps
+					// the other type as SecondaryType.
 					if (string.Equals(refComp.SourceCadFilePath, relatedComp.SourceCadFilePath, StringComparison.OrdinalIgnoreCase)) {
 						// replace collected component with refer component
-						srcCadFilePathTcomponent[refComp.SourceCadFilePath] = relatedComp;
+						srcCadFilePathToComponent[refComp.SourceCadFilePath] = relatedComp;
 						relatedComp.SetSourceCadFilePath(refComp.SourceCadFilePath);
 						UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, relatedComp);
 
-						owerr[refKey] = relatedComp;
+						nameAndTypeToComponent[refKey] = relatedComp;
 						refComp.Children.ForEach(child => relatedComp.AddReference(child));
 						relatedComp.SecondaryType = refComp.Type;
 					} else {
@@ -347,20 +347,21 @@ namespace Elysium.ComponentLib {
 						default: type2 = Component.ComponentType.Unknown.ToString(); break;
 					}
 					var key2 = new ComponentNameAndType(name2, type2);
-					// Every instance child must already be in owerr from the first pass; a
-					// dangling Ref throws KeyNotFoundException rather than being skipped.
-					var childComp = owerr[key2];
+					// Every instance child must already be in nameAndTypeToComponent from the first
+					// pass; a dangling Ref throws KeyNotFoundException rather than being skipped.
+					var childComp = nameAndTypeToComponent[key2];
 					if (relatedComp == childComp) {
 						continue;
 					}
 					// An instance pointing at a component with the same source file as its owner
 					// is treated as the same CAD file: the child's instances and children are
-					// moved onto relatedComp and the child is dropped from owerr under its key.
+					// moved onto relatedComp and the child is dropped from nameAndTypeToComponent under
+					// its key.
 					if (string.Equals(childComp.SourceCadFilePath, relatedComp.SourceCadFilePath, StringComparison.OrdinalIgnoreCase)) {
-						srcCadFilePathTcomponent[relatedComp.SourceCadFilePath] = relatedComp;
+						srcCadFilePathToComponent[relatedComp.SourceCadFilePath] = relatedComp;
 						UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, relatedComp);
 
-						owerr[key2] = relatedComp;
+						nameAndTypeToComponent[key2] = relatedComp;
 						childComp.Instances.ForEach(subInst => {
 							var newInst = new Instance(subInst.Name, subInst.TransformationMatrix, relatedComp, subInst.Child);
 							newInst.UserAttributes = subInst.UserAttributes;
@@ -435,8 +436,8 @@ namespace Elysium.ComponentLib {
 					}
 				}
 
-				var owerrKey = new ComponentNameAndType(name, type);
-				if (!owerr.TryGetValue(owerrKey, out Component relatedComp)) continue;
+				var nameAndTypeKey = new ComponentNameAndType(name, type);
+				if (!nameAndTypeToComponent.TryGetValue(nameAndTypeKey, out Component relatedComp)) continue;
 
 				var foundDetectionKeyDrawingAttribute = false;
 
@@ -506,7 +507,7 @@ namespace Elysium.ComponentLib {
 						case "$PdmMaterialName": {
 								// Materials that are themselves loaded component files are not
 								// listed as materials.
-								if (!srcCadFilePathTcomponent.Keys.Contains(attrValue)) {
+								if (!srcCadFilePathToComponent.Keys.Contains(attrValue)) {
 									relatedComp.Materials.Add(attrValue);
 								}
 								break;
@@ -597,24 +598,24 @@ namespace Elysium.ComponentLib {
 									string fileName = Path.GetFileNameWithoutExtension(externalReferences[i]);
 									Component comp = new Component(fileName, compType, relatedComp.SourceSystemName, externalReferences[i], configName, "", defaultConfigurationName);
 									if (isMissingCad) {
-										// Components created here are keyed as parts in owerr even
-										// when compType is an assembly.
-										var ownerKey = new ComponentNameAndType(fileName, Component.ComponentType.ElPart.ToString());
-										owerr[ownerKey] = comp;
-										srcCadFilePathTcomponent[externalReferences[i]] = comp;
+										// Components created here are keyed as parts in
+										// nameAndTypeToComponent even when compType is an assembly.
+										var partKey = new ComponentNameAndType(fileName, Component.ComponentType.ElPart.ToString());
+										nameAndTypeToComponent[partKey] = comp;
+										srcCadFilePathToComponent[externalReferences[i]] = comp;
 									}
 									UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, comp);
 								}
 							}
 						}
 
-						if (!srcCadFilePathTcomponent.ContainsKey(externalReferences[i])) continue;
+						if (!srcCadFilePathToComponent.ContainsKey(externalReferences[i])) continue;
 						if (isMaster) {
 							// First throws if no loaded configuration equals the default
 							// configuration name.
 							relatedComp.AddExternalReference(sourceCadFilePathToMultipleComponents[externalReferences[i]].First(comp => comp.ConfigurationA == defaultConfigurationName));
 						} else {
-							relatedComp.AddExternalReference(srcCadFilePathTcomponent[externalReferences[i]]);
+							relatedComp.AddExternalReference(srcCadFilePathToComponent[externalReferences[i]]);
 						}
 					}
 
@@ -631,7 +632,7 @@ namespace Elysium.ComponentLib {
 						}
 						Component suppressedChild = null;
 						if (string.IsNullOrEmpty(suppressedConfigurationName)) {
-							srcCadFilePathTcomponent.TryGetValue(suppressedComponentFilePath, out suppressedChild);
+							srcCadFilePathToComponent.TryGetValue(suppressedComponentFilePath, out suppressedChild);
 						} else {
 							if (sourceCadFilePathToMultipleComponents.TryGetValue(suppressedComponentFilePath, out List<Component> suppressedChildren)) {
 								suppressedChild = suppressedChildren.FirstOrDefault(comp => comp.ConfigurationA == suppressedConfigurationName);
@@ -653,12 +654,12 @@ namespace Elysium.ComponentLib {
 
 			// find top component
 			var topFilePath = "";
-			var candidateTopComponents = srcCadFilePathTcomponent.Values.Where(component => component.ComponentName == topComponentName).ToList();
+			var candidateTopComponents = srcCadFilePathToComponent.Values.Where(component => component.ComponentName == topComponentName).ToList();
 			// A package with a single empty-path component named __DummyTopAssembly__ uses it as a
 			// wrapper: it is removed and its children, or those flagged with $PdmTopComponentFlag
 			// = "1", become the top candidates.
 			if (candidateTopComponents.Count() == 1 && string.IsNullOrEmpty(candidateTopComponents.First().SourceCadFilePath) && candidateTopComponents.First().ComponentName == "__DummyTopAssembly__") {
-				srcCadFilePathTcomponent.Remove("");
+				srcCadFilePathToComponent.Remove("");
 				sourceCadFilePathToMultipleComponents.Remove("");
 				var dummyTopAssembly = candidateTopComponents.First();
 				candidateTopComponents = dummyTopAssembly.Children.ToList();
@@ -669,7 +670,7 @@ namespace Elysium.ComponentLib {
 
 				foreach (var child in candidateTopComponents) {
 					child.RemoveParent(dummyTopAssembly);
-					srcCadFilePathTcomponent[child.SourceCadFilePath] = child;
+					srcCadFilePathToComponent[child.SourceCadFilePath] = child;
 				}
 			}
 			// Top-component preference is drawing, then assembly, then the first candidate; a
@@ -689,13 +690,13 @@ namespace Elysium.ComponentLib {
 				topFilePath = topComponent.SourceCadFilePath;
 			}
 
-			UpdateComponentType(srcCadFilePathTcomponent);
+			UpdateComponentType(srcCadFilePathToComponent);
 
 			var doc = new McxDocument {
 				TopComponentFilePath = topFilePath,
 				OriginalCadName = originalCadName,
 				TargetSystemName = targetSystemName,
-				SourceCadFilePathToComponent = srcCadFilePathTcomponent,
+				SourceCadFilePathToComponent = srcCadFilePathToComponent,
 				SourceCadFilePathToMultipleComponents = sourceCadFilePathToMultipleComponents,
 				EPFNameToComponent = epfName2Component,
 				FileIncompletelyLoaded = fileIncompletelyLoaded,
@@ -709,7 +710,7 @@ namespace Elysium.ComponentLib {
 			// document.
 			if (SourceSystemName.IsSolidWorksSourceSystemName(systemName) && !string.IsNullOrEmpty(topFilePath) && Environment.GetEnvironmentVariable("ELY_UCP_REGISTER_SW_VIRTUAL_PARTS") != "1") {
 				var topFileDir = Path.GetDirectoryName(topFilePath);
-				foreach (var filePath in srcCadFilePathTcomponent.Keys.Where(filePath => !filePath.StartsWith(topFileDir) && Regex.IsMatch(filePath, @"\\swx.*\\VC~~\\", RegexOptions.IgnoreCase)).ToList()) {
+				foreach (var filePath in srcCadFilePathToComponent.Keys.Where(filePath => !filePath.StartsWith(topFileDir) && Regex.IsMatch(filePath, @"\\swx.*\\VC~~\\", RegexOptions.IgnoreCase)).ToList()) {
 					doc.RemoveComponent(filePath);
 				}
 			}
