@@ -329,27 +329,27 @@ namespace Elysium.ComponentLib {
 					}
 				}
 
-				foreach (XmlNode node2 in componentElem.GetElementsByTagName("Instance")) {
-					var instanceElem = (XmlElement)node2;
+				foreach (XmlNode instanceNode in componentElem.GetElementsByTagName("Instance")) {
+					var instanceElem = (XmlElement)instanceNode;
 					var refStr = instanceElem.GetAttribute("Ref");
 					var len = refStr.Length;
 					// The Ref value is assumed to end in a four-character type suffix such as
 					// ":_A_" or ":_P_", so "Bolt:_P_" gives name "Bolt" and refStr[len - 2] is
 					// 'P'. A Ref shorter than four characters throws here.
-					var name2 = refStr.Substring(0, len - 4);
-					string type2;
+					var childName = refStr.Substring(0, len - 4);
+					string childType;
 					// The second-to-last character selects the type; anything other than 'A' or
 					// 'P' becomes Unknown, and the lookup below then throws unless a component
 					// with that name and type exists.
 					switch (refStr[len - 2]) {
-						case 'A': type2 = Component.ComponentType.ElAssembly.ToString(); break;
-						case 'P': type2 = Component.ComponentType.ElPart.ToString(); break;
-						default: type2 = Component.ComponentType.Unknown.ToString(); break;
+						case 'A': childType = Component.ComponentType.ElAssembly.ToString(); break;
+						case 'P': childType = Component.ComponentType.ElPart.ToString(); break;
+						default: childType = Component.ComponentType.Unknown.ToString(); break;
 					}
-					var key2 = new ComponentNameAndType(name2, type2);
+					var childKey = new ComponentNameAndType(childName, childType);
 					// Every instance child must already be in nameAndTypeToComponent from the first
 					// pass; a dangling Ref throws KeyNotFoundException rather than being skipped.
-					var childComp = nameAndTypeToComponent[key2];
+					var childComp = nameAndTypeToComponent[childKey];
 					if (relatedComp == childComp) {
 						continue;
 					}
@@ -361,7 +361,7 @@ namespace Elysium.ComponentLib {
 						srcCadFilePathToComponent[relatedComp.SourceCadFilePath] = relatedComp;
 						UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, relatedComp);
 
-						nameAndTypeToComponent[key2] = relatedComp;
+						nameAndTypeToComponent[childKey] = relatedComp;
 						childComp.Instances.ForEach(subInst => {
 							var newInst = new Instance(subInst.Name, subInst.TransformationMatrix, relatedComp, subInst.Child);
 							newInst.UserAttributes = subInst.UserAttributes;
@@ -376,18 +376,18 @@ namespace Elysium.ComponentLib {
 						});
 					} else {
 						string transForm = null;
-						foreach (XmlNode node3 in instanceElem.SelectNodes("./XForm")) {
-							transForm = ((XmlElement)node3).GetAttribute("Elements");
+						foreach (XmlNode xformNode in instanceElem.SelectNodes("./XForm")) {
+							transForm = ((XmlElement)xformNode).GetAttribute("Elements");
 						}
 						if (string.IsNullOrEmpty(transForm))
 							transForm = XFormDefaultValue;
 						var inst = new Instance(instanceElem.GetAttribute("UserName"), transForm, relatedComp, childComp);
 
 						bool isEnvelopeInstance = false;
-						foreach (XmlNode node3 in instanceElem.SelectNodes("./UserAttributeArray/UserAttribute")) {
-							var nameElem = node3.SelectSingleNode("Name");
+						foreach (XmlNode userAttrNode in instanceElem.SelectNodes("./UserAttributeArray/UserAttribute")) {
+							var nameElem = userAttrNode.SelectSingleNode("Name");
 							if (nameElem != null && nameElem.Attributes["value"] != null) {
-								var valueElem = node3.SelectSingleNode("Value");
+								var valueElem = userAttrNode.SelectSingleNode("Value");
 								if (valueElem != null && valueElem.Attributes["Type"] != null && valueElem.Attributes["value"] != null) {
 									var nameValue = nameElem.Attributes["value"].Value;
 									var attrValue = valueElem.Attributes["value"].Value;
