@@ -247,7 +247,7 @@ namespace Elysium.ComponentLib {
 					if (!string.IsNullOrEmpty(compSimuName) && !string.IsNullOrEmpty(compSimuSrcCadFilePath)) {
 						var componentSimu = new Component(compSimuName, Component.ComponentType.ElSimulation.ToString(), systemName, compSimuSrcCadFilePath, "", "", "", compTranslationMode);
 						UpdateComponentAttribute(componentSimu, simuElem);
-						componentSimu.AddUserAttribute("$ComponentPartNumber", compSimuName, "ElString");
+						componentSimu.AddUserAttribute(SystemProperty.ComponentPartNumber, compSimuName, "ElString");
 						srcCadFilePathToComponent[compSimuSrcCadFilePath] = componentSimu;
 						UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, componentSimu);
 						// The simulation is made a parent of the part it simulates, and the
@@ -258,7 +258,7 @@ namespace Elysium.ComponentLib {
 						string resultsSrcCadFilePath = simuElem.GetAttribute("ResultsSourceCADFileName");
 						if (!string.IsNullOrEmpty(resultsName) && !string.IsNullOrEmpty(resultsSrcCadFilePath)) {
 							var componentResults = new Component(resultsName, Component.ComponentType.ElSimulationResults.ToString(), systemName, resultsSrcCadFilePath, "", "", "", compTranslationMode);
-							componentResults.AddUserAttribute("$ComponentPartNumber", resultsName, "ElString");
+							componentResults.AddUserAttribute(SystemProperty.ComponentPartNumber, resultsName, "ElString");
 							componentResults.AddParent(componentSimu);
 							srcCadFilePathToComponent[resultsSrcCadFilePath] = componentResults;
 							UpdateMultipleComponents(sourceCadFilePathToMultipleComponents, componentResults);
@@ -482,7 +482,7 @@ namespace Elysium.ComponentLib {
 									GetUserAttributeInfo(userAttrNodes[i + 1], out string tempAttrKey, out string tempAttrValue);
 									if (tempAttrKey == "$PdmDesignTablePathName" && !string.IsNullOrEmpty(tempAttrValue)) {
 										string partNumberInPdmDesignTablePathName = tempAttrValue.Split('\\').ElementAt(0);
-										if (relatedComp.UserAttributes.TryGetValue("$ComponentPartNumber", out Component.ComponentAttribute attr) && partNumberInPdmDesignTablePathName == attr.Value) {
+										if (relatedComp.UserAttributes.TryGetValue(SystemProperty.ComponentPartNumber, out Component.ComponentAttribute attr) && partNumberInPdmDesignTablePathName == attr.Value) {
 											switch (relatedComp.Type) {
 												case Component.ComponentType.ElPart: relatedComp.RelatedFiles[attrValue] = Component.RelatedFileType.PartDesignTable; break;
 												case Component.ComponentType.ElAssembly: relatedComp.RelatedFiles[attrValue] = Component.RelatedFileType.AssemblyDesignTable; break;
