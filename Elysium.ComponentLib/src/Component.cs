@@ -537,10 +537,10 @@ namespace Elysium.ComponentLib
 
             // The unrevisioned file, such as "a.prt", is listed too but never counts as the
             // latest.
-            string fileWithoudRevision = Component.GetProeFilePathWithoutRevision(filePath);
-            if (File.Exists(fileWithoudRevision))
+            string fileWithoutRevision = Component.GetProeFilePathWithoutRevision(filePath);
+            if (File.Exists(fileWithoutRevision))
             {
-                proeFileList.Add(fileWithoudRevision);
+                proeFileList.Add(fileWithoutRevision);
             }
 
             latestRevision = revision;
