@@ -1007,18 +1007,18 @@ namespace Elysium.ComponentLib {
 					if (userAttrAttrTypeNameAttrValueElem != null && userAttrAttrTypeNameAttrValueElem.Attributes["value"] != null) {
 						userAttrAttrTypeNameAttrValueValue = userAttrAttrTypeNameAttrValueElem.Attributes["value"].Value;
 					}
-					string value = "";
+					string categoryName = "";
 					XmlNode userAttrCategoryAttrValueElem = userAttrNode.SelectSingleNode("Category");
 					if (userAttrCategoryAttrValueElem != null && userAttrCategoryAttrValueElem.Attributes["value"] != null) {
-						value = userAttrCategoryAttrValueElem.Attributes["value"].Value;
+						categoryName = userAttrCategoryAttrValueElem.Attributes["value"].Value;
 					}
 					var userAttrValueNode = userAttrNode.SelectSingleNode("Value");
 					if (userAttrValueNode != null && userAttrValueNode.Attributes["Type"] != null && userAttrValueNode.Attributes["value"] != null) {
 						if (string.IsNullOrEmpty(userAttrAttrTypeNameAttrValueValue)) {
 							// For Solid Edge a Category is folded into the key as "Category/Name",
 							// which CreateUserAttribute splits back apart.
-							if (SourceSystemName.IsSolidEdgeSourceSystemName(component.SourceSystemName) && !string.IsNullOrEmpty(value)) {
-								component.AddUserAttribute(value + "/" + userAttrNameAttrValueElem.Attributes["value"].Value, userAttrValueNode.Attributes["value"].Value, userAttrValueNode.Attributes["Type"].Value);
+							if (SourceSystemName.IsSolidEdgeSourceSystemName(component.SourceSystemName) && !string.IsNullOrEmpty(categoryName)) {
+								component.AddUserAttribute(categoryName + "/" + userAttrNameAttrValueElem.Attributes["value"].Value, userAttrValueNode.Attributes["value"].Value, userAttrValueNode.Attributes["Type"].Value);
 							} else {
 								component.AddUserAttribute(userAttrNameAttrValueElem.Attributes["value"].Value, userAttrValueNode.Attributes["value"].Value, userAttrValueNode.Attributes["Type"].Value);
 							}
@@ -1071,13 +1071,13 @@ namespace Elysium.ComponentLib {
 		}
 
 		public static XmlElement CreateUserAttribute(string systemName, XmlDocument document, string propertyKey, string propertyValue) {
-			var value = "";
+			var categoryName = "";
 			if (SourceSystemName.IsSolidEdgeSourceSystemName(systemName)) {
 				// Splits only at the first slash, e.g. "Custom/Part/No" gives category "Custom"
 				// and key "Part/No".
 				var tokens = propertyKey.Split(new char[] { '/' }, 2);
 				if (tokens.Length > 1) {
-					value = tokens[0];
+					categoryName = tokens[0];
 					propertyKey = tokens[1];
 				}
 			}
@@ -1090,9 +1090,9 @@ namespace Elysium.ComponentLib {
 			userAtt.SetAttribute("Type", "ElUserAttribute");
 			userAtt.AppendChild(name);
 			userAtt.AppendChild(val);
-			if (!string.IsNullOrEmpty(value)) {
+			if (!string.IsNullOrEmpty(categoryName)) {
 				XmlElement category = document.CreateElement("Category");
-				category.SetAttribute("value", value);
+				category.SetAttribute("value", categoryName);
 				userAtt.AppendChild(category);
 			}
 			return userAtt;
