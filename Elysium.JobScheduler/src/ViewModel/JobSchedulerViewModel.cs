@@ -970,7 +970,7 @@ namespace Elysium.JobScheduler.ViewModel {
                             }
                         }
                     } else {
-                        translationViewModel.OutputResultViewModel = TranslationViewModel.CreateScripExecutionOuputResultViewModel(scriptExecution, preference, _logger);
+                        translationViewModel.OutputResultViewModel = TranslationViewModel.CreateScriptExecutionOutputResultViewModel(scriptExecution, preference, _logger);
                     }
 
                 } catch (Exception e) {

@@ -17,13 +17,13 @@ namespace Elysium.SolrevioLite.ViewModel
 		private String _service;
 		private Boolean _isInternal;
 		private Boolean _isAdvancedListEnabled;
-		private String _addtionalText;
+		private String _additionalText;
 
 		public AdvancedOptionListViewModel( OptionViewModel.Steps step, String sectionName, String service, Boolean isInternal ) : base()
 		{
 			// The collection is created empty so bindings never see null before options are added.
 			AdvancedOptions = new ObservableCollection<AdvancedOptionViewModel>();
-			this._addtionalText = string.Empty;
+			this._additionalText = string.Empty;
 			this._step = step;
 			this._sectionName = sectionName;
 			this._service = service;
@@ -57,13 +57,13 @@ namespace Elysium.SolrevioLite.ViewModel
 		{
 			get
 			{
-				return this._addtionalText;
+				return this._additionalText;
 			}
 			set
 			{
-				if (this._addtionalText != value)
+				if (this._additionalText != value)
 				{
-					this._addtionalText = value;
+					this._additionalText = value;
 					this.OnPropertyChanged("AdditionalText");
 				}
 			}

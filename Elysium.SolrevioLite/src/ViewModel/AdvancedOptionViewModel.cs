@@ -303,7 +303,7 @@ namespace Elysium.SolrevioLite.ViewModel
 		/// Stores the value, refreshes the selection and notices, updates the default flag and then
 		/// pushes the change out to linked basic options.
 		/// </summary>
-		public void UpdateValueWithOption( String value, Boolean updateBasic = true, Boolean setDefaultIfAvaliable = false, Boolean parentControlTrigger = false )
+		public void UpdateValueWithOption( String value, Boolean updateBasic = true, Boolean setDefaultIfAvailable = false, Boolean parentControlTrigger = false )
 		{
 			this._param.Value = value;
 			this.SetSelectedValue();
@@ -316,7 +316,7 @@ namespace Elysium.SolrevioLite.ViewModel
 			{
 				this.UseDefaultValue = false;
 			}
-			if ( setDefaultIfAvaliable && Default == this._param.Value )
+			if ( setDefaultIfAvailable && Default == this._param.Value )
 			{
 				UseDefaultValue = true;
 			}

@@ -15,7 +15,7 @@ namespace Elysium.SolrevioLite.ViewModel
 	public sealed class CreateShortcutViewModel : WorkspaceViewModel
 	{
 		private readonly Preference _preference;
-		private bool SaveAllUser;
+		private bool _saveAllUser;
 		private bool _createShortcutInProgramMenu;
 		private bool _createShortcutInDesktop;
 		private CommandViewModel _okCommandViewModel;
@@ -33,7 +33,7 @@ namespace Elysium.SolrevioLite.ViewModel
 			_preference = preference;
 			CreateShortcutInDesktop = true;
 			CreateShortcutInProgramMenu = true;
-			SaveAllUser = saveAllUser;
+			_saveAllUser = saveAllUser;
 			IsOk = false;
 		}
 
@@ -97,7 +97,7 @@ namespace Elysium.SolrevioLite.ViewModel
 						{
 							// Preferences are saved before any shortcut work, so they persist even
 							// if the elevated run below fails or is declined.
-							this._preference.Save(SaveAllUser);
+							this._preference.Save(_saveAllUser);
 							WindowsIdentity identity = WindowsIdentity.GetCurrent();
 							var principal = new WindowsPrincipal(identity);
 							List<string> cadIdList = new List<string>();

@@ -1302,10 +1302,10 @@ namespace Elysium.SolrevioLite.ViewModel
                         AdvancedOptionListCollection.Add(vm);
 
                         // internal services
-                        var intSerivceList = _preference.SolrevioConfiguration.GetInternalServiceList(serviceId);
-                        if (intSerivceList != null)
+                        var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(serviceId);
+                        if (internalServiceList != null)
                         {
-                            foreach (var intService in intSerivceList.Items)
+                            foreach (var intService in internalServiceList.Items)
                             {
                                 vm = CreateAdvancedOptionList(Steps.CAD2ENF, intService.Id, true);
                                 if (vm != null)
@@ -1336,10 +1336,10 @@ namespace Elysium.SolrevioLite.ViewModel
                         AdvancedOptionListCollection.Insert(index, vm);
 
                         // internal services
-                        var intSerivceList = _preference.SolrevioConfiguration.GetInternalServiceList(serviceId);
-                        if (intSerivceList != null)
+                        var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(serviceId);
+                        if (internalServiceList != null)
                         {
-                            foreach (var intService in intSerivceList.Items)
+                            foreach (var intService in internalServiceList.Items)
                             {
                                 // cadId is looked up before it is known whether a list exists; an
                                 // empty id gives an empty CAD name in the list title.
@@ -2102,7 +2102,7 @@ namespace Elysium.SolrevioLite.ViewModel
             }
         }
 
-        private bool IsAllowedMutliplePartType(string cadId)
+        private bool IsAllowedMultiplePartType(string cadId)
         {
             // NX, SOLIDWORKS only allow importing multiple part files
             if (cadId == "194" || cadId == "169")
@@ -2149,7 +2149,7 @@ namespace Elysium.SolrevioLite.ViewModel
             }
 
             // IGS or A3d should no allow more than one part file
-            if (!IsAllowedMutliplePartType(writerCadId) && parameterList.Count > 1)
+            if (!IsAllowedMultiplePartType(writerCadId) && parameterList.Count > 1)
             {
                 return;
             }

@@ -77,7 +77,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 Directory.Exists(scriptExecution.WorkingDirectory) ? Directory.GetCreationTime(scriptExecution.WorkingDirectory) : DateTime.Now, preference, userInteraction, factory, logger)
             {
                 ScriptExecution = scriptExecution,
-                OutputResultViewModel = CreateScripExecutionOuputResultViewModel(scriptExecution, preference, logger)
+                OutputResultViewModel = CreateScriptExecutionOutputResultViewModel(scriptExecution, preference, logger)
             };
         }
 
@@ -94,7 +94,7 @@ namespace Elysium.SolrevioLite.ViewModel
         /// What opens a finished scenario's last output: the inspector for its result files, else
         /// the application registered for the file type; null while there is no output.
         /// </summary>
-        public static OutputResultBaseViewModel CreateScripExecutionOuputResultViewModel(ScriptExecution scriptExecution, Preference preference, ILog logger)
+        public static OutputResultBaseViewModel CreateScriptExecutionOutputResultViewModel(ScriptExecution scriptExecution, Preference preference, ILog logger)
         {
             string resultPath = Path.Combine(scriptExecution.WorkingDirectory, ScriptExecutionResult.ResultFileName);
             OutputResultBaseViewModel viewModel = DsInspectViewModel.CreateDsInspectViewModel(resultPath, preference, logger);

@@ -53,7 +53,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
         {
             if (dryRunForDebug)
             {
-                _openResultcommandForDebug = $"{DisplayName}: {filePath}";
+                _openResultCommandForDebug = $"{DisplayName}: {filePath}";
                 return true;
             }
             return StartImpl(filePath);

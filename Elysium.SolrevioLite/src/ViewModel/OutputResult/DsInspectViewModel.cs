@@ -73,9 +73,9 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                 string cadViewProcessId = "";
                 string serverId;
 
-                InspectorUtil netUtil = new InspectorUtil(base._preference, base._logger);
+                InspectorUtil inspectorUtil = new InspectorUtil(base._preference, base._logger);
                 // Initialize runs before the file check, so Server below holds whatever it set up.
-                netUtil.Initialize();
+                inspectorUtil.Initialize();
 
                 if (!File.Exists(outputFarPath))
                 {
@@ -83,7 +83,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                     return false;
                 }
 
-                serverId = netUtil.Server;
+                serverId = inspectorUtil.Server;
                 // InspectorInfo is checked before CadPluginInfo; when both keys are present only
                 // InspectorInfo is used.
                 if (additionalJsonData.ContainsKey("InspectorInfo"))
@@ -96,7 +96,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                         {
                             // In a dry run the viewer id is passed through as given instead of
                             // going through UpdateCadViewProcessId.
-                            cadViewProcessId = netUtil.UpdateCadViewProcessId(inspectorInfo.Cadview);
+                            cadViewProcessId = inspectorUtil.UpdateCadViewProcessId(inspectorInfo.Cadview);
                         }
                         else
                         {
@@ -112,7 +112,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                         if (!dryRunForDebug)
                         {
                             // The viewer id is built as "ProcessName/ProcessId", e.g. "cad/1234".
-                            cadViewProcessId = netUtil.UpdateCadViewProcessId($"{cadPluginInfo.ProcessName}/{cadPluginInfo.ProcessId}");
+                            cadViewProcessId = inspectorUtil.UpdateCadViewProcessId($"{cadPluginInfo.ProcessName}/{cadPluginInfo.ProcessId}");
                         }
                         else
                         {
@@ -143,12 +143,12 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
                     }
                     // A dry run only records the command line, e.g. "dsinspect.exe --cadview
                     // cad/1234 --server standalone", and counts as success.
-                    _openResultcommandForDebug = $"dsinspect.exe{cadViewOption}{serverOption}";
+                    _openResultCommandForDebug = $"dsinspect.exe{cadViewOption}{serverOption}";
                     exitCode = 0;
                 }
                 else
                 {
-                    exitCode = netUtil.RunInspector(outputFarPath, cadViewProcessId, serverId, null);
+                    exitCode = inspectorUtil.RunInspector(outputFarPath, cadViewProcessId, serverId, null);
                 }
                 // Any nonzero exit code is shown to the user and reported as failure.
                 if (exitCode != 0)

@@ -17,7 +17,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
         {
             if (dryRunForDebug)
             {
-                _openResultcommandForDebug = filePath;
+                _openResultCommandForDebug = filePath;
                 return true;
             }
 

@@ -17,7 +17,7 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
         /// <summary>
         /// Set only by dry runs, to record the command that would have been run.
         /// </summary>
-        protected string? _openResultcommandForDebug;
+        protected string? _openResultCommandForDebug;
         public abstract bool Start(string filePath, string workingDirectory, Dictionary<string, string> additionalJsonData, bool dryRunForDebug = false);
         public OutputResultBaseViewModel(Preference preference, ILog logger, string? outputFilePath) {
             _preference = preference;
