@@ -33,13 +33,13 @@ namespace Elysium.SolrevioLite.ViewModel
         {
             _preference = preference;
             _solrevioConfiguration = preference.SolrevioConfiguration;
-            // A null reader CAD id marks PGX-to-CAD mode. It turns ImportMode off at line 56 and
-            // selects the PgxToCad option mode at line 95.
+            // A null reader CAD id marks PGX-to-CAD mode. It turns ImportMode off and selects the
+            // PgxToCad option mode below.
             String readerCadId = _solrevioConfiguration.GuessCadIdByServiceId(readerComponent.ServiceId);
-            Preference.CadConfigurationList c = preference.CadConfigurationListList.FirstOrDefault(list => list.CadId == readerCadId);
+            Preference.CadConfigurationList readerCadConfigurationList = preference.CadConfigurationListList.FirstOrDefault(list => list.CadId == readerCadId);
             // In-memory reading is on only when a CAD configuration list matches the reader id and
             // has IsOnMemoryMode set. No match or a null id leaves it off.
-            if (c != null && c.IsOnMemoryMode)
+            if (readerCadConfigurationList != null && readerCadConfigurationList.IsOnMemoryMode)
                 RunReaderOnMemory = true;
             else
                 RunReaderOnMemory = false;
@@ -159,7 +159,7 @@ namespace Elysium.SolrevioLite.ViewModel
         {
             _cadToCadTranslation.RunReaderOnMemory = RunReaderOnMemory;
 
-            String writerCadId = FindSelectedWriterServiceId();
+            String writerServiceId = FindSelectedWriterServiceId();
             if (this.RunReaderOnMemory)
                 _cadToCadTranslation.OnMemoryReaderInputDirectory = Path.Combine(_cadToCadTranslation.WorkingDirectory, "3_input");
             // The output path is the output directory plus the input file name with its extension
@@ -176,8 +176,8 @@ namespace Elysium.SolrevioLite.ViewModel
                 writerCadConfiguration.CadVersion = selectedConfigurationCad.CadVersion;
                 writerCadConfiguration.ElybatchConfig = selectedConfigurationCad.GetElybatchConfig("writer");
             }
-            _cadToCadTranslation.WriterComponent = new SolrevioComponent(writerCadId, _solrevioConfiguration) { CadConfiguration = writerCadConfiguration };
-            var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(writerCadId);
+            _cadToCadTranslation.WriterComponent = new SolrevioComponent(writerServiceId, _solrevioConfiguration) { CadConfiguration = writerCadConfiguration };
+            var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(writerServiceId);
             if (internalServiceList != null)
             {
                 foreach (var internalService in internalServiceList.Items)
@@ -211,10 +211,10 @@ namespace Elysium.SolrevioLite.ViewModel
                 // For a "177" reader, DEK options are written into the reader's own parameter text
                 // as a [DEK] section of key=value lines. For example, keys A=1 and B=2 give
                 // "[DEK]\nA=1\nB=2\n".
-                SolrevioParameterSet DekParameterSet = _optionViewModel.GetSolrevioParameterSet(OptionViewModel.Steps.DEK, "dek");
+                SolrevioParameterSet dekParameterSet = _optionViewModel.GetSolrevioParameterSet(OptionViewModel.Steps.DEK, "dek");
 
                 string dekSection = "[DEK]\n";
-                foreach (SolrevioParameter p in DekParameterSet.ParameterList)
+                foreach (SolrevioParameter p in dekParameterSet.ParameterList)
                 {
                     dekSection += p.Key + "=" + p.Value + "\n";
                 }
@@ -223,7 +223,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 _cadToCadTranslation.ReaderComponent.ParameterSet.AdditionalText += dekSection;
                 // This text is appended after the generated section, so any matching entries here
                 // take effect over those above.
-                _cadToCadTranslation.ReaderComponent.ParameterSet.AdditionalText += DekParameterSet.AdditionalText;
+                _cadToCadTranslation.ReaderComponent.ParameterSet.AdditionalText += dekParameterSet.AdditionalText;
             }
 
             // コンフィギュレーション指定のパラメータ

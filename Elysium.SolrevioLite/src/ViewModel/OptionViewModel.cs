@@ -189,15 +189,15 @@ namespace Elysium.SolrevioLite.ViewModel
 
         public List<string> GetEnabledInternalServiceList()
         {
-            var lst = new List<string>();
+            var serviceList = new List<string>();
             foreach (var advancedOptionList in AdvancedOptionListCollection)
             {
                 if (advancedOptionList.IsInternal && advancedOptionList.IsAdvancedListEnabled)
                 {
-                    lst.Add(advancedOptionList.Service);
+                    serviceList.Add(advancedOptionList.Service);
                 }
             }
-            return lst;
+            return serviceList;
         }
 
         public bool IsWriterOptionEnabled
@@ -262,12 +262,12 @@ namespace Elysium.SolrevioLite.ViewModel
             {
                 // The helper is expected next to this assembly. If it is missing, the file is
                 // reported as not healed.
-                string dp = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DekExProc.exe");
-                if (System.IO.File.Exists(dp))
+                string dekExProcPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DekExProc.exe");
+                if (System.IO.File.Exists(dekExProcPath))
                 {
                     var process = new System.Diagnostics.Process()
                     {
-                        StartInfo = {FileName = dp, Arguments = "-i\"" + enfFile + "\" -f3"}
+                        StartInfo = {FileName = dekExProcPath, Arguments = "-i\"" + enfFile + "\" -f3"}
                     };
                     process.Start();
                     process.WaitForExit();
@@ -601,7 +601,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 }
                 case "ConvertPartAsCAD":
                 {
-                    AdvancedOptionListViewModel decVOList = null;
+                    AdvancedOptionListViewModel dekOptionList = null;
                     var targetCadId = viewModel.Value;
 
                     foreach (var aovm in AdvancedOptionListCollection)
@@ -624,13 +624,13 @@ namespace Elysium.SolrevioLite.ViewModel
                         }
                         else if (aovm.Steps == Steps.DEK)
                         {
-                            decVOList = aovm;
+                            dekOptionList = aovm;
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(targetCadId) && decVOList != null)
+                    if (!string.IsNullOrEmpty(targetCadId) && dekOptionList != null)
                     {
-                        foreach (var parameter in decVOList.AdvancedOptions)
+                        foreach (var parameter in dekOptionList.AdvancedOptions)
                         {
                             if (parameter.ParameterID == "StepBomHeal")
                             {
@@ -881,7 +881,7 @@ namespace Elysium.SolrevioLite.ViewModel
         public void ResetAdvancedValue(bool bResetToDefault)
         {
             ObservableCollection<AdvancedOptionViewModel> advancedParameterVMs = null;
-            bool resetToDefault2 = bResetToDefault;
+            bool resetToDefault = bResetToDefault;
 
             var translationConfiguration = TranslationConfiguration.Load(true);
             // The first stored entry for the CAD pair is used, but saving updates the last
@@ -947,13 +947,13 @@ namespace Elysium.SolrevioLite.ViewModel
                 }
                 else
                 {
-                    // Once no stored entry is found, resetToDefault2 stays true for every later
+                    // Once no stored entry is found, resetToDefault stays true for every later
                     // list in the loop, so all of them go to defaults.
-                    resetToDefault2 = true;
+                    resetToDefault = true;
                 }
 
                 var keyValueMap = new Dictionary<string, string>();
-                if (!resetToDefault2 && solrevioParameters != null)
+                if (!resetToDefault && solrevioParameters != null)
                 {
                     foreach (var parameter in solrevioParameters)
                     {
@@ -965,7 +965,7 @@ namespace Elysium.SolrevioLite.ViewModel
 
                 foreach (var parameterVM in advancedParameterVMs)
                 {
-                    if (!resetToDefault2 && keyValueMap.ContainsKey(parameterVM.ParameterID))
+                    if (!resetToDefault && keyValueMap.ContainsKey(parameterVM.ParameterID))
                     {
                         parameterVM.UseDefaultValue = false;
                         parameterVM.Value = keyValueMap[parameterVM.ParameterID];
@@ -1417,30 +1417,30 @@ namespace Elysium.SolrevioLite.ViewModel
             }
 
             // dek
-            var incompleteParameters = applicationConfiguration.DekParameterList;
-            if (incompleteParameters != null)
+            var dekParameters = applicationConfiguration.DekParameterList;
+            if (dekParameters != null)
             {
-                foreach (var incompleteParameter in incompleteParameters)
+                foreach (var dekParameter in dekParameters)
                 {
                     // to mapping
-                    if ((incompleteParameter.SourceCadId == null || incompleteParameter.SourceCadId == _sourceCad.Id)
-                        && (incompleteParameter.TargetCadId == null || incompleteParameter.TargetCadId == _targetCad.Id))
+                    if ((dekParameter.SourceCadId == null || dekParameter.SourceCadId == _sourceCad.Id)
+                        && (dekParameter.TargetCadId == null || dekParameter.TargetCadId == _targetCad.Id))
                     {
-                        if (incompleteParameter.IsVisible)
+                        if (dekParameter.IsVisible)
                         {
-                            if (_mapDekParameter.ContainsKey(incompleteParameter.KeyName))
+                            if (_mapDekParameter.ContainsKey(dekParameter.KeyName))
                             {
-                                _mapDekParameter[incompleteParameter.KeyName].CustomizedParameter = incompleteParameter;
+                                _mapDekParameter[dekParameter.KeyName].CustomizedParameter = dekParameter;
                                 if (hideAdvancedOption)
                                 {
-                                    ConfigurationDekParameters.Add(_mapDekParameter[incompleteParameter.KeyName]);
+                                    ConfigurationDekParameters.Add(_mapDekParameter[dekParameter.KeyName]);
                                 }
                             }
                         }
                         else if (!hideAdvancedOption)
                         {
                             var customAdvancedOptionList = AdvancedOptionListCollection.FirstOrDefault(item => item.Service == "dek");
-                            var hiddenOption = customAdvancedOptionList?.AdvancedOptions.FirstOrDefault(item => item.ParameterID == incompleteParameter.KeyName);
+                            var hiddenOption = customAdvancedOptionList?.AdvancedOptions.FirstOrDefault(item => item.ParameterID == dekParameter.KeyName);
                             if (hiddenOption != null)
                             {
                                 hiddenOption.AlwaysErase = true;
@@ -2125,8 +2125,8 @@ namespace Elysium.SolrevioLite.ViewModel
             {
                 // The first importer list is taken, which is the main importer unless
                 // DisplayReaderCadOnLeft has put the exporter list in front of it.
-                var aorm = AdvancedOptionListCollection.FirstOrDefault(item => item.Steps == Steps.CAD2ENF);
-                var param = aorm?.AdvancedOptions?.FirstOrDefault(item => item.ParameterID == paramName.Value);
+                var importerOptionList = AdvancedOptionListCollection.FirstOrDefault(item => item.Steps == Steps.CAD2ENF);
+                var param = importerOptionList?.AdvancedOptions?.FirstOrDefault(item => item.ParameterID == paramName.Value);
                 if (param != null)
                 {
                     // If the user has already set any of the matching switches, the method stops

@@ -55,11 +55,11 @@ namespace Elysium.SolrevioLite.ViewModel
                     {
                         return this._optionViewModel.Value == "-1";
                     }
-                    var a = int.Parse(this._optionViewModel.Value);
-                    var b = int.Parse(this.Value);
+                    var optionMask = int.Parse(this._optionViewModel.Value);
+                    var flag = int.Parse(this.Value);
 
                     // Example: option value "5" selects the flags "1" and "4" but not "2".
-                    return (a & b) != 0;
+                    return (optionMask & flag) != 0;
                 }
                 else
                 {

@@ -28,16 +28,16 @@ namespace Elysium.SolrevioLite.ViewModel
             var creoExportScenarioId = 59;
             // The scenario ids can be overridden through environment variables; a value that is
             // not a number makes int.Parse throw here.
-            var s = Environment.GetEnvironmentVariable("ELY_TC_CREO_EXPORT_SCENARIO_ID");
-            if (s != null)
+            var scenarioIdText = Environment.GetEnvironmentVariable("ELY_TC_CREO_EXPORT_SCENARIO_ID");
+            if (scenarioIdText != null)
             {
-                creoExportScenarioId = int.Parse(s);
+                creoExportScenarioId = int.Parse(scenarioIdText);
             }
             var catiaV5ExportScenarioId = 60;
-            s = Environment.GetEnvironmentVariable("ELY_TC_CATIAV5_EXPORT_SCENARIO_ID");
-            if (s != null)
+            scenarioIdText = Environment.GetEnvironmentVariable("ELY_TC_CATIAV5_EXPORT_SCENARIO_ID");
+            if (scenarioIdText != null)
             {
-                catiaV5ExportScenarioId = int.Parse(s);
+                catiaV5ExportScenarioId = int.Parse(scenarioIdText);
             }
             this.AtsScenarioList = new List<AtsScenario>()
             {

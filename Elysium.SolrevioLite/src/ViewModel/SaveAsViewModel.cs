@@ -70,8 +70,8 @@ namespace Elysium.SolrevioLite.ViewModel
             // On-memory writing follows the writer CAD's configuration. It is on if either the
             // general or the writer-only on-memory flag is set, and off when no configuration
             // exists for the ID.
-            var c = preference.FindCadConfigurationListByCadId(writerCadId);
-            if (c != null && (c.IsOnMemoryMode || c.IsWriterOnMemoryMode))
+            var writerCadConfigurationList = preference.FindCadConfigurationListByCadId(writerCadId);
+            if (writerCadConfigurationList != null && (writerCadConfigurationList.IsOnMemoryMode || writerCadConfigurationList.IsWriterOnMemoryMode))
             {
                 RunWriterOnMemory = true;
             }
