@@ -30,8 +30,6 @@ namespace Elysium.SolrevioLite.ViewModel.CadConfigurationViewModel
 				// preference until OK.
 				return elybatchConfiguration.Duplicate();
 			});
-			var solrevioConfiguration = preferenceViewModel.Preference.SolrevioConfiguration;
-			var applicationConfiguration = preferenceViewModel.Preference.ApplicationConfiguration;
 		}
 
 		#region Workspace overrides

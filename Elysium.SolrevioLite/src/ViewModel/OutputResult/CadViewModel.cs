@@ -43,10 +43,6 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
         internal string CadId => _cadConfigurationList.CadId;
 
         /// <summary>
-        /// Returns true only when the file was opened. Every failure path returns false, and
-        /// failures other than the .xcr paths are also shown to the user in a message box.
-        /// </summary>
-        /// <summary>
         /// Opens a translation result in this CAD; a dry run only records what would be opened.
         /// </summary>
         public override bool Start(string filePath, string workingDirectory, Dictionary<string, string> additionalJsonData, bool dryRunForDebug = false)
@@ -59,6 +55,10 @@ namespace Elysium.SolrevioLite.ViewModel.OutputResult
             return StartImpl(filePath);
         }
 
+        /// <summary>
+        /// Returns true only when the file was opened. Every failure path returns false, and
+        /// failures other than the .xcr paths are also shown to the user in a message box.
+        /// </summary>
         public bool StartImpl(string filePath, bool runReaderOnMemory = false, string importedCadFilePathWithoutExtension = "" , string solrevioParameterFilePath = "", string sessionUuid = "", string serviceId = "", string onMemoryWorkingDirectory = "")
         {
             var pathToDll = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
