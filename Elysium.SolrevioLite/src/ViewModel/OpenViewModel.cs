@@ -299,7 +299,7 @@ namespace Elysium.SolrevioLite.ViewModel
                             // The job is queued before IsOk is set and history is saved. If
                             // serialization or enqueueing throws, no history is written and the
                             // dialog stays open.
-                            _jobScheduler.EnqueueJob(_cadToCadTranslation.WorkingDirectory, "CadToCad", _cadToCadTranslation.Serialize(), null);
+                            _jobScheduler.EnqueueJob(_cadToCadTranslation.WorkingDirectory, JobSchedulerOption.CommandType.CadToCad, _cadToCadTranslation.Serialize(), null);
 
                             IsOk = true;
 

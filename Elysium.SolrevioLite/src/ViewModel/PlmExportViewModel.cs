@@ -188,7 +188,7 @@ namespace Elysium.SolrevioLite.ViewModel
                         atsScenarioExecution.InputFilePath = inputFilePath;
                         // The job runs later in the scheduler; its input and output folders must
                         // already exist before it is queued.
-                        this._jobScheduler.EnqueueJob(atsScenarioExecution.WorkingDirectory, "RunAtsScenario", atsScenarioExecution.Serialize());
+                        this._jobScheduler.EnqueueJob(atsScenarioExecution.WorkingDirectory, JobSchedulerOption.CommandType.RunAtsScenario, atsScenarioExecution.Serialize());
                         this._preferenceViewModel.CancelCommandViewModel.Command.Execute(null); // Close view
                     }));
                 }

@@ -639,7 +639,7 @@ namespace Elysium.SolrevioLite.ViewModel
                             _logger.InfoFormat("Enquque CAD to CAD job : {0}", _cadToCadTranslation.WorkingDirectory);
                             var inputJson = _cadToCadTranslation.Serialize();
                             _logger.DebugFormat("Input data : {0}", inputJson);
-                            _jobScheduler.EnqueueJob(_cadToCadTranslation.WorkingDirectory, "CadToCad", inputJson);
+                            _jobScheduler.EnqueueJob(_cadToCadTranslation.WorkingDirectory, JobSchedulerOption.CommandType.CadToCad, inputJson);
 
                             IsOk = true;
                             // The temp file is removed before reloading, so the history below
