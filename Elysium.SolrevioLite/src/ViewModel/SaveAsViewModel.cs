@@ -70,8 +70,8 @@ namespace Elysium.SolrevioLite.ViewModel
             // On-memory writing follows the writer CAD's configuration. It is on if either the
             // general or the writer-only on-memory flag is set, and off when no configuration
             // exists for the ID.
-            var c = preference.FindCadConfigurationListByCadId(writerCadId);
-            if (c != null && (c.IsOnMemoryMode || c.IsWriterOnMemoryMode))
+            var writerCadConfigurationList = preference.FindCadConfigurationListByCadId(writerCadId);
+            if (writerCadConfigurationList != null && (writerCadConfigurationList.IsOnMemoryMode || writerCadConfigurationList.IsWriterOnMemoryMode))
             {
                 RunWriterOnMemory = true;
             }
@@ -639,7 +639,7 @@ namespace Elysium.SolrevioLite.ViewModel
                             _logger.InfoFormat("Enquque CAD to CAD job : {0}", _cadToCadTranslation.WorkingDirectory);
                             var inputJson = _cadToCadTranslation.Serialize();
                             _logger.DebugFormat("Input data : {0}", inputJson);
-                            _jobScheduler.EnqueueJob(_cadToCadTranslation.WorkingDirectory, "CadToCad", inputJson);
+                            _jobScheduler.EnqueueJob(_cadToCadTranslation.WorkingDirectory, JobSchedulerOption.CommandType.CadToCad, inputJson);
 
                             IsOk = true;
                             // The temp file is removed before reloading, so the history below
