@@ -1,5 +1,5 @@
-// Stand-in for the ATS translation server's batch web API, as 005/src/AtsWebClient.cs calls it
-// (shared notes section 4). It keeps job lots, file sets and jobs in memory, reads the input files
+// Stand-in for the ATS translation server's batch web API, as Elysium.AtsSdk.Model/src/AtsWebClient.cs calls it.
+// It keeps job lots, file sets and jobs in memory, reads the input files
 // from the folders given as its file servers, and makes for each finished job a result derived
 // from its input file. It does no CAD translation.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the common file dialog of the Windows API Code Pack (Microsoft.WindowsAPICodePack.Dialogs;
-// not served here). Only the members 003/src/NgxConnector.cs uses, written from those callers, over the
+// not served here). Only the members Elysium.SolrevioLite/src/NgxConnector.cs uses, written from those callers, over the
 // WinForms OpenFileDialog / SaveFileDialog / FolderBrowserDialog: it shows a real dialog and hands back
 // what the user picked.
 // Where a WinForms dialog offers less than the callers use:

@@ -1,5 +1,5 @@
 // Stand-in for the dialog controls of the Windows API Code Pack (Microsoft.WindowsAPICodePack.Dialogs.Controls;
-// not served here). Only what 003/src/NgxConnector.cs uses: a button added to a file dialog.
+// not served here). Only what Elysium.SolrevioLite/src/NgxConnector.cs uses: a button added to a file dialog.
 // A WinForms common dialog takes no extra controls, so CommonFileDialog shows them in a small
 // tool window beside the dialog while it is open (see ControlPanel in CommonFileDialog.cs).
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the open and save dialogs of the Windows API Code Pack (Microsoft.WindowsAPICodePack.Dialogs;
-// not served here): the members 003/src/NgxConnector.cs uses, over the WinForms OpenFileDialog,
+// not served here): the members Elysium.SolrevioLite/src/NgxConnector.cs uses, over the WinForms OpenFileDialog,
 // FolderBrowserDialog and SaveFileDialog. See CommonFileDialog.cs.
 using System.Collections.Generic;
 using System.Windows.Forms;

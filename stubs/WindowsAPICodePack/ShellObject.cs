@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Shell.ShellObject of the Windows API Code Pack
-// (not served here). Only what 003/src/NgxConnector.cs uses: the name of the picked file.
+// (not served here). Only what Elysium.SolrevioLite/src/NgxConnector.cs uses: the name of the picked file.
 using System.IO;
 
 namespace Microsoft.WindowsAPICodePack.Shell
