@@ -686,25 +686,25 @@ namespace Elysium.SolrevioLite.Model
         /// </summary>
         public bool Save(bool saveAllUser = false)
         {
-            var obj = new PreferenceData()
+            var data = new PreferenceData()
             {
                 EnableScenarioExecute = UseSolrevioFeature,
                 EnableDfx = EnableDfx
             };
-            CopyToPreferenceData(obj);
+            CopyToPreferenceData(data);
 
             // Keeps the registry flag in line with UseSolrevioFeature, writing only when the stored
             // value differs from the new one.
-            var crrentUseSolrevioFeature = _registryHandler.GetValueString(KeyUseSolrevioFeature, RegistrySubKeyFlags);
+            var currentUseSolrevioFeature = _registryHandler.GetValueString(KeyUseSolrevioFeature, RegistrySubKeyFlags);
             if (UseSolrevioFeature)
             {
-                if (crrentUseSolrevioFeature == null || crrentUseSolrevioFeature != "1")
+                if (currentUseSolrevioFeature == null || currentUseSolrevioFeature != "1")
                 {
                     _registryHandler.SetValue(KeyUseSolrevioFeature, "1",
                                              true, RegistrySubKeyFlags);
                 }
             }
-            else if (crrentUseSolrevioFeature == null || crrentUseSolrevioFeature == "1")
+            else if (currentUseSolrevioFeature == null || currentUseSolrevioFeature == "1")
             {
                 _registryHandler.SetValue(KeyUseSolrevioFeature, "0",
                                          true, RegistrySubKeyFlags);
@@ -725,14 +725,14 @@ namespace Elysium.SolrevioLite.Model
 
             foreach (var cadConfigurationList in CadConfigurationListList)
             {
-                obj.CadIdToDefaultCadVersion[cadConfigurationList.CadId] = cadConfigurationList.PrimaryCadVersion;
-                obj.CadIdToIsOnMemoryMode[cadConfigurationList.CadId] = cadConfigurationList.IsOnMemoryMode;
-                obj.CadIdToIsWriterOnMemoryMode[cadConfigurationList.CadId] = cadConfigurationList.IsWriterOnMemoryMode;
-                obj.CadIdToUseStandaloneAdapter[cadConfigurationList.CadId] = cadConfigurationList.UseStandaloneAdapter;
+                data.CadIdToDefaultCadVersion[cadConfigurationList.CadId] = cadConfigurationList.PrimaryCadVersion;
+                data.CadIdToIsOnMemoryMode[cadConfigurationList.CadId] = cadConfigurationList.IsOnMemoryMode;
+                data.CadIdToIsWriterOnMemoryMode[cadConfigurationList.CadId] = cadConfigurationList.IsWriterOnMemoryMode;
+                data.CadIdToUseStandaloneAdapter[cadConfigurationList.CadId] = cadConfigurationList.UseStandaloneAdapter;
             }
-            obj.SavePreviousTranslationOption = SavePreviousTranslationOption;
+            data.SavePreviousTranslationOption = SavePreviousTranslationOption;
 
-            obj.ComponentModuleDirectory = SolrevioModuleDirectory;
+            data.ComponentModuleDirectory = SolrevioModuleDirectory;
 
             CadConfigurationListList.ForEach(cadConfigurationList =>
             {
@@ -770,7 +770,7 @@ namespace Elysium.SolrevioLite.Model
                                 config.ParameterDictionary[kv.Key] = null;
                             }
                         }
-                        obj.CadConfigurationList.Add(config);
+                        data.CadConfigurationList.Add(config);
                     }
 
                 }
@@ -781,7 +781,7 @@ namespace Elysium.SolrevioLite.Model
                 saveAllUser ? PreferenceSUDataManager.UserType.AllUser : PreferenceSUDataManager.UserType.LocalAppData,
                 AppName,
                 Version,
-                obj);
+                data);
         }
 
         internal void WriteCommonEnvironment()
@@ -825,12 +825,12 @@ namespace Elysium.SolrevioLite.Model
             foreach (var dir in batchDirs)
             {
                 contents += string.Format("if exist \"{0}\" (\n call \"{0}\"\n)\n",
-                                          Path.Combine(ConvertSpectialDirectoryToEnvironmentString(dir), InstallerHelper.Common.UserEnvironmentBatFileName));
+                                          Path.Combine(ConvertSpecialDirectoryToEnvironmentString(dir), InstallerHelper.Common.UserEnvironmentBatFileName));
             }
             return contents;
         }
 
-        private string ConvertSpectialDirectoryToEnvironmentString(string orgDir)
+        private string ConvertSpecialDirectoryToEnvironmentString(string orgDir)
         {
             string dir = orgDir;
 
@@ -951,10 +951,10 @@ namespace Elysium.SolrevioLite.Model
                 // PrimaryCadVersion を最優先にする
                 if (!string.IsNullOrEmpty(configurationList.PrimaryCadVersion))
                 {
-                    var filterdCadConfigList = cadConfigList.Where(c => c.CadVersion == configurationList.PrimaryCadVersion).ToList();
-                    if (filterdCadConfigList.Any())
+                    var filteredCadConfigList = cadConfigList.Where(c => c.CadVersion == configurationList.PrimaryCadVersion).ToList();
+                    if (filteredCadConfigList.Any())
                     {
-                        cadConfigList = filterdCadConfigList;
+                        cadConfigList = filteredCadConfigList;
                     }
                 }
                 var configurationCad = cadConfigList.FirstOrDefault();
@@ -1330,13 +1330,13 @@ namespace Elysium.SolrevioLite.Model
                     }
                 }
 
-                var crrentLangue = _registryHandler.GetValueString(KeyLanguage, RegistrySubKeyFlags);
+                var currentLanguage = _registryHandler.GetValueString(KeyLanguage, RegistrySubKeyFlags);
                 // The language is written to the registry only if either side is non-empty and the
                 // two differ, so an empty registry value alongside a null Language is left as it
                 // is.
-                if (!string.IsNullOrEmpty(crrentLangue) || !string.IsNullOrEmpty(Language))
+                if (!string.IsNullOrEmpty(currentLanguage) || !string.IsNullOrEmpty(Language))
                 {
-                    if (Language != crrentLangue)
+                    if (Language != currentLanguage)
                     {
                         _registryHandler.SetValue(KeyLanguage, Language,
                                                  true, RegistrySubKeyFlags);
@@ -1561,8 +1561,7 @@ namespace Elysium.SolrevioLite.Model
 
             var list = new List<string>() { userDirectory };
             list.AddRange(relativePaths);
-            var path = Path.Combine(list.ToArray());
-            return path;
+            return Path.Combine(list.ToArray());
         }
 
         internal string GetPathInProductApplicationData(params string[] relativePaths)
@@ -1801,7 +1800,7 @@ namespace Elysium.SolrevioLite.Model
             }
         }
 
-        public bool IsScenarioEditorExectable()
+        public bool IsScenarioEditorExecutable()
         {
             return File.Exists(ScenarioEditorPath);
         }
