@@ -2121,7 +2121,7 @@ namespace Elysium.SolrevioLite.Model
 
         public double CalcLengthUnitCoefficient(string quantity, bool isNegative)
         {
-            return PreferenceSUDataManager.CalcLengthUnitCoeffieient(PreferenceSUDataManager.UserType.Unspecified, AppName, Version, quantity, isNegative);
+            return PreferenceSUDataManager.CalcLengthUnitCoefficient(PreferenceSUDataManager.UserType.Unspecified, AppName, Version, quantity, isNegative);
         }
 
         public string GetUnitString(string quantity)

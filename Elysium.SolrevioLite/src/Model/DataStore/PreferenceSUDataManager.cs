@@ -26,9 +26,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
             productInfo.Company = productConfig.Company;
             productInfo.Series = productConfig.Series;
 
-            var loadedSetting = Elysium.SettingUtility.V2.Load(loadDirectory, productInfo);
-
-            return loadedSetting;
+            return Elysium.SettingUtility.V2.Load(loadDirectory, productInfo);
         }
 
         static readonly System.Collections.Generic.Dictionary<Tuple<int, string, string, bool>, PreferenceData> _preferenceMap
@@ -179,11 +177,11 @@ namespace Elysium.SolrevioLite.Model.DataStore
             }
         }
 
-        static private bool IsIntType(System.Type type) => type.Name == typeof(int).Name || (type.Name == typeof(int?).Name && Nullable.GetUnderlyingType(type).Name == typeof(int).Name);
         /// <summary>
         /// A nullable int reports its Name as "Nullable`1", so the underlying type is checked as
         /// well. Both int and int? count as int.
         /// </summary>
+        static private bool IsIntType(System.Type type) => type.Name == typeof(int).Name || (type.Name == typeof(int?).Name && Nullable.GetUnderlyingType(type).Name == typeof(int).Name);
         static private bool IsBoolType(System.Type type) => type.Name == typeof(bool).Name || (type.Name == typeof(bool?).Name && Nullable.GetUnderlyingType(type).Name == typeof(bool).Name);
         static private bool IsStringType(System.Type type) => type.Name == typeof(string).Name;
 
@@ -228,7 +226,6 @@ namespace Elysium.SolrevioLite.Model.DataStore
 
             foreach (var propInfo in preference.GetType().GetProperties())
             {
-                var type = propInfo.PropertyType;
                 string key = propInfo.Name;
 
                 // Lists, dictionaries and other complex properties are skipped here.
@@ -719,7 +716,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
         /// </summary>
         /// <param name="quantity">One of the values specified for <see cref="Elysium.ComponentsParser.LengthQuantity"/>.</param>
         /// <returns>If the value cannot be read, value will be 1.</returns>
-        public static double CalcLengthUnitCoeffieient(UserType userType, string appName, string appVersion, string quantity, bool isNegative)
+        public static double CalcLengthUnitCoefficient(UserType userType, string appName, string appVersion, string quantity, bool isNegative)
         {
             // The key embeds the quantity and the bool as formatted by string.Format. For example,
             // quantity "q" with isNegative false gives "Coefficient,q,False".
