@@ -83,7 +83,7 @@ namespace Elysium.SolrevioLite.Model
                 
                 };
 
-                Dictionary<string, List<string>> fileTypeExtentions = new Dictionary<string, List<string>>();
+                Dictionary<string, List<string>> fileTypeExtensions = new Dictionary<string, List<string>>();
 
                 // 専用ライタでない場合
                 if (fileType.CadId == "100")
@@ -107,10 +107,10 @@ namespace Elysium.SolrevioLite.Model
                         // 専用リーダの設定がある場合
                         if (service != null)
                         {
-                            int flag;
+                            int value;
                             // Only an integer that parses and is non-zero turns this on. An empty
                             // value or a non-numeric value counts as off.
-                            fileType.UseSpecifiedExtension = int.TryParse(service.UseSpecifiedExtension, out flag) && flag != 0;
+                            fileType.UseSpecifiedExtension = int.TryParse(service.UseSpecifiedExtension, out value) && value != 0;
                             // A leading dot is removed so the value can be compared with ext.Name,
                             // which is matched without a dot. For example, ".stp" becomes "stp".
                             string defaultExtension = service.DefaultOutputExtension?.TrimStart('.');
@@ -126,11 +126,11 @@ namespace Elysium.SolrevioLite.Model
                                     // Extensions with no Type are grouped under the empty key,
                                     // which by itself never causes a split.
                                     string type = ext.Type == null ? "" : ext.Type;
-                                    if (!fileTypeExtentions.ContainsKey(type))
+                                    if (!fileTypeExtensions.ContainsKey(type))
                                     {
-                                        fileTypeExtentions.Add(type, new List<string>());
+                                        fileTypeExtensions.Add(type, new List<string>());
                                     }
-                                    fileTypeExtentions[type].Add(ext.Name);
+                                    fileTypeExtensions[type].Add(ext.Name);
                                 }
                                 // If several extensions are marked as the default, the last one in
                                 // the list wins.
@@ -178,16 +178,16 @@ namespace Elysium.SolrevioLite.Model
                     // to [0] uses the order from the configuration, not the sorted order.
                     fileType.SortExtensionList();
 
-                    if (fileTypeExtentions != null)
+                    if (fileTypeExtensions != null)
                     {
                         // The CAD is split into one entry per extension Type only when at least
                         // one Type is non-empty. If every extension has a null or empty Type, the
                         // single combined entry is kept.
-                        if (fileTypeExtentions.Any(type_map => type_map.Key != ""))
+                        if (fileTypeExtensions.Any(type_map => type_map.Key != ""))
                         {
-                            foreach (var type_map in fileTypeExtentions)
+                            foreach (var type_map in fileTypeExtensions)
                             {
-                                var fileType2 = new FileType()
+                                var splitFileType = new FileType()
                                 {
                                     CadName = cad.Name,
                                     DisplayName = cad.Name + " " + type_map.Key,
@@ -199,7 +199,7 @@ namespace Elysium.SolrevioLite.Model
                                     UseSpecifiedExtension = fileType.UseSpecifiedExtension
                                 };
 
-                                if (fileType2.CadId == "177")
+                                if (splitFileType.CadId == "177")
                                 {
                                     string ui_culture = System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
                                     // For this CAD, only these four Type keys produce entries. The
@@ -207,23 +207,23 @@ namespace Elysium.SolrevioLite.Model
                                     // of being derived from the extensions.
                                     if (type_map.Key == "Text")
                                     {                                        
-                                        fileType2.DisplayName = ui_culture == "ja" ? "アセンブリファイル" : "Assembly file";
-                                        fileType2.IsFirstExtension = true;
+                                        splitFileType.DisplayName = ui_culture == "ja" ? "アセンブリファイル" : "Assembly file";
+                                        splitFileType.IsFirstExtension = true;
                                     }
                                     else if (type_map.Key == "Binary")
                                     {
-                                        fileType2.DisplayName = ui_culture == "ja" ? "アセンブリアーカイブ" : "Assembly archive";
-                                        fileType2.IsFirstExtension = false;
+                                        splitFileType.DisplayName = ui_culture == "ja" ? "アセンブリアーカイブ" : "Assembly archive";
+                                        splitFileType.IsFirstExtension = false;
                                     }
                                     else if (type_map.Key == "DMU File")
                                     {
-                                        fileType2.DisplayName = ui_culture == "ja" ? "DMUファイル" : "DMU file"; ;
-                                        fileType2.IsFirstExtension = false;
+                                        splitFileType.DisplayName = ui_culture == "ja" ? "DMUファイル" : "DMU file"; ;
+                                        splitFileType.IsFirstExtension = false;
                                     }
                                     else if (type_map.Key == "DMU Archive")                                        
                                     {
-                                        fileType2.DisplayName = ui_culture == "ja" ? "DMUアーカイブ" : "DMU archive";
-                                        fileType2.IsFirstExtension = false;
+                                        splitFileType.DisplayName = ui_culture == "ja" ? "DMUアーカイブ" : "DMU archive";
+                                        splitFileType.IsFirstExtension = false;
                                     }
                                     else
                                     {
@@ -236,13 +236,13 @@ namespace Elysium.SolrevioLite.Model
                                 // The part and assembly extensions carried over from the combined
                                 // entry may not be in this group. In that case they fall back to
                                 // the group's own first extension.
-                                if (!fileType2.ExtensionList.Exists(ext => ext == fileType.ExtensionForPart))
+                                if (!splitFileType.ExtensionList.Exists(ext => ext == fileType.ExtensionForPart))
                                 {
-                                    fileType2.ExtensionForPart = fileType2.ExtensionList[0];
+                                    splitFileType.ExtensionForPart = splitFileType.ExtensionList[0];
                                 }
-                                if (!fileType2.ExtensionList.Exists(ext => ext == fileType.ExtensionForAssembly))
+                                if (!splitFileType.ExtensionList.Exists(ext => ext == fileType.ExtensionForAssembly))
                                 {
-                                    fileType2.ExtensionForAssembly = fileType2.ExtensionList[0];
+                                    splitFileType.ExtensionForAssembly = splitFileType.ExtensionList[0];
                                 }
 
                                 // A split entry gets a default only when the combined entry had
@@ -250,18 +250,18 @@ namespace Elysium.SolrevioLite.Model
                                 // SortExtensionList leaves the group's order as it is.
                                 if (fileType.HasOutputDefault || fileType.UseSpecifiedExtension)
                                 {
-                                    if (fileType2.ExtensionList.Any(ext => ext == fileType.DefaultExtension))
+                                    if (splitFileType.ExtensionList.Any(ext => ext == fileType.DefaultExtension))
                                     {
-                                        fileType2.DefaultExtension = fileType.DefaultExtension;
+                                        splitFileType.DefaultExtension = fileType.DefaultExtension;
                                     }
                                     else
                                     {
-                                        fileType2.DefaultExtension = fileType2.ExtensionForPart;
+                                        splitFileType.DefaultExtension = splitFileType.ExtensionForPart;
                                     }
-                                    fileType2.SortExtensionList();
+                                    splitFileType.SortExtensionList();
                                 }
 
-                                fileTypes.Add(fileType2);
+                                fileTypes.Add(splitFileType);
                             }
                         }
                         else
@@ -287,22 +287,22 @@ namespace Elysium.SolrevioLite.Model
                 }
             });
 
-            List<FileType> fileTypes2 = new List<FileType>();
+            List<FileType> distinctFileTypes = new List<FileType>();
             foreach (var fileType in fileTypes)
             {
                 // Entries are deduplicated by CAD ID plus an identical, same-ordered extension
                 // list, and the first one added wins. The list order set by SortExtensionList
                 // therefore changes which entries count as duplicates.
-                var found = fileTypes2.Find(type1 => fileType.CadId == type1.CadId && fileType.ExtensionList.SequenceEqual(type1.ExtensionList));
+                var found = distinctFileTypes.Find(added => fileType.CadId == added.CadId && fileType.ExtensionList.SequenceEqual(added.ExtensionList));
                 if (found == null)
                 {
-                    fileTypes2.Add(fileType);
+                    distinctFileTypes.Add(fileType);
                 }
             }
 
             // Within one CAD name, entries whose IsFirstExtension is true come first. Ties
             // otherwise keep their insertion order, because OrderBy is a stable sort.
-            return fileTypes2.OrderBy(fileType => fileType.CadName).ThenByDescending(fileType => fileType.IsFirstExtension).ToList();
+            return distinctFileTypes.OrderBy(fileType => fileType.CadName).ThenByDescending(fileType => fileType.IsFirstExtension).ToList();
         }
 
         /// <summary>
