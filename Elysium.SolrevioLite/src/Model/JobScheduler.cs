@@ -57,19 +57,19 @@ namespace Elysium.SolrevioLite.Model
             switch (command)
             {
                 case JobSchedulerOption.CommandType.CadToCad:
-                    fileName = "cad_to_cad_input.json";
+                    fileName = CadToCadTranslation.InputFileName;
                     break;
 
                 case JobSchedulerOption.CommandType.CadToCadResume:
-                    fileName = "restart_cad_to_cad_input.json";
+                    fileName = CadToCadTranslation.RestartInputFileName;
                     break;
 
                 case JobSchedulerOption.CommandType.RunScript:
-                    fileName = "script_execution_input.json";
+                    fileName = ScriptExecution.InputFileName;
                     break;
 
                 case JobSchedulerOption.CommandType.RunAtsScenario:
-                    fileName = "ats_scenario_execution_input.json";
+                    fileName = Solrevio.Model.AtsScenarioExecution.InputFileName;
                     break;
 
                 case JobSchedulerOption.CommandType.UpdateOnMemoryReaderProgress:
