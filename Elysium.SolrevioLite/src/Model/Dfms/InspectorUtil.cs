@@ -178,7 +178,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
             return args;
         }
 
-        public Dictionary<string, string> GetEnvrionmentVariablesForInspector()
+        public Dictionary<string, string> GetEnvironmentVariablesForInspector()
         {
             Dictionary<string, string> vars = new Dictionary<string, string>();
             string raw;
@@ -268,11 +268,11 @@ namespace Elysium.SolrevioLite.Model.Dfms
         /// Compatible only when the major versions are equal and the inspector's minor version is
         /// at least the baseline minor. With a 2.4 baseline, 2.5 passes, while 2.3 and 3.0 fail.
         /// </summary>
-        private bool IsCompatibleEPCVersion(EPCVersion insepctorEpcVersion)
+        private bool IsCompatibleEPCVersion(EPCVersion inspectorEpcVersion)
         {
-            if (_slEpcVersion.MajorVersion == insepctorEpcVersion?.MajorVersion)
+            if (_slEpcVersion.MajorVersion == inspectorEpcVersion?.MajorVersion)
             {
-                if (_slEpcVersion.MinorVersion <= insepctorEpcVersion?.MinorVersion)
+                if (_slEpcVersion.MinorVersion <= inspectorEpcVersion?.MinorVersion)
                 {
                     return true;
                 }
@@ -334,14 +334,14 @@ namespace Elysium.SolrevioLite.Model.Dfms
 
             foreach (string value in versionString.Split('.'))
             {
-                int tmp;
-                if (!int.TryParse(value, out tmp))
+                int number;
+                if (!int.TryParse(value, out number))
                 {
                     return null;
                 }
                 else
                 {
-                    retVal.Add(tmp);
+                    retVal.Add(number);
                 }
             }
 
@@ -516,8 +516,8 @@ namespace Elysium.SolrevioLite.Model.Dfms
             try
             {
                 string arguments;
-                Dictionary<string, string> envrionmentVariables;
-                CreateRunInspectorCommand(farPath, epcAppName, serverName, additionalArgs, out arguments, out envrionmentVariables);
+                Dictionary<string, string> environmentVariables;
+                CreateRunInspectorCommand(farPath, epcAppName, serverName, additionalArgs, out arguments, out environmentVariables);
 
             	string inspectorPath = this.InspectorExepath;
             	// Return codes: 0 started, 10 executable missing, 99 Start returned null, 9999
@@ -537,9 +537,9 @@ namespace Elysium.SolrevioLite.Model.Dfms
                     UseShellExecute = false
                 };
 
-                if (envrionmentVariables != null && envrionmentVariables.Count > 0)
+                if (environmentVariables != null && environmentVariables.Count > 0)
                 {
-                    foreach (var kv in envrionmentVariables)
+                    foreach (var kv in environmentVariables)
                     {
                         // These are applied before the server variables are removed below, so
                         // extra variables cannot reintroduce ELY_SEC_SERVER or ELY_SEC_PORT.
@@ -575,7 +575,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
             return retStatus;
         }
 
-        public void CreateRunInspectorCommand(string farPath, string epcAppName, string serverName, string addtionalArgs, out string arguments, out Dictionary<string, string> environments)
+        public void CreateRunInspectorCommand(string farPath, string epcAppName, string serverName, string additionalArgs, out string arguments, out Dictionary<string, string> environments)
         {
             arguments = null;
             environments = null;
@@ -592,14 +592,14 @@ namespace Elysium.SolrevioLite.Model.Dfms
                 command.Append($" --server \"{serverName}\"");
             }
 
-            if (!string.IsNullOrEmpty(addtionalArgs))
+            if (!string.IsNullOrEmpty(additionalArgs))
             {
-            	var argumentsParser = new AdditionalArgumentsParser(addtionalArgs);
+            	var argumentsParser = new AdditionalArgumentsParser(additionalArgs);
             	if (!argumentsParser.IsParsable())
             	{
             		// Text that cannot be parsed as JSON is forwarded to the inspector as raw
             		// command-line text.
-            		command.Append($" {addtionalArgs}");
+            		command.Append($" {additionalArgs}");
             	}
             	else
             	{
@@ -609,7 +609,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
 
             		// When run by SOLIDEDGE add-in on 2023/Dec, environment variable is not passed if use ProcessStartInfo.Arguments.
             		// Pass ProcessStartInfo.EnvironmentVariables instead
-            		environments = argumentsParser.GetEnvrionmentVariablesForInspector();
+            		environments = argumentsParser.GetEnvironmentVariablesForInspector();
             	}
             }
 
