@@ -211,18 +211,18 @@ namespace Elysium.SolrevioLite.Model.Vps
                     if (exitCode != 0)
                     {
                         // 異常エラー時はメッセージを出して処理を止める
-                        string str = string.Format(Properties.Resources.Creo2VpsPreExeFailed, exitCode);
+                        string message = string.Format(Properties.Resources.Creo2VpsPreExeFailed, exitCode);
 
                         // A negative exit code is a hard failure and is shown to the user. A
                         // positive code, such as 99, is a warning and the result is still applied.
                         if (exitCode < 0)
                         {
-                            _logger.Error(str);
-                            MessageBox.Show(str);
+                            _logger.Error(message);
+                            MessageBox.Show(message);
                         }
                         else
                         {
-                            _logger.Warn(str);
+                            _logger.Warn(message);
                         }
                     }
                 }
@@ -298,7 +298,7 @@ namespace Elysium.SolrevioLite.Model.Vps
         }
 
         // 指定されたパスのファイルが存在するかをチェック
-        private bool CheckFileExsitence(string path)
+        private bool CheckFileExistence(string path)
         {
             if (!File.Exists(path))
             {
@@ -325,7 +325,7 @@ namespace Elysium.SolrevioLite.Model.Vps
         private int RunExeCommon(string exePath, string arguments)
         {
             // 実行ファイルの存在チェック
-            if (!CheckFileExsitence(Creo2VpsPreExepath))
+            if (!CheckFileExistence(Creo2VpsPreExepath))
             {
                 return -1;
             }
