@@ -1380,7 +1380,7 @@ namespace Elysium.SolrevioLite
             if(preference.SolrevioConfiguration.GuessCadIdByServiceId(serviceId) != "195")
             {
                 var translationConfig = TranslationConfiguration.Load(false);
-                viewModel.OutputDirectory = translationConfig.ImportDestinationDirectoryHistroy.GetLast() ?? viewModel.InputFileAndFileTypeViewModel.Directory;
+                viewModel.OutputDirectory = translationConfig.ImportDestinationDirectoryHistory.GetLast() ?? viewModel.InputFileAndFileTypeViewModel.Directory;
 
                 CommonOpenFileDialog dialog = new CommonOpenFileDialog
                 {
@@ -1449,7 +1449,7 @@ namespace Elysium.SolrevioLite
                     // The configuration is read again right before the history entry is added and
                     // saved, so what gets saved matches the file as it is now.
                     translationConfig = TranslationConfiguration.Load(false);
-                    translationConfig.ImportDestinationDirectoryHistroy.Add(viewModel.OutputDirectory);
+                    translationConfig.ImportDestinationDirectoryHistory.Add(viewModel.OutputDirectory);
                     translationConfig.Save(false);
                     viewModel.OkCommandViewModel.Command.Execute(null);
                 }
@@ -1658,7 +1658,7 @@ namespace Elysium.SolrevioLite
 
                 var inputFileViewModel = vm.InputFileAndFileTypeViewModel;
                 var translationConfig = Model.TranslationConfiguration.Load(false);
-                vm.OutputDirectory = translationConfig.ImportDestinationDirectoryHistroy.GetLast() ?? vm.InputFileAndFileTypeViewModel.Directory;
+                vm.OutputDirectory = translationConfig.ImportDestinationDirectoryHistory.GetLast() ?? vm.InputFileAndFileTypeViewModel.Directory;
 
                 CommonOpenFileDialog dialog = new CommonOpenFileDialog
                 {

@@ -32,12 +32,12 @@ namespace SolrevioLite.Tests
         public void SavedHistoriesAndChoicesLoadBack()
         {
             var configuration = TranslationConfiguration.Load(false);
-            Assert.Null(configuration.ImportDirectoryHistroy.GetLast());
-            configuration.ImportDirectoryHistroy.Add(@"C:\in\a");
-            configuration.ImportDirectoryHistroy.Add(@"C:\in\b");
-            configuration.ImportDirectoryHistroy.Add(@"C:\IN\A");
-            configuration.ExportDirectoryHistroy.Add(@"C:\out");
-            configuration.ImportDestinationDirectoryHistroy.Add(@"C:\imported");
+            Assert.Null(configuration.ImportDirectoryHistory.GetLast());
+            configuration.ImportDirectoryHistory.Add(@"C:\in\a");
+            configuration.ImportDirectoryHistory.Add(@"C:\in\b");
+            configuration.ImportDirectoryHistory.Add(@"C:\IN\A");
+            configuration.ExportDirectoryHistory.Add(@"C:\out");
+            configuration.ImportDestinationDirectoryHistory.Add(@"C:\imported");
             configuration.PreviousExportCadId = "7";
             configuration.PreviousExportCadIdToElVersion["7"] = "2020";
             configuration.PreviousSolrevioParameters.Add(new SolrevioParameterData("7", "8", "WRITER", "READER"));
@@ -45,9 +45,9 @@ namespace SolrevioLite.Tests
 
             var loaded = TranslationConfiguration.Load(false);
 
-            Assert.Equal(@"C:\IN\A", loaded.ImportDirectoryHistroy.GetLast());
-            Assert.Equal(@"C:\out", loaded.ExportDirectoryHistroy.GetLast());
-            Assert.Equal(@"C:\imported", loaded.ImportDestinationDirectoryHistroy.GetLast());
+            Assert.Equal(@"C:\IN\A", loaded.ImportDirectoryHistory.GetLast());
+            Assert.Equal(@"C:\out", loaded.ExportDirectoryHistory.GetLast());
+            Assert.Equal(@"C:\imported", loaded.ImportDestinationDirectoryHistory.GetLast());
             Assert.Equal("7", loaded.PreviousExportCadId);
             Assert.Equal("2020", loaded.PreviousExportCadIdToElVersion["7"]);
             var parameters = Assert.Single(loaded.PreviousSolrevioParameters);

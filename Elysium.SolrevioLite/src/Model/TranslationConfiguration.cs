@@ -33,9 +33,9 @@ namespace Elysium.SolrevioLite.Model
             data.PreviousImportCadIdToElVersion = data.PreviousImportCadIdToElVersion ?? new Dictionary<string, string>();
             data.PreviousSolrevioParameters = data.PreviousSolrevioParameters ?? new List<SolrevioParameterData>();
             _data = data;
-            ExportDirectoryHistroy = new DirectoryHistory(data.ExportDirectoryHistory);
-            ImportDirectoryHistroy = new DirectoryHistory(data.ImportDirectoryHistory);
-            ImportDestinationDirectoryHistroy = new DirectoryHistory(data.ImportDestinationDirectoryHistory);
+            ExportDirectoryHistory = new DirectoryHistory(data.ExportDirectoryHistory);
+            ImportDirectoryHistory = new DirectoryHistory(data.ImportDirectoryHistory);
+            ImportDestinationDirectoryHistory = new DirectoryHistory(data.ImportDestinationDirectoryHistory);
         }
 
         private static string DirectoryPath
@@ -43,9 +43,9 @@ namespace Elysium.SolrevioLite.Model
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Elysium", "SolrevioLite"); }
         }
 
-        public DirectoryHistory ExportDirectoryHistroy { get; }
-        public DirectoryHistory ImportDirectoryHistroy { get; }
-        public DirectoryHistory ImportDestinationDirectoryHistroy { get; }
+        public DirectoryHistory ExportDirectoryHistory { get; }
+        public DirectoryHistory ImportDirectoryHistory { get; }
+        public DirectoryHistory ImportDestinationDirectoryHistory { get; }
 
         public string PreviousExportCadId { get => _data.PreviousExportCadId; set => _data.PreviousExportCadId = value; }
         public string PreviousImportCadId { get => _data.PreviousImportCadId; set => _data.PreviousImportCadId = value; }

@@ -96,7 +96,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 null, true,
                 translationConfiguration,
                 preference.ApplicationConfiguration.SkipInstallCheckCadIdList)
-            { Directory = translationConfiguration.ImportDirectoryHistroy.GetLast() ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) };
+            { Directory = translationConfiguration.ImportDirectoryHistory.GetLast() ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) };
             if (!string.IsNullOrEmpty(displayName))
             {
                 _displayName = displayName;
@@ -307,7 +307,7 @@ namespace Elysium.SolrevioLite.ViewModel
                             // starts from the saved configuration.
                             TranslationConfiguration.RemoveTempFile();
                             TranslationConfiguration translationConfiguration = TranslationConfiguration.Load(true);
-                            translationConfiguration.ImportDirectoryHistroy.Add(InputFileAndFileTypeViewModel.Directory);
+                            translationConfiguration.ImportDirectoryHistory.Add(InputFileAndFileTypeViewModel.Directory);
                             String toCadId = InputFileAndFileTypeViewModel.SelectedFileType.CadId;
                             translationConfiguration.PreviousImportCadId = toCadId;
                             if (InputFileAndFileTypeViewModel.SelectedConfigurationCad != null)

@@ -238,7 +238,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 localProfileTranslationConfiguration,
                 _preference.ApplicationConfiguration.SkipInstallCheckCadIdList)
             {
-                Directory = localProfileTranslationConfiguration.ExportDirectoryHistroy.GetLast() ?? (!string.IsNullOrEmpty(inputFilePath) ? Path.GetDirectoryName(inputFilePath) : "")
+                Directory = localProfileTranslationConfiguration.ExportDirectoryHistory.GetLast() ?? (!string.IsNullOrEmpty(inputFilePath) ? Path.GetDirectoryName(inputFilePath) : "")
             };
 
             OutputFileAndFileTypeViewModel.SetOutputFileNameFromInputFile(inputFilePath, inputFileTypeList.Find(item => item.CadId == writerCadId));
@@ -646,7 +646,7 @@ namespace Elysium.SolrevioLite.ViewModel
                             // starts from the saved profile and not from stale temp edits.
                             TranslationConfiguration.RemoveTempFile();
                             var tempTranslationConfiguration = TranslationConfiguration.Load(true);
-                            tempTranslationConfiguration.ExportDirectoryHistroy.Add(OutputFileAndFileTypeViewModel.Directory);
+                            tempTranslationConfiguration.ExportDirectoryHistory.Add(OutputFileAndFileTypeViewModel.Directory);
                             var cadId = OutputFileAndFileTypeViewModel.SelectedFileType.CadId;
                             tempTranslationConfiguration.PreviousExportCadId = cadId;
                             // This takes the first extension of the selected type; a type with an
