@@ -531,7 +531,6 @@ namespace Elysium.SolrevioLite.Model
         public Preference(Preference preference, string solrevioModuleDirectory = null, int user = -1, ApplicationConfiguration applicationConfiguration = null)
         {
             _logger = LogManager.GetLogger(typeof(Preference));
-            var asm = Assembly.GetExecutingAssembly();
             // Product Configuration
             if (applicationConfiguration != null)
             {
