@@ -62,7 +62,7 @@ namespace Elysium.SolrevioProc
                             exitcode = Execute(new LaunchCadCommand(), option);
                             break;
                         case "LaunchApplication":
-                            exitcode = Execute(new LaunchApplciationCommand(), option);
+                            exitcode = Execute(new LaunchApplicationCommand(), option);
                             break;
                         case "BatchConvert":
                             exitcode = Execute(new BatchConvertCommand(), option);

@@ -102,10 +102,9 @@ namespace SolrevioProc.Tests
         public void EveryCommandAppNamesHasItsCommandClass()
         {
             // App's switch lives in OnStartup beside WPF's MessageBox; the classes it picks are named after the
-            // commands, but for these two.
+            // commands, but for this one.
             var classOf = new Dictionary<string, string>
             {
-                { SolrevioProcOption.CommandType.LaunchApplication, "LaunchApplciationCommand" },
                 { SolrevioProcOption.CommandType.PreferenceSU, "PreferenceCommand" },
             };
             foreach (var field in typeof(SolrevioProcOption.CommandType).GetFields())

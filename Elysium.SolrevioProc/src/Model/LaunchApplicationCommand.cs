@@ -3,7 +3,7 @@ using Elysium.SolrevioLite.Model;
 
 namespace Elysium.SolrevioProc.Model
 {
-    internal class LaunchApplciationCommand : SolrevioProcCommand
+    internal class LaunchApplicationCommand : SolrevioProcCommand
     {
 
         public override void Execute(object parameter)
