@@ -69,15 +69,15 @@ namespace Elysium.JobScheduler
             /// releasing it is acquired all the same (AbandonedMutexException); any other wait that
             /// throws is swallowed and counts as not acquired.
             /// </summary>
-            public Result GetMutex(int millisecconds = 0)
+            public Result GetMutex(int milliseconds = 0)
             {
                 var ret = new Result() { SucceedToGetGlobalMutex = false, SucceedToGetUserMutex = false };
 
-                try { ret.SucceedToGetGlobalMutex = _globalMutex.WaitOne(millisecconds, false); }
+                try { ret.SucceedToGetGlobalMutex = _globalMutex.WaitOne(milliseconds, false); }
                 catch (AbandonedMutexException) { ret.SucceedToGetGlobalMutex = true; }
                 catch { }
 
-                try { ret.SucceedToGetUserMutex = _userMutex.WaitOne(millisecconds, false); }
+                try { ret.SucceedToGetUserMutex = _userMutex.WaitOne(milliseconds, false); }
                 catch (AbandonedMutexException) { ret.SucceedToGetUserMutex = true; }
                 catch { }
 
@@ -234,12 +234,12 @@ namespace Elysium.JobScheduler
                     var serverConnectTimeout = 60;
                     // An unset or non-numeric value keeps the default of 60, and for the force
                     // timeout the default of 5.
-                    if (int.TryParse(Environment.GetEnvironmentVariable("ELY_EXESVC_CONNECT_TIMEOUT"), out var timeout1))
-                        serverConnectTimeout = timeout1;
+                    if (int.TryParse(Environment.GetEnvironmentVariable("ELY_EXESVC_CONNECT_TIMEOUT"), out var connectTimeout))
+                        serverConnectTimeout = connectTimeout;
 
                     var forceTimeout = 5;
-                    if (int.TryParse(Environment.GetEnvironmentVariable("ELY_EXESVC_FORCE_TIMEOUT"), out var timeout2))
-                        forceTimeout = timeout2;
+                    if (int.TryParse(Environment.GetEnvironmentVariable("ELY_EXESVC_FORCE_TIMEOUT"), out var forceTimeoutValue))
+                        forceTimeout = forceTimeoutValue;
                     //...取得してエクゼキューターに割り当てる
                     ExecutorServiceFactory.Instance.Initialize(
                         serviceName,

@@ -795,7 +795,7 @@ namespace Elysium.JobScheduler.ViewModel {
                     var sessionId = Path.GetFileName(workingDirectory).ToLower();
                     if (int.TryParse(processIdString, out int processId)) {
                         string progressInfoPath = Path.Combine(workingDirectory, "progress.json");
-                        string onMemeryWriterErrorPath = Path.Combine(workingDirectory, "restart_cad_to_cad_input.json");
+                        string onMemoryWriterErrorPath = Path.Combine(workingDirectory, "restart_cad_to_cad_input.json");
                         var cadProcess = System.Diagnostics.Process.GetProcessById(processId);
                         // Holds the queue slot while the CAD process is alive. It exits when the
                         // matching session's view model has finished, when
@@ -807,7 +807,7 @@ namespace Elysium.JobScheduler.ViewModel {
                             // compared case-insensitively. The list is read on the UI thread, which
                             // adds to it.
                             translationViewModel = Application.Current.Dispatcher.Invoke(() => this.TranslationListViewModel.TranslationList.FirstOrDefault(viewModel => Path.GetFileName(viewModel.WorkingDirectory).ToLower() == sessionId));
-                            if ((translationViewModel != null && translationViewModel.IsFinished) || File.Exists(onMemeryWriterErrorPath)) {
+                            if ((translationViewModel != null && translationViewModel.IsFinished) || File.Exists(onMemoryWriterErrorPath)) {
                                 break;
                             }
                             if (File.Exists(progressInfoPath)) {
