@@ -48,9 +48,9 @@ namespace Elysium.JobScheduler.View
             }
 
             var connector = new NgxConnector();
-            var i = connector.GetIcon();
+            var icon = connector.GetIcon();
             Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
-                i.Handle,
+                icon.Handle,
                 System.Windows.Int32Rect.Empty,
                 System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
 
@@ -58,7 +58,7 @@ namespace Elysium.JobScheduler.View
             _notifyIcon = new NotifyIcon
             {
                 Visible = true,
-                Icon = i
+                Icon = icon
             };
 
             ContentRendered += (s, e) =>
@@ -127,12 +127,12 @@ namespace Elysium.JobScheduler.View
             // queued commands already reach them.
             _viewModel.StartTrackingIpcQueue();
             _notifyIcon.ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip();
-            var toolStripItem1 = new ToolStripMenuItem(Elysium.ApplicationBase.Properties.Resources.Show);
-            toolStripItem1.Click += (s, e) => ShowAndActivate();
-            _notifyIcon.ContextMenuStrip.Items.Add(toolStripItem1);
-            var toolStripItem2 = new ToolStripMenuItem(Elysium.ApplicationBase.Properties.Resources.Exit);
-            toolStripItem2.Click += (s, e) => _viewModel.ExitCommandViewModel.Command.Execute(null);
-            _notifyIcon.ContextMenuStrip.Items.Add(toolStripItem2);
+            var showMenuItem = new ToolStripMenuItem(Elysium.ApplicationBase.Properties.Resources.Show);
+            showMenuItem.Click += (s, e) => ShowAndActivate();
+            _notifyIcon.ContextMenuStrip.Items.Add(showMenuItem);
+            var exitMenuItem = new ToolStripMenuItem(Elysium.ApplicationBase.Properties.Resources.Exit);
+            exitMenuItem.Click += (s, e) => _viewModel.ExitCommandViewModel.Command.Execute(null);
+            _notifyIcon.ContextMenuStrip.Items.Add(exitMenuItem);
             _notifyIcon.DoubleClick += (s, e) => ShowAndActivate();
             // The balloon click selects the job recorded by JobCompleteAction. The reference is
             // cleared when the balloon closes.
