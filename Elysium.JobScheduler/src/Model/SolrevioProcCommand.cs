@@ -133,9 +133,7 @@ namespace Elysium.JobScheduler.Model
         {
             var connector = new NgxConnector();
 
-            var result = connector.Cancel(ConvertToSolrevioProcOption(option));
-
-            return result;
+            return connector.Cancel(ConvertToSolrevioProcOption(option));
         }
 
         /// <summary>
@@ -147,9 +145,7 @@ namespace Elysium.JobScheduler.Model
         {
             var connector = new NgxConnector();
 
-            var result = connector.ExecuteRunScenarioCommand(ConvertToSolrevioProcOption(option), option.Identification);
-
-            return result;
+            return connector.ExecuteRunScenarioCommand(ConvertToSolrevioProcOption(option), option.Identification);
         }
 
         /// <summary>

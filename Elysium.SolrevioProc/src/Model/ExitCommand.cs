@@ -8,9 +8,7 @@ namespace Elysium.SolrevioProc.Model
 
         public override void Execute(object parameter)
         {
-            string jobSchedulerExePath = Preference.JobSchedulerExePath;
-
-            JobScheduler jobScheduler = new JobScheduler(jobSchedulerExePath);
+            JobScheduler jobScheduler = new JobScheduler(Preference.JobSchedulerExePath);
 
             // Sends Exit with no parameters and waits, unlike TerminateServiceCommand, which
             // passes a ParentProcessId and does not wait.

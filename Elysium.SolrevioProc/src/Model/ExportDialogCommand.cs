@@ -11,11 +11,9 @@ namespace Elysium.SolrevioProc.Model
             NgxConnector ngxConnector = new NgxConnector();
 
             // The connector's return value becomes the process exit code unchanged.
-            int ret = ngxConnector.ExportDialog(Option.InputFilePath, Option.CadId,
+            exitcode = ngxConnector.ExportDialog(Option.InputFilePath, Option.CadId,
             Option.ComponentModule, Option.TargetPath, Option.OutputFilePath, Option.FileTypeIndex,
             Option.InitialDirPath, null);
-
-            exitcode = ret;
         }
 
     }
