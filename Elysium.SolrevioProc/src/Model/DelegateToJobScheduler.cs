@@ -8,7 +8,7 @@ namespace Elysium.SolrevioProc.Model
 {
     /// <summary>
     /// Hands a command to the scheduler of the parent process, which runs it with its own
-    /// connector (/Command:SolrevioProcCommand, 011/Model/SolrevioProcCommand.cs).
+    /// connector (/Command:SolrevioProcCommand, Elysium.JobScheduler/src/Model/SolrevioProcCommand.cs).
     /// </summary>
     internal static class DelegateToJobScheduler
     {
