@@ -576,8 +576,8 @@ namespace Elysium.JobScheduler.ViewModel {
                                         int componentNum;
                                         var progressInfoListPath = Path.Combine(Path.GetDirectoryName(progressInfoPath), "progress_info_list.json");
                                         if (File.Exists(progressInfoListPath)) {
-                                            var json2 = ReadTextFileWithoutLock(progressInfoListPath);
-                                            var progressInfoList = JsonConvert.DeserializeObject<ProgressInfoList>(json2);
+                                            var listJson = ReadTextFileWithoutLock(progressInfoListPath);
+                                            var progressInfoList = JsonConvert.DeserializeObject<ProgressInfoList>(listJson);
                                             componentNum = progressInfoList.List.Count;
                                             progressInfoList.List.ForEach(progressEach => {
                                                 if (progressEach.ServiceId.Equals(progressInfo.ServiceId)) {
