@@ -2334,7 +2334,7 @@ namespace Elysium.SolrevioLite
 
         public bool ShowPreferenceCadConfiguration(Preference preference, string selectedCadId = null)
         {
-            return preference.ShowDialog(selectedCadId, (int)Preference.TabIndex.Cad);
+            return preference.ShowDialog(selectedCadId, (int)PreferenceSUDataManager.UserType.LocalAppData);
         }
 
         private static string GetFullPathWithoutException(string filePath)
