@@ -1,6 +1,6 @@
 // Stand-in for the CAD translation kernel: the translation component elybatch.exe that every
 // service of the definition pack names (Adapter\Batch\elybatch.exe in the module folder). It opens
-// no CAD data. CadToCadTranslation and ScriptExecution (003) start it as
+// no CAD data. CadToCadTranslation and ScriptExecution (SolrevioLite) start it as
 //   elybatch.exe -s<service id> -i"<input file>" -o"<output file>" -p"<parameter file>" -c"<ConfigSetting.xml>" -l"<log folder>"
 // It reads the input file and the parameter file, writes the output file (a header naming the
 // service, its type from ConfigSetting.xml, the input and the parameters, then the input's

@@ -19,7 +19,7 @@ namespace JobScheduler.Tests
     /// <summary>
     /// The test process serves the queue as the first JobScheduler does (App_OnStartup). A small program built
     /// here stands in for a later launch of JobScheduler.exe: it loads JobScheduler.exe's assembly and forwards
-    /// its arguments through IpcRemoteObject, as App_OnStartup does. 003's JobScheduler starts it as the senders
+    /// its arguments through IpcRemoteObject, as App_OnStartup does. SolrevioLite's JobScheduler starts it as the senders
     /// of each command do. Mono accepts IPC channels only without security, so both ends register theirs with
     /// ensureSecurity false here (the program itself asks for true, which Windows accepts).
     /// </summary>
