@@ -1839,7 +1839,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 using (StreamReader sr = new StreamReader(path))
                 {
                     Dictionary<string, string> d = null;
-                    string paramName = null;
+                    string sectionName = null;
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
@@ -1853,27 +1853,27 @@ namespace Elysium.SolrevioLite.ViewModel
                         // a header first and then as a key/value pair.
                         if (2 < line.Length)
                         {
-                            int index0 = line.IndexOf("[");
-                            int index1 = line.IndexOf("]");
-                            if (index0 == 0 && index1 == line.Length - 1)
+                            int openBracketIndex = line.IndexOf("[");
+                            int closeBracketIndex = line.IndexOf("]");
+                            if (openBracketIndex == 0 && closeBracketIndex == line.Length - 1)
                             {
-                                paramName = line.Substring(1, line.Length - 2);
+                                sectionName = line.Substring(1, line.Length - 2);
                                 // If a section name appears twice, its keys are merged into the
                                 // one dictionary, and a later value for the same key overwrites
                                 // the earlier one.
-                                if (!dict.ContainsKey(paramName))
+                                if (!dict.ContainsKey(sectionName))
                                 {
                                     d = new Dictionary<string, string>();
-                                    dict.Add(paramName, d);
+                                    dict.Add(sectionName, d);
                                 }
-                                d = dict[paramName];
+                                d = dict[sectionName];
                             }
                         }
 
                         int index = line.IndexOf("=");
                         // Key/value lines that come before any "[section]" header are ignored,
-                        // because paramName is still null.
-                        if (0 < index && paramName != null)
+                        // because sectionName is still null.
+                        if (0 < index && sectionName != null)
                         {
                             var key = line.Substring(0, index);
                             // Everything after the first '=' is the value, so "A=B=C" stores key
