@@ -1138,7 +1138,7 @@ namespace Elysium.SolrevioLite.ViewModel
             LoadApplicationConfiguration();
 
             Dictionary<string, BasicCategoryViewModel> basicKeyToBasicCategoryViewModelMap = new Dictionary<string, BasicCategoryViewModel>();
-            Dictionary<string, BasicCategoryViewModel> basicKeyToBasicCategoryILabelViewModelMap = new Dictionary<string, BasicCategoryViewModel>();
+            Dictionary<string, BasicCategoryViewModel> basicKeyToDirectCategoryViewModelMap = new Dictionary<string, BasicCategoryViewModel>();
             Dictionary<string, BasicOptionViewModel> basicKeyToBasicOptionViewModelMap = new Dictionary<string, BasicOptionViewModel>();
 
             // build view models based on basic option category
@@ -1146,20 +1146,20 @@ namespace Elysium.SolrevioLite.ViewModel
             {
                 BasicCategoryViewModel basicCategoryVm = new BasicCategoryViewModel();
                 basicCategoryVm.Name = basicOptionCategory.Label;
-                basicKeyToBasicCategoryILabelViewModelMap.Add(basicOptionCategory.Key, basicCategoryVm);
+                basicKeyToDirectCategoryViewModelMap.Add(basicOptionCategory.Key, basicCategoryVm);
 
                 foreach (var child in basicOptionCategory.BasicCategoryList)
                 {
-                    BasicCategoryViewModel child1VM = new BasicCategoryViewModel();
-                    child1VM.Name = child.Label;
-                    basicKeyToBasicCategoryILabelViewModelMap.Add(child.Key, child1VM);
-                    basicCategoryVm.ChildCategoryVMs.Add(child1VM);
+                    BasicCategoryViewModel childCategoryVm = new BasicCategoryViewModel();
+                    childCategoryVm.Name = child.Label;
+                    basicKeyToDirectCategoryViewModelMap.Add(child.Key, childCategoryVm);
+                    basicCategoryVm.ChildCategoryVMs.Add(childCategoryVm);
 
                     if (child.BasicOptionRefs != null)
                     {
                         foreach (var optionRef in child.BasicOptionRefs.BasicOptionRefList)
                         {
-                            basicKeyToBasicCategoryViewModelMap[optionRef.Key] = child1VM;
+                            basicKeyToBasicCategoryViewModelMap[optionRef.Key] = childCategoryVm;
                         }
                     }
                 }
@@ -1202,9 +1202,9 @@ namespace Elysium.SolrevioLite.ViewModel
                         parentCategoryVm = basicKeyToBasicCategoryViewModelMap[option.Key];
                     }
 
-                    if (basicKeyToBasicCategoryILabelViewModelMap.ContainsKey(option.Key))
+                    if (basicKeyToDirectCategoryViewModelMap.ContainsKey(option.Key))
                     {
-                        directCategoryVm = basicKeyToBasicCategoryILabelViewModelMap[option.Key];
+                        directCategoryVm = basicKeyToDirectCategoryViewModelMap[option.Key];
                     }
 
                     if (optionW != null)
