@@ -501,8 +501,7 @@ namespace Elysium.SolrevioLite.ViewModel
                     TargetCad.Id == "194" || TargetCad.Id == "175" ||
                     SourceCad.Id == "169" || TargetCad.Id == "169")
                 {
-                    var advancedParameter = sender as AdvancedOptionViewModel;
-                    UpdateAdvancedListEnabledFlag(advancedParameter);
+                    UpdateAdvancedListEnabledFlag(sender as AdvancedOptionViewModel);
                 }
             }
             else if (e.PropertyName == "SourceCad" || e.PropertyName == "TargetCad"
@@ -2121,12 +2120,12 @@ namespace Elysium.SolrevioLite.ViewModel
                 return elem.Key.Item1 == writerCadId;
             });
             List<AdvancedOptionViewModel> parameterList = new List<AdvancedOptionViewModel>();
-            foreach (var paramName in elems)
+            foreach (var entry in elems)
             {
                 // The first importer list is taken, which is the main importer unless
                 // DisplayReaderCadOnLeft has put the exporter list in front of it.
                 var importerOptionList = AdvancedOptionListCollection.FirstOrDefault(item => item.Steps == Steps.CAD2ENF);
-                var param = importerOptionList?.AdvancedOptions?.FirstOrDefault(item => item.ParameterID == paramName.Value);
+                var param = importerOptionList?.AdvancedOptions?.FirstOrDefault(item => item.ParameterID == entry.Value);
                 if (param != null)
                 {
                     // If the user has already set any of the matching switches, the method stops
@@ -2136,7 +2135,7 @@ namespace Elysium.SolrevioLite.ViewModel
                         // Do not automatically change it to "enabled"
                         return;
                     }
-                    if (internalCadIdList?.Contains(paramName.Key.Item2) == true)
+                    if (internalCadIdList?.Contains(entry.Key.Item2) == true)
                     {
                         parameterList.Add(param);
                     }
