@@ -98,12 +98,12 @@ namespace Elysium.SolrevioLite.View
             this.BasicGrid.Children.Clear();
 
             var optionViewModel = OptionViewModel;
-            CadListItem fromConfigurationCad = optionViewModel.SourceCad;
-            CadListItem toConfigurationCad = optionViewModel.TargetCad;
+            CadListItem sourceCad = optionViewModel.SourceCad;
+            CadListItem targetCad = optionViewModel.TargetCad;
 
             // Without both CADs there is nothing to show. The grid stays empty, because it was
             // cleared above before this check.
-            if (fromConfigurationCad == null || toConfigurationCad == null)
+            if (sourceCad == null || targetCad == null)
             {
                 return;
             }
@@ -667,11 +667,11 @@ namespace Elysium.SolrevioLite.View
             }
 
             // 一行目
-            StackPanel tmpStackPanel = new StackPanel()
+            StackPanel titleStackPanel = new StackPanel()
             {
                 Orientation = Orientation.Horizontal
             };
-            var tmpStackPanelUnderAbove = new StackPanel()
+            var legendStackPanel = new StackPanel()
             {
                 Orientation = Orientation.Horizontal
             };
@@ -687,21 +687,21 @@ namespace Elysium.SolrevioLite.View
             };
 
             // 見出しは固定
-            var panelTitle1 = new Label()
+            var sourceCadTitle = new Label()
             {
                 Content = OptionViewModel.SourceCad.Name,
                 FontWeight = FontWeights.ExtraBold,
                 FontStyle = FontStyles.Italic,
                 FontSize = 24
             };
-            var panelTitle2 = new Label()
+            var arrowTitle = new Label()
             {
                 Content = " -> ",
                 FontWeight = FontWeights.ExtraBold,
                 FontStyle = FontStyles.Italic,
                 FontSize = 24
             };
-            var panelTitle3 = new Label()
+            var targetCadTitle = new Label()
             {
                 Content = OptionViewModel.TargetCad.Name,
                 FontWeight = FontWeights.ExtraBold,
@@ -709,10 +709,10 @@ namespace Elysium.SolrevioLite.View
                 FontSize = 24
             };
 
-            tmpStackPanel.Children.Add(panelTitle1);
-            tmpStackPanel.Children.Add(panelTitle2);
-            tmpStackPanel.Children.Add(panelTitle3);
-            stackPanel.Children.Add(tmpStackPanel);
+            titleStackPanel.Children.Add(sourceCadTitle);
+            titleStackPanel.Children.Add(arrowTitle);
+            titleStackPanel.Children.Add(targetCadTitle);
+            stackPanel.Children.Add(titleStackPanel);
 
             // カテゴリ別の色付きボールの使い方の説明（横の並び）
             for (long index = 0; index < 4; index++)
@@ -728,10 +728,10 @@ namespace Elysium.SolrevioLite.View
                 {
                     Content = labels[index],
                 };
-                tmpStackPanelUnderAbove.Children.Add(tmpEllipse);
-                tmpStackPanelUnderAbove.Children.Add(panelItem);
+                legendStackPanel.Children.Add(tmpEllipse);
+                legendStackPanel.Children.Add(panelItem);
             }
-            stackPanel.Children.Add(tmpStackPanelUnderAbove);
+            stackPanel.Children.Add(legendStackPanel);
             return stackPanel;
         }
 
