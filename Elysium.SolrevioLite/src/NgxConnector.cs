@@ -372,8 +372,8 @@ namespace Elysium.SolrevioLite
                     // select standalone adaptor to convert
                     foreach (var checkCadId in installedAndRelatedCadIdList)
                     {
-                        var cadConfiguration = preference.FindCadConfigurationListByCadId(checkCadId);
-                        if (cadConfiguration is { UseStandaloneAdapter: true })
+                        var cadConfigurationList = preference.FindCadConfigurationListByCadId(checkCadId);
+                        if (cadConfigurationList is { UseStandaloneAdapter: true })
                         {
                             var standaloneCadId = preference.SolrevioConfiguration.FindStandaloneCadId(checkCadId);
                             if (installedAndRelatedCadIdList.Contains(standaloneCadId))
@@ -1813,8 +1813,8 @@ namespace Elysium.SolrevioLite
                                     // select standalone adaptor to convert
                                     foreach (var checkCadId in installedAndRelated)
                                     {
-                                        var cadConfiguration = preference.FindCadConfigurationListByCadId(checkCadId);
-                                        if (cadConfiguration is { UseStandaloneAdapter: true })
+                                        var cadConfigurationList = preference.FindCadConfigurationListByCadId(checkCadId);
+                                        if (cadConfigurationList is { UseStandaloneAdapter: true })
                                         {
                                             var standaloneCadId = preference.SolrevioConfiguration.FindStandaloneCadId(checkCadId);
                                             if (installedAndRelated.Contains(standaloneCadId))
