@@ -1486,9 +1486,9 @@ namespace Elysium.SolrevioLite
         public bool RunScenario(string mcxFilePath, string systemNameWithVersion, string additionalArgument, string processName, string processId)
         {
             var mcxDocument = LoadMcx(mcxFilePath);
-            var option = SourceSystemName.ParseSystemNameAndVersion(systemNameWithVersion);
-            var cadId = CadId.SystemNameToCadId(option);
-            var version = option.ElVersion;
+            var systemName = SourceSystemName.ParseSystemNameAndVersion(systemNameWithVersion);
+            var cadId = CadId.SystemNameToCadId(systemName);
+            var version = systemName.ElVersion;
 
             var topFilePath = GetTopFilePath(mcxDocument.TopComponentFilePath, cadId, mcxDocument.TopComponent.ComponentName);
             var additionalParam = new Dictionary<string, string>();
