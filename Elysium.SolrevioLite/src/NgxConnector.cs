@@ -2200,13 +2200,13 @@ namespace Elysium.SolrevioLite
                             var guessedCadIdList = SolrevioConfiguration.GuessCadIdListByFile(outputFilePath);
                             // Reader services, or controller-side reader services, qualify the
                             // guessed ids. Types in SkipInstallCheckCadIdList count as installed.
-                            var cadIdListWithWriter = guessedCadIdList.Where(id => SolrevioConfiguration.FindReaderServiceByCadId(id) != null || SolrevioConfiguration.FindServiceInControllerSetting(false, id) != null).ToList();
+                            var cadIdListWithReader = guessedCadIdList.Where(id => SolrevioConfiguration.FindReaderServiceByCadId(id) != null || SolrevioConfiguration.FindServiceInControllerSetting(false, id) != null).ToList();
                             var installedFileTypeList = FileType.CreateInputFileTypeList(SolrevioConfiguration).FindAll(fileType =>
                             {
                                 return SolrevioConfiguration.IsReaderAdapterComponentInstalled(preference.SolrevioModuleDirectory, fileType.CadId)
                                     || preference.ApplicationConfiguration.SkipInstallCheckCadIdList.Contains(fileType.CadId);
                             });
-                            var installedAndRelated = cadIdListWithWriter.FindAll(id => installedFileTypeList.Any(fileType => fileType.CadId == id));
+                            var installedAndRelated = cadIdListWithReader.FindAll(id => installedFileTypeList.Any(fileType => fileType.CadId == id));
                             if (cadIds != null)
                             {
                                 foreach (var id in installedAndRelated)
