@@ -2757,8 +2757,8 @@ namespace Elysium.SolrevioLite
                     {
                         using (StreamReader sr = new StreamReader(fileStream))
                         {
-                            string result = sr.ReadToEnd();
-                            transInfo = JsonConvert.DeserializeObject<TranslationInterface>(result);
+                            string jsonText = sr.ReadToEnd();
+                            transInfo = JsonConvert.DeserializeObject<TranslationInterface>(jsonText);
                             if (transInfo == null)
                             {
                                 _logger.Error("invalid file format.");
