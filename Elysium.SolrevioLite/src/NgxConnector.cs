@@ -1739,10 +1739,9 @@ namespace Elysium.SolrevioLite
 
                     if (result == CommonFileDialogResult.Ok)
                     {
-                        var dir = Path.GetDirectoryName(outputJson);
                         // The parameter file sits next to the JSON. Example: "C:\jobs\a.json"
                         // gives "C:\jobs\a.prm".
-                        var outputFilePathForParam = Path.Combine(dir, Path.GetFileNameWithoutExtension(outputJson) + ".prm");
+                        var outputFilePathForParam = Path.Combine(Path.GetDirectoryName(outputJson), Path.GetFileNameWithoutExtension(outputJson) + ".prm");
 
                         string writerCadId = "100";
                         FileType ft = null;
