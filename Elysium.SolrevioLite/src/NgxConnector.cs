@@ -372,8 +372,8 @@ namespace Elysium.SolrevioLite
                     // select standalone adaptor to convert
                     foreach (var checkCadId in installedAndRelatedCadIdList)
                     {
-                        var cadConfiguration = preference.FindCadConfigurationListByCadId(checkCadId);
-                        if (cadConfiguration is { UseStandaloneAdapter: true })
+                        var cadConfigurationList = preference.FindCadConfigurationListByCadId(checkCadId);
+                        if (cadConfigurationList is { UseStandaloneAdapter: true })
                         {
                             var standaloneCadId = preference.SolrevioConfiguration.FindStandaloneCadId(checkCadId);
                             if (installedAndRelatedCadIdList.Contains(standaloneCadId))
@@ -1486,9 +1486,9 @@ namespace Elysium.SolrevioLite
         public bool RunScenario(string mcxFilePath, string systemNameWithVersion, string additionalArgument, string processName, string processId)
         {
             var mcxDocument = LoadMcx(mcxFilePath);
-            var option = SourceSystemName.ParseSystemNameAndVersion(systemNameWithVersion);
-            var cadId = CadId.SystemNameToCadId(option);
-            var version = option.ElVersion;
+            var systemName = SourceSystemName.ParseSystemNameAndVersion(systemNameWithVersion);
+            var cadId = CadId.SystemNameToCadId(systemName);
+            var version = systemName.ElVersion;
 
             var topFilePath = GetTopFilePath(mcxDocument.TopComponentFilePath, cadId, mcxDocument.TopComponent.ComponentName);
             var additionalParam = new Dictionary<string, string>();
@@ -1739,10 +1739,9 @@ namespace Elysium.SolrevioLite
 
                     if (result == CommonFileDialogResult.Ok)
                     {
-                        var dir = Path.GetDirectoryName(outputJson);
                         // The parameter file sits next to the JSON. Example: "C:\jobs\a.json"
                         // gives "C:\jobs\a.prm".
-                        var outputFilePathForParam = Path.Combine(dir, Path.GetFileNameWithoutExtension(outputJson) + ".prm");
+                        var outputFilePathForParam = Path.Combine(Path.GetDirectoryName(outputJson), Path.GetFileNameWithoutExtension(outputJson) + ".prm");
 
                         string writerCadId = "100";
                         FileType ft = null;
@@ -1813,8 +1812,8 @@ namespace Elysium.SolrevioLite
                                     // select standalone adaptor to convert
                                     foreach (var checkCadId in installedAndRelated)
                                     {
-                                        var cadConfiguration = preference.FindCadConfigurationListByCadId(checkCadId);
-                                        if (cadConfiguration is { UseStandaloneAdapter: true })
+                                        var cadConfigurationList = preference.FindCadConfigurationListByCadId(checkCadId);
+                                        if (cadConfigurationList is { UseStandaloneAdapter: true })
                                         {
                                             var standaloneCadId = preference.SolrevioConfiguration.FindStandaloneCadId(checkCadId);
                                             if (installedAndRelated.Contains(standaloneCadId))
@@ -2200,13 +2199,13 @@ namespace Elysium.SolrevioLite
                             var guessedCadIdList = SolrevioConfiguration.GuessCadIdListByFile(outputFilePath);
                             // Reader services, or controller-side reader services, qualify the
                             // guessed ids. Types in SkipInstallCheckCadIdList count as installed.
-                            var cadIdListWithWriter = guessedCadIdList.Where(id => SolrevioConfiguration.FindReaderServiceByCadId(id) != null || SolrevioConfiguration.FindServiceInControllerSetting(false, id) != null).ToList();
+                            var cadIdListWithReader = guessedCadIdList.Where(id => SolrevioConfiguration.FindReaderServiceByCadId(id) != null || SolrevioConfiguration.FindServiceInControllerSetting(false, id) != null).ToList();
                             var installedFileTypeList = FileType.CreateInputFileTypeList(SolrevioConfiguration).FindAll(fileType =>
                             {
                                 return SolrevioConfiguration.IsReaderAdapterComponentInstalled(preference.SolrevioModuleDirectory, fileType.CadId)
                                     || preference.ApplicationConfiguration.SkipInstallCheckCadIdList.Contains(fileType.CadId);
                             });
-                            var installedAndRelated = cadIdListWithWriter.FindAll(id => installedFileTypeList.Any(fileType => fileType.CadId == id));
+                            var installedAndRelated = cadIdListWithReader.FindAll(id => installedFileTypeList.Any(fileType => fileType.CadId == id));
                             if (cadIds != null)
                             {
                                 foreach (var id in installedAndRelated)
@@ -2757,8 +2756,8 @@ namespace Elysium.SolrevioLite
                     {
                         using (StreamReader sr = new StreamReader(fileStream))
                         {
-                            string result = sr.ReadToEnd();
-                            transInfo = JsonConvert.DeserializeObject<TranslationInterface>(result);
+                            string jsonText = sr.ReadToEnd();
+                            transInfo = JsonConvert.DeserializeObject<TranslationInterface>(jsonText);
                             if (transInfo == null)
                             {
                                 _logger.Error("invalid file format.");
