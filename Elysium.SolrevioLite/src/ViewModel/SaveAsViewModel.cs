@@ -348,15 +348,15 @@ namespace Elysium.SolrevioLite.ViewModel
         /// </summary>
         public CadToCadTranslation PrepareCadToCadTranslation()
         {
-            var writerConfigurationCad = new CadConfiguration();
+            var writerCadConfiguration = new CadConfiguration();
 
             var inputConfigurationCad = InputFileAndFileTypeViewModel.SelectedConfigurationCad;
             // 入力CADがインストールされている場合
             if (inputConfigurationCad != null)
             {
-                writerConfigurationCad.CadInstallationDirectory = inputConfigurationCad.CadInstallDir;
-                writerConfigurationCad.CadVersion = inputConfigurationCad.CadVersion;
-                writerConfigurationCad.ElybatchConfig = inputConfigurationCad.GetElybatchConfig("writer");
+                writerCadConfiguration.CadInstallationDirectory = inputConfigurationCad.CadInstallDir;
+                writerCadConfiguration.CadVersion = inputConfigurationCad.CadVersion;
+                writerCadConfiguration.ElybatchConfig = inputConfigurationCad.GetElybatchConfig("writer");
             }
 
             // ここで入力CADの「初期変換プロセス(e.g. SOLREVIO_LDM)」を設定している
@@ -366,7 +366,7 @@ namespace Elysium.SolrevioLite.ViewModel
             // of ENF.
             _cadToCadTranslation.WriterComponent = new SolrevioComponent(inputServiceType, _solrevioConfiguration)
             {
-                CadConfiguration = writerConfigurationCad
+                CadConfiguration = writerCadConfiguration
             };
 
             // 入力CADに「追加の初期変換プロセス(DRAREZA VPSの場合のPrecacheとVpsConfig)」がある場合、「初期変換プロセス」と併せて設定している
@@ -392,15 +392,15 @@ namespace Elysium.SolrevioLite.ViewModel
                 _cadToCadTranslation.OutputFilePath = OutputFileAndFileTypeViewModel.FilePath;
             }
             _cadToCadTranslation.OutputDirectory = OutputFileAndFileTypeViewModel.Directory;
-            var readerConfigurationCad = new CadConfiguration();
+            var readerCadConfiguration = new CadConfiguration();
             var outputConfigurationCad = OutputFileAndFileTypeViewModel.SelectedConfigurationCad;
 
             // 出力CADがインストールされている場合
             if (outputConfigurationCad != null)
             {
-                readerConfigurationCad.CadInstallationDirectory = outputConfigurationCad.CadInstallDir;
-                readerConfigurationCad.CadVersion = outputConfigurationCad.CadVersion;
-                readerConfigurationCad.ElybatchConfig = outputConfigurationCad.GetElybatchConfig("reader");
+                readerCadConfiguration.CadInstallationDirectory = outputConfigurationCad.CadInstallDir;
+                readerCadConfiguration.CadVersion = outputConfigurationCad.CadVersion;
+                readerCadConfiguration.ElybatchConfig = outputConfigurationCad.GetElybatchConfig("reader");
 
                 _cadToCadTranslation.ReaderCadVersion = outputConfigurationCad.CadVersion;
             }
@@ -408,7 +408,7 @@ namespace Elysium.SolrevioLite.ViewModel
             // ここで出力CADの「終了変換プロセス(e.g. LDM_SOLREVIO)」を設定している
             _cadToCadTranslation.ReaderComponent = new SolrevioComponent(outputServiceType, _solrevioConfiguration)
             {
-                CadConfiguration = readerConfigurationCad
+                CadConfiguration = readerCadConfiguration
             };
 
             // 出力CADに「追加の終了変換プロセス」がある場合、「終了変換プロセス」と同様に設定している
@@ -510,14 +510,14 @@ namespace Elysium.SolrevioLite.ViewModel
             // reaches the OK command's catch and the job is not queued.
             if (!_optionViewModel.IsSkipDek)
             {
-                var optimizerConfigurationCad = new CadConfiguration
+                var optimizerCadConfiguration = new CadConfiguration
                 {
                     ElybatchConfig = _preference.FindCadConfigurationListByCadId("dek").ConfigurationList.First().GetElybatchConfig("optimizer")
                 };
                 _cadToCadTranslation.DekComponent = new SolrevioComponent("dek", _solrevioConfiguration)
                 {
                     ParameterSet = _optionViewModel.GetSolrevioParameterSet(OptionViewModel.Steps.DEK, "dek"),
-                    CadConfiguration = optimizerConfigurationCad
+                    CadConfiguration = optimizerCadConfiguration
                 };
             }
 
