@@ -360,17 +360,17 @@ namespace Elysium.SolrevioLite.ViewModel
             }
 
             // ここで入力CADの「初期変換プロセス(e.g. SOLREVIO_LDM)」を設定している
-            var inputServiceType = InputFileAndFileTypeViewModel.FindSelectedServiceId();
+            var inputServiceId = InputFileAndFileTypeViewModel.FindSelectedServiceId();
             // The writer component is the input side: the file being saved is read by the input
             // CAD's service. The "writer" and "reader" naming follows the conversion into and out
             // of ENF.
-            _cadToCadTranslation.WriterComponent = new SolrevioComponent(inputServiceType, _solrevioConfiguration)
+            _cadToCadTranslation.WriterComponent = new SolrevioComponent(inputServiceId, _solrevioConfiguration)
             {
                 CadConfiguration = writerCadConfiguration
             };
 
             // 入力CADに「追加の初期変換プロセス(DRAREZA VPSの場合のPrecacheとVpsConfig)」がある場合、「初期変換プロセス」と併せて設定している
-            var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(inputServiceType);
+            var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(inputServiceId);
             if (internalServiceList != null)
             {
                 foreach (var internalService in internalServiceList.Items)
@@ -383,7 +383,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 }
             }
 
-            var outputServiceType = OutputFileAndFileTypeViewModel.FindSelectedServiceId();
+            var outputServiceId = OutputFileAndFileTypeViewModel.FindSelectedServiceId();
             // OutputFilePath is set only when both directory and file name are non-empty. It may
             // stay null, and the DRAREZA_VPS post-process checks for that.
             if (!string.IsNullOrEmpty(OutputFileAndFileTypeViewModel.Directory)
@@ -406,13 +406,13 @@ namespace Elysium.SolrevioLite.ViewModel
             }
 
             // ここで出力CADの「終了変換プロセス(e.g. LDM_SOLREVIO)」を設定している
-            _cadToCadTranslation.ReaderComponent = new SolrevioComponent(outputServiceType, _solrevioConfiguration)
+            _cadToCadTranslation.ReaderComponent = new SolrevioComponent(outputServiceId, _solrevioConfiguration)
             {
                 CadConfiguration = readerCadConfiguration
             };
 
             // 出力CADに「追加の終了変換プロセス」がある場合、「終了変換プロセス」と同様に設定している
-            internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(outputServiceType);
+            internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(outputServiceId);
             if (internalServiceList != null)
             {
                 foreach (var internalService in internalServiceList.Items)
