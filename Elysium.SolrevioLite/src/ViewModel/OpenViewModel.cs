@@ -15,7 +15,7 @@ namespace Elysium.SolrevioLite.ViewModel
 {
     /// <summary>
     /// Dialog model for picking an input file and target format and queuing one conversion job. The
-    /// single CadToCadTranslation built here is filled in again on every OK and options run, and it
+    /// single CadToCadTranslation built here is filled in again on every OK, and it
     /// is what gets serialized into the job.
     /// </summary>
     public sealed class OpenViewModel : WorkspaceViewModel

@@ -343,8 +343,8 @@ namespace Elysium.SolrevioLite.ViewModel
         /// <summary>
         /// Builds the writer, reader and optional DEK components from the current dialog state,
         /// applies option and config parameters, and picks a post-process. It mutates and returns
-        /// the single translation object created in the constructor, so calling it twice appends
-        /// AdditionalText and internal components again.
+        /// the single translation object created in the constructor, with new writer and reader
+        /// components on each call.
         /// </summary>
         public CadToCadTranslation PrepareCadToCadTranslation()
         {

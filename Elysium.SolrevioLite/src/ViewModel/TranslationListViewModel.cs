@@ -190,8 +190,7 @@ namespace Elysium.SolrevioLite.ViewModel
         {
             TranslationViewModel translationViewModel = TranslationViewModel.CreateScriptExecution(scriptExecution, preference, userInteraction, _factory, logger);
             AddOrUpdateTranslationViewModel(translationViewModel);
-            // Assigned only after the item is in the list, unlike the conversion case, so list
-            // observers may first see it without ScriptExecution set.
+            // Set again once the item is in the list; the factory has already set it.
             translationViewModel.ScriptExecution = scriptExecution;
             return translationViewModel;
         }
