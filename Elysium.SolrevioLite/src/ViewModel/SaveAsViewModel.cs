@@ -343,34 +343,34 @@ namespace Elysium.SolrevioLite.ViewModel
         /// <summary>
         /// Builds the writer, reader and optional DEK components from the current dialog state,
         /// applies option and config parameters, and picks a post-process. It mutates and returns
-        /// the single translation object created in the constructor, so calling it twice appends
-        /// AdditionalText and internal components again.
+        /// the single translation object created in the constructor, with new writer and reader
+        /// components on each call.
         /// </summary>
         public CadToCadTranslation PrepareCadToCadTranslation()
         {
-            var writerConfigurationCad = new CadConfiguration();
+            var writerCadConfiguration = new CadConfiguration();
 
             var inputConfigurationCad = InputFileAndFileTypeViewModel.SelectedConfigurationCad;
             // 入力CADがインストールされている場合
             if (inputConfigurationCad != null)
             {
-                writerConfigurationCad.CadInstallationDirectory = inputConfigurationCad.CadInstallDir;
-                writerConfigurationCad.CadVersion = inputConfigurationCad.CadVersion;
-                writerConfigurationCad.ElybatchConfig = inputConfigurationCad.GetElybatchConfig("writer");
+                writerCadConfiguration.CadInstallationDirectory = inputConfigurationCad.CadInstallDir;
+                writerCadConfiguration.CadVersion = inputConfigurationCad.CadVersion;
+                writerCadConfiguration.ElybatchConfig = inputConfigurationCad.GetElybatchConfig("writer");
             }
 
             // ここで入力CADの「初期変換プロセス(e.g. SOLREVIO_LDM)」を設定している
-            var inputServiceType = InputFileAndFileTypeViewModel.FindSelectedServiceId();
+            var inputServiceId = InputFileAndFileTypeViewModel.FindSelectedServiceId();
             // The writer component is the input side: the file being saved is read by the input
             // CAD's service. The "writer" and "reader" naming follows the conversion into and out
             // of ENF.
-            _cadToCadTranslation.WriterComponent = new SolrevioComponent(inputServiceType, _solrevioConfiguration)
+            _cadToCadTranslation.WriterComponent = new SolrevioComponent(inputServiceId, _solrevioConfiguration)
             {
-                CadConfiguration = writerConfigurationCad
+                CadConfiguration = writerCadConfiguration
             };
 
             // 入力CADに「追加の初期変換プロセス(DRAREZA VPSの場合のPrecacheとVpsConfig)」がある場合、「初期変換プロセス」と併せて設定している
-            var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(inputServiceType);
+            var internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(inputServiceId);
             if (internalServiceList != null)
             {
                 foreach (var internalService in internalServiceList.Items)
@@ -383,7 +383,7 @@ namespace Elysium.SolrevioLite.ViewModel
                 }
             }
 
-            var outputServiceType = OutputFileAndFileTypeViewModel.FindSelectedServiceId();
+            var outputServiceId = OutputFileAndFileTypeViewModel.FindSelectedServiceId();
             // OutputFilePath is set only when both directory and file name are non-empty. It may
             // stay null, and the DRAREZA_VPS post-process checks for that.
             if (!string.IsNullOrEmpty(OutputFileAndFileTypeViewModel.Directory)
@@ -392,27 +392,27 @@ namespace Elysium.SolrevioLite.ViewModel
                 _cadToCadTranslation.OutputFilePath = OutputFileAndFileTypeViewModel.FilePath;
             }
             _cadToCadTranslation.OutputDirectory = OutputFileAndFileTypeViewModel.Directory;
-            var readerConfigurationCad = new CadConfiguration();
+            var readerCadConfiguration = new CadConfiguration();
             var outputConfigurationCad = OutputFileAndFileTypeViewModel.SelectedConfigurationCad;
 
             // 出力CADがインストールされている場合
             if (outputConfigurationCad != null)
             {
-                readerConfigurationCad.CadInstallationDirectory = outputConfigurationCad.CadInstallDir;
-                readerConfigurationCad.CadVersion = outputConfigurationCad.CadVersion;
-                readerConfigurationCad.ElybatchConfig = outputConfigurationCad.GetElybatchConfig("reader");
+                readerCadConfiguration.CadInstallationDirectory = outputConfigurationCad.CadInstallDir;
+                readerCadConfiguration.CadVersion = outputConfigurationCad.CadVersion;
+                readerCadConfiguration.ElybatchConfig = outputConfigurationCad.GetElybatchConfig("reader");
 
                 _cadToCadTranslation.ReaderCadVersion = outputConfigurationCad.CadVersion;
             }
 
             // ここで出力CADの「終了変換プロセス(e.g. LDM_SOLREVIO)」を設定している
-            _cadToCadTranslation.ReaderComponent = new SolrevioComponent(outputServiceType, _solrevioConfiguration)
+            _cadToCadTranslation.ReaderComponent = new SolrevioComponent(outputServiceId, _solrevioConfiguration)
             {
-                CadConfiguration = readerConfigurationCad
+                CadConfiguration = readerCadConfiguration
             };
 
             // 出力CADに「追加の終了変換プロセス」がある場合、「終了変換プロセス」と同様に設定している
-            internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(outputServiceType);
+            internalServiceList = _preference.SolrevioConfiguration.GetInternalServiceList(outputServiceId);
             if (internalServiceList != null)
             {
                 foreach (var internalService in internalServiceList.Items)
@@ -510,14 +510,14 @@ namespace Elysium.SolrevioLite.ViewModel
             // reaches the OK command's catch and the job is not queued.
             if (!_optionViewModel.IsSkipDek)
             {
-                var optimizerConfigurationCad = new CadConfiguration
+                var optimizerCadConfiguration = new CadConfiguration
                 {
                     ElybatchConfig = _preference.FindCadConfigurationListByCadId("dek").ConfigurationList.First().GetElybatchConfig("optimizer")
                 };
                 _cadToCadTranslation.DekComponent = new SolrevioComponent("dek", _solrevioConfiguration)
                 {
                     ParameterSet = _optionViewModel.GetSolrevioParameterSet(OptionViewModel.Steps.DEK, "dek"),
-                    CadConfiguration = optimizerConfigurationCad
+                    CadConfiguration = optimizerCadConfiguration
                 };
             }
 
