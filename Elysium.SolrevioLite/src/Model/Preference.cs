@@ -999,16 +999,16 @@ namespace Elysium.SolrevioLite.Model
                             new Service(SolrevioConfiguration.FindReaderServiceByCadId(configurationList.CadId), "reader"),
                             new Service(SolrevioConfiguration.ConfigSetting.ServiceList.Items.FirstOrDefault(item => item.Id == configurationList.CadId)?.Id, "optimizer"),
                         };
-                        var serviceIds = serviceList.FindAll(service => !string.IsNullOrEmpty(service.Id));
-                        foreach (var serviceType in serviceIds)
+                        var definedServices = serviceList.FindAll(service => !string.IsNullOrEmpty(service.Id));
+                        foreach (var service in definedServices)
                         {
-                            list.Add(new SolrevioComponent(serviceType.Id, SolrevioConfiguration)
+                            list.Add(new SolrevioComponent(service.Id, SolrevioConfiguration)
                             {
                                 CadConfiguration = new CadConfiguration()
                                 {
                                     CadInstallationDirectory = configurationCad.CadInstallDir,
                                     CadVersion = configurationCad.CadVersion,
-                                    ElybatchConfig = configurationCad.GetElybatchConfig(serviceType.Type),
+                                    ElybatchConfig = configurationCad.GetElybatchConfig(service.Type),
                                 },
                                 IsDefaultCadVersion = (configurationList.PrimaryCadVersion == configurationCad.CadVersion),
                             });
@@ -1435,11 +1435,11 @@ namespace Elysium.SolrevioLite.Model
                     {
                         bInitializeQifEnabledFlag = false;
                     }
-                    CadConfigurationListList.ForEach((cadConfigurationListList) =>
+                    CadConfigurationListList.ForEach((cadConfigurationList) =>
                     {
-                        if (config.CadId == cadConfigurationListList.CadId)
+                        if (config.CadId == cadConfigurationList.CadId)
                         {
-                            foreach (var configurationCad in cadConfigurationListList.ConfigurationList)
+                            foreach (var configurationCad in cadConfigurationList.ConfigurationList)
                             {
                                 if (config.ElVersion == configurationCad.CadVersion)
                                 {
