@@ -795,8 +795,7 @@ namespace Elysium.SolrevioLite.Model
             {
                 oemLicensePath = Path.Combine(SolrevioModuleDirectory, ApplicationConfiguration.OemLicenseDllPath);
             }
-            var initialContents = CreateContentForCommonEnvironmentBat();
-            InstallerHelper.Common.WriteCommonEnvironment(GetPathInProductPublicDocument(""), oemLicensePath, initialContents);
+            InstallerHelper.Common.WriteCommonEnvironment(GetPathInProductPublicDocument(""), oemLicensePath, CreateContentForCommonEnvironmentBat());
         }
 
         private string CreateContentForCommonEnvironmentBat()
@@ -1465,8 +1464,7 @@ namespace Elysium.SolrevioLite.Model
                                         // never clears the flag.
                                         if (kv.Key == "CadInstallDir")
                                         {
-                                            var cadInstallDir = kv.Value;
-                                            configurationCad.CadInstallDir = cadInstallDir;
+                                            configurationCad.CadInstallDir = kv.Value;
                                             if (!string.IsNullOrEmpty(configurationCad.CadInstallDir))
                                             {
                                                 configurationCad.IsConfigured = true;
@@ -1946,9 +1944,7 @@ namespace Elysium.SolrevioLite.Model
             var tempDirectory = string.Empty;
             try
             {
-                var tempDir = Path.GetTempPath();
-                var tempConfigDir = Guid.NewGuid();
-                tempDirectory = Path.Combine(tempDir, tempConfigDir.ToString());
+                tempDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 Directory.CreateDirectory(tempDirectory);
                 var scriptBat = Path.Combine(tempDirectory, "env.bat");
                 var resultFile = Path.Combine(tempDirectory, "result.txt");
