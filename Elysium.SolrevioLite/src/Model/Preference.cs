@@ -518,7 +518,7 @@ namespace Elysium.SolrevioLite.Model
             }
         }
 
-        private Preference() : this(null, null, -1, null)
+        private Preference() : this(null, null, (int)PreferenceSUDataManager.UserType.Unspecified, null)
         {
             _logger = LogManager.GetLogger(typeof(Preference));
         }
@@ -528,7 +528,7 @@ namespace Elysium.SolrevioLite.Model
         /// replace those from the configuration lookup above; otherwise the registry, the
         /// environment and solrevioModuleDirectory are read.
         /// </summary>
-        public Preference(Preference preference, string solrevioModuleDirectory = null, int user = -1, ApplicationConfiguration applicationConfiguration = null)
+        public Preference(Preference preference, string solrevioModuleDirectory = null, int user = (int)PreferenceSUDataManager.UserType.Unspecified, ApplicationConfiguration applicationConfiguration = null)
         {
             _logger = LogManager.GetLogger(typeof(Preference));
             // Product Configuration
@@ -1055,7 +1055,7 @@ namespace Elysium.SolrevioLite.Model
             , string appName = null
             , string version = null
             , bool forceReload = false
-            , int user = -1)
+            , int user = (int)PreferenceSUDataManager.UserType.Unspecified)
         {
             // solrevioConfiguration_jsonの設定を取得する
             var solrevioConfiguration = configSetting != null ? new SolrevioConfiguration(configSetting) : NgxConnector.SolrevioConfiguration;
