@@ -374,8 +374,7 @@ namespace Elysium.SolrevioLite.Model.DataStore
                     // 書き込む
                     using (System.IO.StreamWriter writer = new System.IO.StreamWriter(sl_preference_path))
                     {
-                        var serialized = Newtonsoft.Json.JsonConvert.SerializeObject(saveSLPref, Newtonsoft.Json.Formatting.Indented);
-                        writer.Write(serialized);
+                        writer.Write(Newtonsoft.Json.JsonConvert.SerializeObject(saveSLPref, Newtonsoft.Json.Formatting.Indented));
                     }
 
                     // Cached entries hold merged settings, so they must be dropped or the next
@@ -689,10 +688,10 @@ namespace Elysium.SolrevioLite.Model.DataStore
         private static string GetSLPreferenceFilePath(string appName, string appVersion)
         {
             // sl_preference_v1.jsonのパスを返す
-            var wVersion = GetVersionString(appName, appVersion, false);
+            var version = GetVersionString(appName, appVersion, false);
             // The override file always lives in the LocalAppData settings directory for this app;
             // null when that directory is unknown, so there is no file to read or write.
-            var directory = GetAppDataDirectory(appName, wVersion);
+            var directory = GetAppDataDirectory(appName, version);
             return directory != null ? System.IO.Path.Combine(directory, FileNameSLPreferenceV1) : null;
         }
 
