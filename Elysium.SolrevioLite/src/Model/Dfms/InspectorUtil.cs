@@ -32,9 +32,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
         {
             try
             {
-                string contents = File.ReadAllText(filePath);
-
-                return JsonConvert.DeserializeObject<InspectorConfig>(contents);
+                return JsonConvert.DeserializeObject<InspectorConfig>(File.ReadAllText(filePath));
             }
             catch
             {
@@ -59,9 +57,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
         {
             try
             {
-                string contents = File.ReadAllText(filePath);
-
-                return JsonConvert.DeserializeObject<InspectorInfo>(contents);
+                return JsonConvert.DeserializeObject<InspectorInfo>(File.ReadAllText(filePath));
             }
             catch
             {
@@ -86,9 +82,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
         {
             try
             {
-                string contents = File.ReadAllText(filePath);
-
-                return JsonConvert.DeserializeObject<CadPluginInfo>(contents);
+                return JsonConvert.DeserializeObject<CadPluginInfo>(File.ReadAllText(filePath));
             }
             catch
             {
