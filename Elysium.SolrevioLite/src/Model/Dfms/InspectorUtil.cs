@@ -453,7 +453,7 @@ namespace Elysium.SolrevioLite.Model.Dfms
                     {
                         // processを取得する
 
-                        int maxProcessId = 0;
+                        int liveProcessId = 0;
                         var processes = Process.GetProcessesByName(processName);
                         foreach (var process in processes)
                         {
@@ -465,20 +465,20 @@ namespace Elysium.SolrevioLite.Model.Dfms
                                 return cadViewOrg;
                             }
 
-                            // Despite its name, this keeps the last live process in enumeration
-                            // order, not the highest id.
+                            // The last live process in enumeration order is kept, not the highest
+                            // id.
                             if (!process.HasExited)
                             {
-                                maxProcessId = process.Id;
+                                liveProcessId = process.Id;
                             }
                         }
 
                         // 見つからなかった場合は、一時的にEPCConnectionが作成したインスタンスにつなげます。。
-                        if (0 < maxProcessId)
+                        if (0 < liveProcessId)
                         {
                             // Rebuilds the value as name, extension, "/" and pid. For example,
                             // "xtop.exe/1200" with only live process 1350 becomes "xtop.exe/1350".
-                            cadview = string.Format("{0}{1}/{2}", processName, processExtension, maxProcessId.ToString());
+                            cadview = string.Format("{0}{1}/{2}", processName, processExtension, liveProcessId.ToString());
                             _logger.Info(string.Format("New cadview is assigned : {0} -> {1}", cadViewOrg, cadview));
                         }
                         else
