@@ -28,8 +28,6 @@ namespace Elysium.SolrevioLite.Model.DataStore
 		/// </summary>
 		public bool? EnableScenarioExecute { get; set; } = true;
 	
-		// Nested types
-
 		public class AppInstallDirectory
 		{
 			public AppInstallDirectory(string appName, string appVersion, string dir)
