@@ -1678,8 +1678,7 @@ namespace Elysium.SolrevioLite.Model
             if ((module != null) && (Path.GetFileName(module.Location) == "CadMockApplication.exe")
                 || isTest)
             {
-                var startupProjectDir = Assembly.GetExecutingAssembly().Location;
-                path = Path.GetFullPath(Path.Combine(startupProjectDir, "..", "..", "..", "..", "SolrevioProc", "bin", "Debug", "SolrevioProc.exe"));
+                path = Path.GetFullPath(Path.Combine(Assembly.GetExecutingAssembly().Location, "..", "..", "..", "..", "SolrevioProc", "bin", "Debug", "SolrevioProc.exe"));
             }
             return path;
         }
