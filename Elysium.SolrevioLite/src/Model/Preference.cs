@@ -518,7 +518,7 @@ namespace Elysium.SolrevioLite.Model
             }
         }
 
-        private Preference() : this(null, null, -1, null)
+        private Preference() : this(null, null, (int)PreferenceSUDataManager.UserType.Unspecified, null)
         {
             _logger = LogManager.GetLogger(typeof(Preference));
         }
@@ -528,7 +528,7 @@ namespace Elysium.SolrevioLite.Model
         /// replace those from the configuration lookup above; otherwise the registry, the
         /// environment and solrevioModuleDirectory are read.
         /// </summary>
-        public Preference(Preference preference, string solrevioModuleDirectory = null, int user = -1, ApplicationConfiguration applicationConfiguration = null)
+        public Preference(Preference preference, string solrevioModuleDirectory = null, int user = (int)PreferenceSUDataManager.UserType.Unspecified, ApplicationConfiguration applicationConfiguration = null)
         {
             _logger = LogManager.GetLogger(typeof(Preference));
             // Product Configuration
@@ -795,8 +795,7 @@ namespace Elysium.SolrevioLite.Model
             {
                 oemLicensePath = Path.Combine(SolrevioModuleDirectory, ApplicationConfiguration.OemLicenseDllPath);
             }
-            var initialContents = CreateContentForCommonEnvironmentBat();
-            InstallerHelper.Common.WriteCommonEnvironment(GetPathInProductPublicDocument(""), oemLicensePath, initialContents);
+            InstallerHelper.Common.WriteCommonEnvironment(GetPathInProductPublicDocument(""), oemLicensePath, CreateContentForCommonEnvironmentBat());
         }
 
         private string CreateContentForCommonEnvironmentBat()
@@ -999,16 +998,16 @@ namespace Elysium.SolrevioLite.Model
                             new Service(SolrevioConfiguration.FindReaderServiceByCadId(configurationList.CadId), "reader"),
                             new Service(SolrevioConfiguration.ConfigSetting.ServiceList.Items.FirstOrDefault(item => item.Id == configurationList.CadId)?.Id, "optimizer"),
                         };
-                        var serviceIds = serviceList.FindAll(service => !string.IsNullOrEmpty(service.Id));
-                        foreach (var serviceType in serviceIds)
+                        var definedServices = serviceList.FindAll(service => !string.IsNullOrEmpty(service.Id));
+                        foreach (var service in definedServices)
                         {
-                            list.Add(new SolrevioComponent(serviceType.Id, SolrevioConfiguration)
+                            list.Add(new SolrevioComponent(service.Id, SolrevioConfiguration)
                             {
                                 CadConfiguration = new CadConfiguration()
                                 {
                                     CadInstallationDirectory = configurationCad.CadInstallDir,
                                     CadVersion = configurationCad.CadVersion,
-                                    ElybatchConfig = configurationCad.GetElybatchConfig(serviceType.Type),
+                                    ElybatchConfig = configurationCad.GetElybatchConfig(service.Type),
                                 },
                                 IsDefaultCadVersion = (configurationList.PrimaryCadVersion == configurationCad.CadVersion),
                             });
@@ -1056,7 +1055,7 @@ namespace Elysium.SolrevioLite.Model
             , string appName = null
             , string version = null
             , bool forceReload = false
-            , int user = -1)
+            , int user = (int)PreferenceSUDataManager.UserType.Unspecified)
         {
             // solrevioConfiguration_jsonの設定を取得する
             var solrevioConfiguration = configSetting != null ? new SolrevioConfiguration(configSetting) : NgxConnector.SolrevioConfiguration;
@@ -1435,11 +1434,11 @@ namespace Elysium.SolrevioLite.Model
                     {
                         bInitializeQifEnabledFlag = false;
                     }
-                    CadConfigurationListList.ForEach((cadConfigurationListList) =>
+                    CadConfigurationListList.ForEach((cadConfigurationList) =>
                     {
-                        if (config.CadId == cadConfigurationListList.CadId)
+                        if (config.CadId == cadConfigurationList.CadId)
                         {
-                            foreach (var configurationCad in cadConfigurationListList.ConfigurationList)
+                            foreach (var configurationCad in cadConfigurationList.ConfigurationList)
                             {
                                 if (config.ElVersion == configurationCad.CadVersion)
                                 {
@@ -1465,8 +1464,7 @@ namespace Elysium.SolrevioLite.Model
                                         // never clears the flag.
                                         if (kv.Key == "CadInstallDir")
                                         {
-                                            var cadInstallDir = kv.Value;
-                                            configurationCad.CadInstallDir = cadInstallDir;
+                                            configurationCad.CadInstallDir = kv.Value;
                                             if (!string.IsNullOrEmpty(configurationCad.CadInstallDir))
                                             {
                                                 configurationCad.IsConfigured = true;
@@ -1680,8 +1678,7 @@ namespace Elysium.SolrevioLite.Model
             if ((module != null) && (Path.GetFileName(module.Location) == "CadMockApplication.exe")
                 || isTest)
             {
-                var startupProjectDir = Assembly.GetExecutingAssembly().Location;
-                path = Path.GetFullPath(Path.Combine(startupProjectDir, "..", "..", "..", "..", "SolrevioProc", "bin", "Debug", "SolrevioProc.exe"));
+                path = Path.GetFullPath(Path.Combine(Assembly.GetExecutingAssembly().Location, "..", "..", "..", "..", "SolrevioProc", "bin", "Debug", "SolrevioProc.exe"));
             }
             return path;
         }
@@ -1946,9 +1943,7 @@ namespace Elysium.SolrevioLite.Model
             var tempDirectory = string.Empty;
             try
             {
-                var tempDir = Path.GetTempPath();
-                var tempConfigDir = Guid.NewGuid();
-                tempDirectory = Path.Combine(tempDir, tempConfigDir.ToString());
+                tempDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 Directory.CreateDirectory(tempDirectory);
                 var scriptBat = Path.Combine(tempDirectory, "env.bat");
                 var resultFile = Path.Combine(tempDirectory, "result.txt");
