@@ -343,7 +343,7 @@ namespace Elysium.ComponentLib
             return true;
         }
 
-        public bool ReplaceChlid(Component childOld, Component childNew)
+        public bool ReplaceChild(Component childOld, Component childNew)
         {
             if (childOld == null || childNew == null)
                 return false;

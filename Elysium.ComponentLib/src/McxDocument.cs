@@ -863,7 +863,7 @@ namespace Elysium.ComponentLib {
 						child.ReplaceParent(childComponent, masterComponent);
 					}
 					foreach (var par in childComponent.Parents.ToList()) {
-						par.ReplaceChlid(childComponent, masterComponent);
+						par.ReplaceChild(childComponent, masterComponent);
 					}
 					foreach (var srcReference in childComponent.References.ToList()) {
 						// A reference already present on the master by source path is dropped from
@@ -902,7 +902,7 @@ namespace Elysium.ComponentLib {
 							// rewired, since matched ones are rewired when they are processed
 							// themselves.
 							if (FindSameComponent(parent, isConfigurationEnabled) == null) {
-								parent.ReplaceChlid(comp1, sameComponent);
+								parent.ReplaceChild(comp1, sameComponent);
 							}
 						}
 						foreach (Component reference in comp1.References.ToList()) {
@@ -940,7 +940,7 @@ namespace Elysium.ComponentLib {
 
 						foreach (Component childComponent in childComponents) {
 							var sameChild = FindSameComponent(childComponent, isConfigurationEnabled);
-							comp1.ReplaceChlid(childComponent, sameChild);
+							comp1.ReplaceChild(childComponent, sameChild);
 						}
 						foreach (Component externalReferenceComponent in externalReferenceComponents) {
 							var sameExternalReference = FindSameComponent(externalReferenceComponent, isConfigurationEnabled);

@@ -231,9 +231,9 @@ namespace Elysium.ComponentLib
             }
         }
 
-        public bool IsMachingTargetType(Component.ComponentType componentType)
+        public bool IsMatchingTargetType(Component.ComponentType componentType)
         {
-            return this.IsMachingTargetType(componentType.ToString());
+            return this.IsMatchingTargetType(componentType.ToString());
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace Elysium.ComponentLib
         /// </summary>
         /// <param name="componentType"></param>
         /// <returns></returns>
-        public bool IsMachingTargetType(string componentType)
+        public bool IsMatchingTargetType(string componentType)
         {
             // Only ElDrawing is treated as 2D. Every other string, including unknown ones, is
             // checked against the 3D flag.
