@@ -820,15 +820,15 @@ namespace Elysium.ComponentLib {
 		/// multiple-component map.
 		/// </summary>
 		private void RemoveComponent(string sourceCadFilePath) {
-			foreach (var comp1 in SourceCadFilePathToMultipleComponents[sourceCadFilePath]) {
-				foreach (var refComp in comp1.References.ToList()) {
-					comp1.RemoveReference(refComp);
+			foreach (var component in SourceCadFilePathToMultipleComponents[sourceCadFilePath]) {
+				foreach (var refComp in component.References.ToList()) {
+					component.RemoveReference(refComp);
 				}
-				foreach (var parentComp in comp1.Parents.ToList()) {
-					comp1.RemoveParent(parentComp);
+				foreach (var parentComp in component.Parents.ToList()) {
+					component.RemoveParent(parentComp);
 				}
-				foreach (var childComp in comp1.Children.ToList()) {
-					childComp.RemoveParent(comp1);
+				foreach (var childComp in component.Children.ToList()) {
+					childComp.RemoveParent(component);
 				}
 			}
 			SourceCadFilePathToComponent.Remove(sourceCadFilePath);
@@ -892,67 +892,67 @@ namespace Elysium.ComponentLib {
 				}
 			}
 			foreach (var filePath in document.SourceCadFilePathToMultipleComponents.Keys.ToList()) {
-				foreach (Component comp1 in document.SourceCadFilePathToMultipleComponents[filePath].ToList()) {
-					var sameComponent = FindSameComponent(comp1, isConfigurationEnabled);
+				foreach (Component incomingComponent in document.SourceCadFilePathToMultipleComponents[filePath].ToList()) {
+					var sameComponent = FindSameComponent(incomingComponent, isConfigurationEnabled);
 					// An existing match is kept unless it has no user attributes and the incoming
 					// one has some; in that case the incoming component replaces it below.
-					if (sameComponent != null && !(!sameComponent.UserAttributes.Any() && comp1.UserAttributes.Any())) {
-						foreach (Component parent in comp1.Parents.ToList()) {
+					if (sameComponent != null && !(!sameComponent.UserAttributes.Any() && incomingComponent.UserAttributes.Any())) {
+						foreach (Component parent in incomingComponent.Parents.ToList()) {
 							// Only parents and references that have no counterpart here are
 							// rewired, since matched ones are rewired when they are processed
 							// themselves.
 							if (FindSameComponent(parent, isConfigurationEnabled) == null) {
-								parent.ReplaceChild(comp1, sameComponent);
+								parent.ReplaceChild(incomingComponent, sameComponent);
 							}
 						}
-						foreach (Component reference in comp1.References.ToList()) {
+						foreach (Component reference in incomingComponent.References.ToList()) {
 							if (FindSameComponent(reference, isConfigurationEnabled) == null) {
-								reference.ReplaceReference(comp1, sameComponent);
+								reference.ReplaceReference(incomingComponent, sameComponent);
 							}
 						}
-						document.SourceCadFilePathToMultipleComponents[filePath].Remove(comp1);
+						document.SourceCadFilePathToMultipleComponents[filePath].Remove(incomingComponent);
 						if (!document.SourceCadFilePathToMultipleComponents[filePath].Any()) {
 							document.SourceCadFilePathToMultipleComponents.Remove(filePath);
 						}
 					} else {
 						if (sameComponent != null) {
 							SourceCadFilePathToMultipleComponents[filePath].Remove(sameComponent);
-							SourceCadFilePathToMultipleComponents[filePath].Add(comp1);
+							SourceCadFilePathToMultipleComponents[filePath].Add(incomingComponent);
 							if (SourceCadFilePathToComponent[filePath] == sameComponent) {
-								SourceCadFilePathToComponent[filePath] = comp1;
+								SourceCadFilePathToComponent[filePath] = incomingComponent;
 							}
-							document.SourceCadFilePathToMultipleComponents[filePath].Remove(comp1);
+							document.SourceCadFilePathToMultipleComponents[filePath].Remove(incomingComponent);
 							if (!document.SourceCadFilePathToMultipleComponents[filePath].Any()) {
 								document.SourceCadFilePathToMultipleComponents.Remove(filePath);
 							}
 							// Any external reference to the replaced component is redirected to
 							// its replacement across all loaded components.
-							foreach (Component comp2 in SourceCadFilePathToMultipleComponents.SelectMany(keyValue => keyValue.Value)) {
-								foreach (Component exRef in comp2.ExternalReferences.FindAll(exRef => exRef == sameComponent)) {
-									comp2.ReplaceExternalReference(exRef, comp1);
+							foreach (Component loadedComponent in SourceCadFilePathToMultipleComponents.SelectMany(keyValue => keyValue.Value)) {
+								foreach (Component exRef in loadedComponent.ExternalReferences.FindAll(exRef => exRef == sameComponent)) {
+									loadedComponent.ReplaceExternalReference(exRef, incomingComponent);
 								}
 							}
 						}
-						var childComponents = comp1.Children.ToList();
-						var externalReferenceComponents = comp1.ExternalReferences.ToList();
-						var parentComponents = comp1.Parents.ToList();
-						var referenceComponents = comp1.References.ToList();
+						var childComponents = incomingComponent.Children.ToList();
+						var externalReferenceComponents = incomingComponent.ExternalReferences.ToList();
+						var parentComponents = incomingComponent.Parents.ToList();
+						var referenceComponents = incomingComponent.References.ToList();
 
 						foreach (Component childComponent in childComponents) {
 							var sameChild = FindSameComponent(childComponent, isConfigurationEnabled);
-							comp1.ReplaceChild(childComponent, sameChild);
+							incomingComponent.ReplaceChild(childComponent, sameChild);
 						}
 						foreach (Component externalReferenceComponent in externalReferenceComponents) {
 							var sameExternalReference = FindSameComponent(externalReferenceComponent, isConfigurationEnabled);
-							comp1.ReplaceExternalReference(externalReferenceComponent, sameExternalReference);
+							incomingComponent.ReplaceExternalReference(externalReferenceComponent, sameExternalReference);
 						}
 						foreach (Component parent in parentComponents) {
 							var sameParent = FindSameComponent(parent, isConfigurationEnabled);
-							comp1.ReplaceParent(parent, sameParent);
+							incomingComponent.ReplaceParent(parent, sameParent);
 						}
 						foreach (Component refer in referenceComponents) {
 							var sameReference = FindSameComponent(refer, isConfigurationEnabled);
-							comp1.ReplaceReference(refer, sameReference);
+							incomingComponent.ReplaceReference(refer, sameReference);
 						}
 					}
 				}
