@@ -48,10 +48,10 @@ namespace Elysium.ComponentLib {
                 return false;
             }
 
-            FileAttributesModifier.SetWritable(_filePath, null, out var result);
+            FileAttributesModifier.SetWritable(_filePath, null, out var isModified);
 
-            // Only a true result lets Dispose restore the captured attributes.
-            if (result) {
+            // Only a cleared read-only flag lets Dispose restore the captured attributes.
+            if (isModified) {
                 _isChanged = true;
             }
 
