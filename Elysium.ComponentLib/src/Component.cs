@@ -425,7 +425,7 @@ namespace Elysium.ComponentLib
         {
             // find latest version
             int latestRevision;
-            string latestProeFile = Component.FindLatestProeFile(filePath, out latestRevision);
+            Component.FindLatestProeFile(filePath, out latestRevision);
 
             // generate new file path
             revisionNumber = latestRevision + 1;
