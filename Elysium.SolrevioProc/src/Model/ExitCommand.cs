@@ -12,7 +12,7 @@ namespace Elysium.SolrevioProc.Model
 
             // Sends Exit with no parameters and waits, unlike TerminateServiceCommand, which
             // passes a ParentProcessId and does not wait.
-            jobScheduler.InvokeJobScheduler("Exit", null, true);
+            jobScheduler.InvokeJobScheduler(JobSchedulerOption.CommandType.Exit, null, true);
         }
     }
 }

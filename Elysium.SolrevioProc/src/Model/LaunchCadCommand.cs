@@ -15,7 +15,7 @@ namespace Elysium.SolrevioProc.Model
             JobScheduler jobScheduler = new JobScheduler(Preference.JobSchedulerExePath);
 
             // Does not wait, so the CAD launch is not blocked by the scheduler.
-            jobScheduler.InvokeJobScheduler("ShowTranslationList", jobParams, false);
+            jobScheduler.InvokeJobScheduler(JobSchedulerOption.CommandType.ShowTranslationList, jobParams, false);
 
 
             new NgxConnector().LaunchCad(Option.CadId, Option.CadVersion);

@@ -41,7 +41,7 @@ namespace Elysium.SolrevioProc.Model
                 jobParams.Add("EraseExitCommand", Option.EraseExitCommand.ToString());
             }
             
-            jobScheduler.InvokeJobScheduler("ShowTranslationList", jobParams, false);
+            jobScheduler.InvokeJobScheduler(JobSchedulerOption.CommandType.ShowTranslationList, jobParams, false);
         }
     }
 }

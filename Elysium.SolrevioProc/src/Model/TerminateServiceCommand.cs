@@ -22,7 +22,7 @@ namespace Elysium.SolrevioProc.Model
             JobScheduler jobScheduler = new JobScheduler(Preference.JobSchedulerExePath);
 
             // Fire-and-forget; the scheduler is told which parent process is exiting.
-            jobScheduler.InvokeJobScheduler("Exit", jobParam, false);
+            jobScheduler.InvokeJobScheduler(JobSchedulerOption.CommandType.Exit, jobParam, false);
         }
 
     }
