@@ -97,8 +97,8 @@ namespace Elysium.JobScheduler.ViewModel {
         private class ActionWithCancel {
             private Action<bool> _action;
             public ActionWithCancel(TranslationViewModel translationViewModel, Action action) {
-                _action = (forcelyCancel) => {
-                    if (forcelyCancel) {
+                _action = (forceCancel) => {
+                    if (forceCancel) {
                         if (translationViewModel != null) {
                             translationViewModel.CancelCommandViewModel.Command.Execute(null);
                         }
@@ -140,8 +140,8 @@ namespace Elysium.JobScheduler.ViewModel {
                     }
                 };
             }
-            public void Invoke(bool forcelyCancel) {
-                _action(forcelyCancel);
+            public void Invoke(bool forceCancel) {
+                _action(forceCancel);
             }
         }
 
