@@ -153,7 +153,7 @@ namespace Elysium.ComponentLib {
 						continue;
 					var componentElemUserAttributesElemList = componentElem.GetElementsByTagName("UserAttribute");
 					for (var i = 0; i < componentElemUserAttributesElemList.Count; ++i) {
-						GetUserAttributeInfo(componentElemUserAttributesElemList[i], out string tmpKey, out string tmpValue);
+						GetUserAttributeInfo(componentElemUserAttributesElemList[i], out string tmpKey, out _);
 						// Any attribute not starting with "$$" ends the current run, so only
 						// consecutive "$$" attributes are grouped.
 						if (tmpKey.StartsWith("$$")) {
