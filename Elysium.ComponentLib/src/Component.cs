@@ -258,7 +258,7 @@ namespace Elysium.ComponentLib
             // to an empty string.
             try {
                 OriginalCadFileName = Path.GetFileName(sourceCadFilePath);
-            } catch (Exception exp) {
+            } catch (Exception) {
                 OriginalCadFileName = "";
             }
 
