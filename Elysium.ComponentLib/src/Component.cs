@@ -258,7 +258,7 @@ namespace Elysium.ComponentLib
             // to an empty string.
             try {
                 OriginalCadFileName = Path.GetFileName(sourceCadFilePath);
-            } catch (Exception exp) {
+            } catch (Exception) {
                 OriginalCadFileName = "";
             }
 
@@ -343,7 +343,7 @@ namespace Elysium.ComponentLib
             return true;
         }
 
-        public bool ReplaceChlid(Component childOld, Component childNew)
+        public bool ReplaceChild(Component childOld, Component childNew)
         {
             if (childOld == null || childNew == null)
                 return false;
@@ -425,7 +425,7 @@ namespace Elysium.ComponentLib
         {
             // find latest version
             int latestRevision;
-            string latestProeFile = Component.FindLatestProeFile(filePath, out latestRevision);
+            Component.FindLatestProeFile(filePath, out latestRevision);
 
             // generate new file path
             revisionNumber = latestRevision + 1;
